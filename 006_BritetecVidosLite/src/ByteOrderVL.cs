@@ -1,0 +1,6 @@
+namespace Britetec.VidosLite {
+    public enum ByteOrderVL {
+        LittleEndian,
+        BigEndian
+    }
+}
