@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using BritetecMath;
+using static Britetec.BritetecMath;
 using Britetec.Util;
 using Britetec.VidosLite;
 using System.Drawing;

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using Britetec.Util;
 using Britetec.VidosLite;
-using BritetecMath;
+using static Britetec.BritetecMath;
 using Bosch.VideoSDK;           //SDK 6.0.15
 using Bosch.VideoSDK.AudioLib;  //SDK 6.0.15
 using Bosch.VideoSDK.CameoLib;  //SDK 6.0.15

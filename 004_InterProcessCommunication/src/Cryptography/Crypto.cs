@@ -8,9 +8,9 @@ using System.Text;
 
 namespace Cryptography
 {
-    public class Crypto
+    public static class Crypto
     {
-        public static byte[] Zip(byte[] data, CompressionMode mode)
+        public static byte[] Zip(this byte[] data, CompressionMode mode)
         {
             if (data == null)
             {
@@ -47,7 +47,7 @@ namespace Cryptography
         }
 
 
-        public static byte[] Encrypt(byte[] plainData, string passPhrase)
+        public static byte[] Encrypt(this byte[] plainData, string passPhrase)
         {
 
              if (plainData == null)
@@ -100,7 +100,7 @@ namespace Cryptography
         }
 
 
-        public static byte[] Decrypt(byte[] encryptedData, string passPhrase)
+        public static byte[] Decrypt(this byte[] encryptedData, string passPhrase)
         {
              if (encryptedData == null)
              {

@@ -7,7 +7,6 @@ using System.Management;
 using System.Text.RegularExpressions;
 using Britetec.Util;
 using System.Threading;
-using SentinelLicensing;
 
 namespace Britetec.VidosLite
 {

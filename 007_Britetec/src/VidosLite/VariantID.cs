@@ -1,9 +1,4 @@
-using Bosch.VideoSDK.Automation;
-using Britetec.AtaLicence;
 using Britetec.Util;
-using Britetec.Util.Network;
-using Britetec.Util.Xml;
-using Britetec.VidosLite.VariantStrategy;
 
 namespace Britetec.VidosLite {
     /// <summary>

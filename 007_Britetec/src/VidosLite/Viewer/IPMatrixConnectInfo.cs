@@ -1,8 +1,6 @@
 using System;
 using System.Text;
 using System.Net;
-using BRITETEC.SDK.Client.ConfigurationClient.ConfigExportImport.Lib;
-using SessionCrypto.Bosch.VMS;
 
 namespace Britetec.VidosLite.Viewer
 {

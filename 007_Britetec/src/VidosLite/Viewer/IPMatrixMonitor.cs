@@ -1,5 +1,4 @@
 using System.Text;
-using BRITETEC.SDK.Client.ConfigurationClient.ConfigExportImport.Lib;
 using System.Windows.Forms;
 
 

@@ -1,4 +1,3 @@
-using Britetec.Util.Xml;
 
 namespace Britetec.VidosLite.Viewer {
     /// <summary>

@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using E = Britetec.Util.Error;
 using Logger = Britetec.Util.Logger;
 
 namespace Britetec.VidosLite.Viewer
