@@ -10,7 +10,8 @@ namespace Britetec {
         Ignore = 0,
         PerSource = 1,
         PerSourceAndSink = 2,
-        PerCameraKey = 3
+        PerCameraKey = 3,
+        NotStored = Ignore
     };
 
     /// <summary>
@@ -69,5 +70,5 @@ namespace Britetec {
     /// <summary>
     /// Undefined must stay last so the other values keep their positions.
     /// </summary>
-    public enum AutomaticVideoResolutionMode { Off, BestAt60Hz, BestAt50Hz, BestAt30Hz, BestAt1080p60, BestAt1080p50, BestAt720p60, BestAt720p50, BestNative60Hz, BestNative50Hz, Undefined};
+    public enum AutomaticVideoResolutionMode { Off, BestAt60Hz, BestAt50Hz, BestAt30Hz, BestAt1080p60, BestAt1080p50, BestAt720p60, BestAt720p50, BestNative60Hz, BestNative50Hz, Undefined, NotActive = Off, HighestResolution = Undefined};
 }

@@ -12,7 +12,7 @@ namespace Britetec.Util
     /// </summary>
     public static class Logger
     {
-        public enum LogType { Debug, Info, Warning, Error };
+        public enum LogType { Debug, Info, Warning, Error, Information = Info, Trace = Debug, VLM = Info, ERR = Error };
 
         private static Object s_mutex = new Object();
         private static GenericLogger s_logger = null;
