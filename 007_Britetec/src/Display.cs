@@ -990,7 +990,7 @@ namespace Britetec
     private void Monitor_KeyDown( object sender, System.Windows.Forms.KeyEventArgs e )
     {
       // Key presses on any tile are routed to the shared monitor-wall handler.
-      Britetec.VidosLite.Viewer.MonitorWallCarrier.OnKeyDown( e );
+      Britetec.VidosLite.Viewer.MainStartup.OnKeyDown( e );
     }
 
     /////////////////////////////////////////////////////////////////////

@@ -33,6 +33,103 @@ namespace Britetec
 
         private static long s_transactionCount;
 
+        public ProxyCollection()
+        {
+            m_mutex = new object();
+            m_deviceProxies = new Dictionary<string, DeviceProxy>();
+            m_deviceProxyRefCounts = new Dictionary<string, UInt32>();
+            m_transactionIds = new Dictionary<string, List<long>>();
+            try
+            {
+                m_deviceConnector = new DeviceConnectorClass();
+                m_deviceConnector.ConnectResult += new _IDeviceConnectorEvents_ConnectResultEventHandler(DeviceConnector_ConnectResult);
+            }
+            catch (Exception ex)
+            {
+                m_deviceConnector = null;
+                Logger.Log(Logger.LogType.Error, "Failed to create device connector: " + ex.Message, new object[] { });
+            }
+        }
+
+        /// <summary>
+        /// Result of a ConnectAsync started by GetProxy. The proxy is stored before the waiting
+        /// transactions are told, and each one that keeps it raises refCount; a proxy nobody
+        /// keeps is disconnected at once.
+        /// </summary>
+        private void DeviceConnector_ConnectResult(ConnectResultEnum result, string url, DeviceProxy proxy)
+        {
+            string plainUrl = GetPlainURL(url);
+            List<long> transactionIds;
+            lock (m_mutex)
+            {
+                if (!m_transactionIds.TryGetValue(plainUrl, out transactionIds))
+                    return;
+                m_transactionIds.Remove(plainUrl);
+                if (result == ConnectResultEnum.CR_Connected && proxy != null)
+                {
+                    m_deviceProxies[plainUrl] = proxy;
+                    m_deviceProxyRefCounts[plainUrl] = 0;
+                    proxy.ConnectionStateChanged += new _IDeviceProxyEvents_ConnectionStateChangedEventHandler(ProxyCollection_ConnectionStateChanged);
+                }
+                else
+                {
+                    m_deviceProxies.Remove(plainUrl);
+                    proxy = null;
+                }
+            }
+            string message = proxy != null ? "" : String.Format("Device proxy connect result {0} for {1}.", result, GetUrlWithoutPassword(plainUrl));
+            UInt32 refCount = 0;
+            foreach (long transactionId in transactionIds)
+            {
+                if (ConnectResult != null)
+                    ConnectResult(proxy, transactionId, ref refCount, message);
+            }
+            if (proxy != null)
+            {
+                lock (m_mutex)
+                    m_deviceProxyRefCounts[plainUrl] += refCount;
+                ReturnProxy(ref proxy, 0);
+            }
+        }
+
+        /// <summary>
+        /// Called once per proxy a caller got (from GetProxy or ConnectResult); the last return
+        /// disconnects the device. proxy is null afterwards.
+        /// </summary>
+        public void ReturnProxy(ref DeviceProxy proxy)
+        {
+            ReturnProxy(ref proxy, 1);
+        }
+
+        private void ReturnProxy(ref DeviceProxy proxy, UInt32 count)
+        {
+            if (proxy == null)
+                return;
+            string plainUrl = GetPlainURL(proxy.Info.URL);
+            bool disconnect = false;
+            lock (m_mutex)
+            {
+                DeviceProxy storedProxy;
+                if (m_deviceProxies.TryGetValue(plainUrl, out storedProxy) && storedProxy == proxy)
+                {
+                    m_deviceProxyRefCounts[plainUrl] -= Math.Min(count, m_deviceProxyRefCounts[plainUrl]);
+                    disconnect = m_deviceProxyRefCounts[plainUrl] == 0;
+                    if (disconnect)
+                    {
+                        m_deviceProxies.Remove(plainUrl);
+                        m_deviceProxyRefCounts.Remove(plainUrl);
+                    }
+                }
+            }
+            if (disconnect)
+            {
+                proxy.ConnectionStateChanged -= new _IDeviceProxyEvents_ConnectionStateChangedEventHandler(ProxyCollection_ConnectionStateChanged);
+                Logger.Log(Logger.LogType.Debug, "Disconnecting device proxy {0}", new object[] { GetUrlWithoutPassword(plainUrl) });
+                proxy.Disconnect();
+            }
+            proxy = null;
+        }
+
         public static string GetPlainURL(string url)
         {
             // Stripping the ONVIF service path means ONVIF and plain URLs of one device share a

@@ -139,7 +139,7 @@ namespace Britetec
     private void Cameo_KeyAction(KeyEventEnum evt, ulong wParam, ulong lParam)
     {
       if (evt == KeyEventEnum.KEY_EVENT_KEY_DOWN)
-        Viewer.MonitorWallCarrier.OnKeyDown(new KeyEventArgs((Keys)(int)wParam));
+        Britetec.VidosLite.Viewer.MainStartup.OnKeyDown(new KeyEventArgs((Keys)(int)wParam));
     }
 
     private void UnveilTimer_Tick(object sender, EventArgs e)
@@ -148,7 +148,7 @@ namespace Britetec
       s_unveilTimer.Tick -= new EventHandler(UnveilTimer_Tick);
       s_unveilTimer.Dispose();
       s_unveilTimer = null;
-      Viewer.MonitorWallCarrier.Unveil();
+      Britetec.VidosLite.Viewer.MainStartup.Unveil();
     }
 
     private void VideoSDKDisplay_SaveFavoriteEvent(int favoriteKey)
@@ -335,7 +335,7 @@ namespace Britetec
 
     private void VideoSDKDisplay_KeyDown(object sender, KeyEventArgs e)
     {
-      Viewer.MonitorWallCarrier.OnKeyDown(e);
+      Britetec.VidosLite.Viewer.MainStartup.OnKeyDown(e);
     }
 
     private void VideoSDKDisplay_Paint(object sender, PaintEventArgs e)
@@ -2775,7 +2775,7 @@ namespace Britetec
               timeStampUtc = cameoImageObject.Information.Time;
               localTimeOffsetS = GetLocalTimeOffset(cameoImageObject.Information);
             }
-            Image image = PictureDispHost.GetPictureFromIPicture(cameoImageObject.Image);
+            Image image = cameoImageObject.Image as Image ?? PictureDispHost.GetPictureFromIPicture(cameoImageObject.Image);
             if (image != null)
               snapshot = new Bitmap(image);
           }

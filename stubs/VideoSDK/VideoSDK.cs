@@ -86,10 +86,15 @@ namespace Bosch.VideoSDK.StreamItemsLib
 	public interface IStreamItemPayload
 	{
 		int Size { get; }
+		/// <summary>Copies up to count bytes of the payload, going on where the last call ended; 0 at its end.</summary>
+		int Read(byte[] buffer, int offset, int count);
 	}
 
+	/// <summary>Hands the items of a stream's logical channel to processors; the stand-in's streams are no providers.</summary>
 	public interface StreamItemProvider
 	{
+		void AddProcessor(Guid logicalChannelType, IStreamItemProcessor processor);
+		void RemoveProcessor(Guid logicalChannelType, IStreamItemProcessor processor);
 	}
 }
 
@@ -138,7 +143,23 @@ namespace Bosch.VideoSDK.MediaDatabase
 	public interface MediaFileWriter
 	{
 		event _IMediaFileWriterEvents_ProgressEventHandler Progress;
+		void StartRecording(DataStream stream, string fileName);
 		void StopRecording();
+	}
+
+	/// <summary>Writes a stream to a file. The stand-in's streams carry no media, so the file stays empty and no progress is reported.</summary>
+	public class MediaFileWriterClass : MediaFileWriter
+	{
+		public event _IMediaFileWriterEvents_ProgressEventHandler Progress { add { } remove { } }
+
+		public void StartRecording(DataStream stream, string fileName)
+		{
+			System.IO.File.Create(fileName).Dispose();
+		}
+
+		public void StopRecording()
+		{
+		}
 	}
 }
 

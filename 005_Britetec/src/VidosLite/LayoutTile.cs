@@ -377,7 +377,8 @@ namespace Britetec.VidosLite
         /// </summary>
         public void ConnectVideo(string url, int encoder, int encoderLine, int flags, bool allowAudio,
             string proxy, int viewType, double centerX, double centerY, 
-            double pan, double tilt, double scale, int preset)
+            double pan, double tilt, double scale, int preset,
+            string onvifTransportProtocol, string onvifProfileToken)
         {
             // With connects suppressed, blinking and the red frame are also left as they are.
             if (SuppressConnects)
@@ -416,6 +417,8 @@ namespace Britetec.VidosLite
             source.Tilt = tilt;
             source.Scale = scale;
             source.Preset = preset;
+            source.OnvifTransportProtocol = onvifTransportProtocol;
+            source.OnvifProfileToken = onvifProfileToken;
             // Checked in this order, so the first set codec bit wins. With none set, Coding keeps
             // its default.
             if((flags & 2) != 0)
@@ -430,7 +433,7 @@ namespace Britetec.VidosLite
                 source.Coding = "H265";
 
             if ((flags & 64) != 0)
-                source.OverlayEnabled = true;
+                source.MetadataOverlayEnabled = true;
 
             source.AllowAudio = allowAudio;
             m_monitor.Source = source;
@@ -442,6 +445,19 @@ namespace Britetec.VidosLite
         {
             m_monitor.Source = null;
         }
+
+        /// <summary>
+        /// clearConfig: the tile leaves the layout, so its stored connection is cleared too and
+        /// is not restored at the next start (a plain Disconnect, as at shutdown, keeps it).
+        /// </summary>
+        public void Disconnect(bool clearConfig)
+        {
+            if (clearConfig && CoderId > 0)
+                new CfgTileInfo(LineId, CoderId).SaveToConfig();
+            Disconnect();
+        }
+
+        public int VideoMemoryLoad { get { return m_monitor.VideoMemoryLoad; } }
 
         protected override void Dispose(bool disposing)
         {
@@ -542,11 +558,11 @@ namespace Britetec.VidosLite
             }
 
             // An idle or failed display drops the alarm frame without its own Invalidate.
-            if (m_monitor.State == DisplayState.Idle)
+            if (m_monitor.State == DisplayStateEnum.Idle)
             {
                 m_redFrame = false;
             }
-            else if (m_monitor.State == DisplayState.ConnectError)
+            else if (m_monitor.State == DisplayStateEnum.ConnectError)
             {
                 m_redFrame = false;
             }
@@ -776,7 +792,7 @@ namespace Britetec.VidosLite
         /// <returns></returns>
         public bool SetPreset(int preset)
         {
-            return m_monitor.SetPreset(preset);
+            return m_monitor.SetPreset(false, preset);
         }
 
         /// <summary>

@@ -124,7 +124,7 @@ namespace Britetec.VidosLite {
     }
 
     private void LayoutManager_KeyDown(object sender, KeyEventArgs e) {
-      MonitorWallCarrier.OnKeyDown(e);
+      MainStartup.OnKeyDown(e);
     }
 
     private void LayoutManager_Paint(object sender, PaintEventArgs e) {

@@ -11,6 +11,7 @@ using System.Threading;
 using System.IO.Compression;
 using System.Web;
 using Britetec;
+using Britetec.VidosLite.Viewer;
 
 namespace Britetec.VidosLite
 {
@@ -254,10 +255,10 @@ public class UtVL
     public static string GetRcpVersionStringFromVersionInfo()
     {
         uint uiBuildNumber = 0;
-        int iLastDot = VersionInfo.VersionString.LastIndexOf('.');
-        if (iLastDot > 0 && iLastDot < (VersionInfo.VersionString.Length - 1))
+        int iLastDot = VersionInfo.FileVersion.LastIndexOf('.');
+        if (iLastDot > 0 && iLastDot < (VersionInfo.FileVersion.Length - 1))
         {
-            string buildNumber = VersionInfo.VersionString.Substring(iLastDot + 1);
+            string buildNumber = VersionInfo.FileVersion.Substring(iLastDot + 1);
             bool bIsCorrectCHARfORMAT = true;
             for (int i = 0; i < buildNumber.Length; i++)
             {
@@ -273,12 +274,12 @@ public class UtVL
             {
                 Logger.Log(Logger.LogType.Error,
                     "VersionInfo.BuildNumber is wrong! Value is {0}, complete version info is {1}.",
-                           buildNumber, VersionInfo.VersionString);
+                           buildNumber, VersionInfo.FileVersion);
             }
         }
-        else Logger.Log(Logger.LogType.Error, "Wrong VersionInfo: Value is {0}.", VersionInfo.VersionString);
+        else Logger.Log(Logger.LogType.Error, "Wrong VersionInfo: Value is {0}.", VersionInfo.FileVersion);
 
-        return String.Format("{0:D2}{1:D2}{2:D2}{3:D2}", uiBuildNumber % 100, uiBuildNumber / 100, VersionInfo.VersionMajor, VersionInfo.VersionMinor);
+        return String.Format("{0:D2}{1:D2}{2:D2}{3:D2}", uiBuildNumber % 100, uiBuildNumber / 100, VersionInfo.Major, VersionInfo.Minor);
     }
 
 

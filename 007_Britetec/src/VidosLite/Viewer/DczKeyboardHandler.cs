@@ -553,7 +553,7 @@ namespace Britetec.VidosLite.Viewer
                                         m_currentMessage = null;
                                         if (!MainStartup.FreezeToggle.Video && !MainStartup.FreezeToggle.Vca)
                                         {
-                                            MainStartup.FreezeToggle.SalvoPause = !MainStartup.FreezeToggle.SalvoPause;
+                                            MainStartup.FreezeToggle.Salvo = !MainStartup.FreezeToggle.Salvo;
                                             m_matrixController.OnPauseSalvos();
                                         }
                                     }

@@ -13,8 +13,18 @@ namespace Britetec.VidosLite.Viewer
     /// Static helpers for the monitor wall's screens: refresh rates, the saved screen order,
     /// resolution checks and the host's IPv4 address.
     /// </summary>
-    public static class Display
+    public class Display
     {
+        /// <summary>
+        /// The screen of one display line, for the overlay handlers that take the lines' displays.
+        /// </summary>
+        public Screen RelatedScreen;
+
+        public static int GetScreenCount()
+        {
+            return Screen.AllScreens.Length;
+        }
+
         public struct MonitorDetail
         {
             public int RefreshRate;
@@ -217,7 +227,8 @@ namespace Britetec.VidosLite.Viewer
                 // separately.
                 foreach (Screen screen in Screen.AllScreens)
                 {
-                    if (!resolutionChanger.SetBest(mode, screen.DeviceName, suppress4k60ForDualMonitor))
+                    bool supports4k;
+                    if (!resolutionChanger.SetBest(mode, screen.DeviceName, suppress4k60ForDualMonitor ? 1 : 0, out supports4k))
                         Logger.Log(Logger.LogType.Error, "Failed to select best video resolution in mode {0}", mode.ToString());
                 }
             }

@@ -28,5 +28,6 @@ namespace Britetec.VidosLite {
         AllowUnencrypedClientConnections = 0x10,
         AllowUntrustedClientConnections = 0x20,
         AllowWeakServerPasswords = 0x40,
+        FORCE_SSL_DECODER_AND_MANAGER = 0x80,
     }
 }

@@ -342,6 +342,7 @@ namespace Britetec.VidosLite.Viewer
             else if (hdr.action == RcpPlus.RcpAction.ERR || hdr.action == RcpPlus.RcpAction.TIMEOUT)
             {
                 Britetec.Util.Logger.Log(Britetec.Util.Logger.LogType.ERR, "Failed to synchronize IP matrix configuration, {0} did not succeed", args.Info);
+                DestroyReference(ref args);
             }
             else
             {

@@ -419,7 +419,7 @@ namespace Britetec.VidosLite.Viewer
             {
                 RcpOutputStream ros = new RcpOutputStream();
                 RcpClient client = new RcpClient(ci.ConnectUrl());
-                ros.writeOctet((byte)(MainStartup.FreezeToggle.SalvoPause ? 1 : 0));
+                ros.writeOctet((byte)(MainStartup.FreezeToggle.Salvo ? 1 : 0));
                 client.sendRequest(7000, unchecked((OpCode)0xE2220031), ros, RcppCallback, this);
             }
         }
@@ -430,7 +430,7 @@ namespace Britetec.VidosLite.Viewer
             {
                 RcpOutputStream ros = new RcpOutputStream();
                 RcpClient client = new RcpClient(ci.ConnectUrl());
-                ros.writeOctet((byte)(MainStartup.FreezeToggle.AudioMute ? 1 : 0));
+                ros.writeOctet((byte)(MainStartup.FreezeToggle.Audio ? 1 : 0));
                 client.sendRequest(5000, unchecked((OpCode)0xE2310031), ros, RcppCallback, this);
             }
         }
@@ -711,7 +711,7 @@ namespace Britetec.VidosLite.Viewer
 
         public void ToggleMute()
         {
-            MainStartup.FreezeToggle.AudioMute = !MainStartup.FreezeToggle.AudioMute;
+            MainStartup.FreezeToggle.Audio = !MainStartup.FreezeToggle.Audio;
         }
 
         public abstract void CreateSerialPortForKbd(string portName);

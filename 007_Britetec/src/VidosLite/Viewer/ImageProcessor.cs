@@ -7,7 +7,7 @@ using System.Windows.Forms;
 namespace Britetec.VidosLite.Viewer
 {
     /// <summary>
-    /// Takes snapshots from an IImageGrabber, queues them on the detector and, from a Windows Forms
+    /// Takes snapshots from an IGrabber, queues them on the detector and, from a Windows Forms
     /// timer, raises images and buffered detector results on the UI thread.
     /// </summary>
     public class ImageProcessor
@@ -18,7 +18,7 @@ namespace Britetec.VidosLite.Viewer
         public delegate void DetectorResultsAvailableDelegate(ulong id, DetectionResult[] results);      
         public event DetectorResultsAvailableDelegate ResultsAvailable;
 
-        private IImageGrabber m_imageGrabber = null;
+        private IGrabber m_imageGrabber = null;
         private Detector m_detector = null;
 
         private int m_lineId = 0;
@@ -44,7 +44,7 @@ namespace Britetec.VidosLite.Viewer
         private Bitmap m_snapshot = null;
         private bool m_processOnly = false;
 
-        public ImageProcessor(int lineId, int coderId, IImageGrabber imageGrabber, Detector detector)
+        public ImageProcessor(int lineId, int coderId, IGrabber imageGrabber, Detector detector)
         {
             m_lineId = lineId;
             m_coderId = coderId;

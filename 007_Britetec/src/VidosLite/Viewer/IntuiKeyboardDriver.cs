@@ -1,4 +1,3 @@
-using Britetec.VidosLite.MsgLib;
 using System;
 using System.Collections.Generic;
 

@@ -44,8 +44,11 @@ namespace Britetec.VidosLite.Viewer
             JoystickMovement = 0x82,
             TerminalModeEntered = 0x84,
             TerminalModeExited = 0x86,
-            ExitTerminalMode = 0x88
+            ExitTerminalMode = 0x88,
 
+            // Names used by the callers for the values above (same frames, see ToString)
+            KeyboardHandshakeAckDigital = NoOperationR, CommChannelClosed = ExitTerminalMode, ClearDisplayContent = ClearDisplay,
+            DrawString = PrintSoftkey, StatusDisplayText = PrintStatus, ClearArea = Draw
         }
 
         const int MaxTextLenSoftkey = 21;

@@ -56,9 +56,9 @@ namespace Britetec.VidosLite.Viewer
         protected int KeycodeToValue(string kbdMessage)
         {
             // Characters 2 and 3 hold the hardware key number; a number missing from the table
-            // throws.
-            int instCode = Convert.ToInt32(kbdMessage.Substring(2, 2));
-            return s_kbdLayout[instCode];
+            // gives -1, which matches no key.
+            int instCode;
+            return int.TryParse(kbdMessage.Substring(2, 2), out instCode) && s_kbdLayout.TryGetValue(instCode, out instCode) ? instCode : -1;
         }
 
         protected static void AssignKeyValues(bool upsideDown)

@@ -238,13 +238,13 @@ namespace Britetec.VidosLite.Viewer
         /// </summary>
         public static bool Import(bool defaultLanProfile)
         {
-            if (!MonitorWallCarrier.IsEmbeddedDevice)
+            if (!MainStartup.IsEmbeddedDevice)
             {
                 Logger.Log(Logger.LogType.Error, "Lan profile import only supported for embedded devices");
                 return false;
             }
 
-            if (MonitorWallCarrier.SsdIsWriteProtected())
+            if (MainStartup.SsdIsWriteProtected())
             {
                 Logger.Log(Logger.LogType.Error, "Lan profile import only supported in extended configuration mode");
                 return false;
@@ -337,13 +337,13 @@ namespace Britetec.VidosLite.Viewer
         /// </summary>
         public static bool SetStoredUserDefinedProfile(string lanProfile)
         {
-            if (!MonitorWallCarrier.IsEmbeddedDevice)
+            if (!MainStartup.IsEmbeddedDevice)
             {
                 Logger.Log(Logger.LogType.Error, "User-defined lan profiles are only supported for embedded devices");
                 return false;
             }
 
-            if (MonitorWallCarrier.SsdIsWriteProtected())
+            if (MainStartup.SsdIsWriteProtected())
             {
                 Logger.Log(Logger.LogType.Error, "User-defined lan profiles can only be set in extended configuration mode");
                 return false;

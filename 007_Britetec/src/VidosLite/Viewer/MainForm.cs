@@ -348,7 +348,7 @@ namespace Britetec.VidosLite.Viewer
             {
                 LayoutManager.TemperatureInfo = MainStartup.TemperatureInfo;
             }
-            this.LayoutManagerInstance = new LayoutManager(screen, lineId, this, suppressConnects);
+            this.LayoutManagerInstance = new LayoutManager(screen.Bounds, lineId, this, suppressConnects, debugMode);
             this.LayoutManagerInstance.Dock = System.Windows.Forms.DockStyle.Fill;
             this.LayoutManagerInstance.Name = "LayoutManager";
             this.LayoutManagerInstance.Size = new System.Drawing.Size(screen.Bounds.Width, screen.Bounds.Height);

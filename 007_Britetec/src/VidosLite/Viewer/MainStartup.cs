@@ -60,7 +60,7 @@ namespace Britetec.VidosLite.Viewer
 		private WindowsMessageMonitor m_windowsMessageMonitor;
 		private static Dictionary<Type, List<Detector>> s_detectors = new Dictionary<Type, List<Detector>>();
 		private static Dictionary<Type, int> s_detectorIndex = new Dictionary<Type, int>();
-		private FreezeState m_freezeState;
+		private PauseStates m_freezeState;
 		private Bosch.VideoSDK.Device.DeviceConnector m_deviceConnector;
 		private string[] m_args;
 		private object m_closingMutex;
@@ -108,7 +108,7 @@ namespace Britetec.VidosLite.Viewer
 			CloseApp(false);
 		}
 
-		private void MemoryChecker_OutOfMemory(uint memoryLoad)
+		private void MemoryChecker_OutOfMemory(int memoryLoad)
 		{
 			Logger.Log(Logger.LogType.Error, "Out of memory (load: {0} percent), closing application (will be restarted by watchdog)", memoryLoad);
 			CloseApp(false);
@@ -232,8 +232,8 @@ namespace Britetec.VidosLite.Viewer
 						for(int screen = 1, numScreens = Display.GetScreens().Count; screen<=numScreens; screen++)
 							FullOverlayHandler.Instance.Activate(screen);
 					}
-					if (TextOverlayHandler.Instance != null)
-						TextOverlayHandler.Instance.Start();
+					if (BannerOverlayHandler.Instance != null)
+						BannerOverlayHandler.Instance.Start();
 				}
 
 				if (Config.GetInt32("sealingEnabled", 0) == 1)
@@ -374,10 +374,10 @@ namespace Britetec.VidosLite.Viewer
 				// Teardown order: overlays, detectors, clock-freeze watcher, temperature and
 				// memory monitors, stimulator, then the monitor wall, and last the event
 				// unsubscriptions.
-				if (TextOverlayHandler.Instance != null)
+				if (BannerOverlayHandler.Instance != null)
 				{
-					TextOverlayHandler.Instance.Stop();
-					TextOverlayHandler.Instance = null;
+					BannerOverlayHandler.Instance.Stop();
+					BannerOverlayHandler.Instance = null;
 				}
 				if (FullOverlayHandler.Instance != null)
 				{
@@ -2263,7 +2263,7 @@ namespace Britetec.VidosLite.Viewer
 			return true;
 		}
 
-		public static FreezeState FreezeToggle
+		public static PauseStates FreezeToggle
 		{
 			get
 			{

@@ -29,7 +29,7 @@ namespace Britetec.VidosLite.Viewer
             m_encoderIds = encoderIds;
             m_port = port;
             m_useTls = useTls;
-            s_debug = ((MonitorWallCarrier.GetDebugMode() & 1) != 0);
+            s_debug = ((MainStartup.GetDebugMode() & 1) != 0);
             // The arrays are sized by the largest id and indexed directly, so ids must be
             // non-negative. An empty array gives Int32.MinValue and the size computation then
             // fails.

@@ -11,7 +11,7 @@ using Bosch.VideoSDK.Live;
 
 namespace Britetec.VidosLite.Viewer
 {
-    public class Stimulator
+    public partial class Stimulator
     {
         private StimulatorMode m_mode = StimulatorMode.Salvo;
 
@@ -874,7 +874,7 @@ namespace Britetec.VidosLite.Viewer
                             if (!isConnecting)
                             {
 		                        m_connecting[connectInfo.Encoder.Url] = true;
-	                            string progId = "";
+	                            string progId = connectInfo.Encoder.ProgId;
                                 if (m_progIds.ContainsKey(connectInfo.Encoder.Url)) progId = m_progIds[connectInfo.Encoder.Url];
 	                            m_deviceConnector.ConnectAsync(connectInfo.Encoder.Url, progId);
 	                        }
@@ -1037,7 +1037,7 @@ namespace Britetec.VidosLite.Viewer
 	        }
 	        if (LayoutManager.TemperatureInfo != null)
 	        {
-	            if (LayoutManager.TemperatureInfo.TooHot)
+	            if (LayoutManager.TemperatureInfo.ThermalOverload)
 	            {
 	                // If the device is already too hot with the first video, the ramp pauses for
 	                // 20 ticks to cool down before measuring.
@@ -1152,7 +1152,7 @@ namespace Britetec.VidosLite.Viewer
 		                    string temperature = "";
 		                    if (LayoutManager.TemperatureInfo != null)
 		                    {
-		                        if (LayoutManager.TemperatureInfo.TooHot) temperature = " (thermal overload)";
+		                        if (LayoutManager.TemperatureInfo.ThermalOverload) temperature = " (thermal overload)";
 		                        else temperature = String.Format(" ({0}°C)", LayoutManager.TemperatureInfo.Temperature);
 		                    }
 		                    if (doExtendRamp)
@@ -1288,7 +1288,7 @@ namespace Britetec.VidosLite.Viewer
 		                        string temperature = "";
 		                        if (LayoutManager.TemperatureInfo != null)
 		                        {
-		                            if (LayoutManager.TemperatureInfo.TooHot) temperature = " (thermal overload)";
+		                            if (LayoutManager.TemperatureInfo.ThermalOverload) temperature = " (thermal overload)";
 		                            else temperature = String.Format(" ({0}°C)", LayoutManager.TemperatureInfo.Temperature);
 		                        }
 	                            m_resultWriter.WriteLine(timeStamp + resolutionDescription + String.Format("At least {0} cameos supported (layout limit was reached)", m_numSupportedVideos[resolutionKey]) + temperature);
@@ -1785,6 +1785,7 @@ namespace Britetec.VidosLite.Viewer
             ulong count1 = ReadStatistic("core.decoder.video.numDecoderInstances");
             ulong count2 = ReadStatistic("core.decoder.numHardwareDecodersH264");
             ulong count3 = ReadStatistic("core.decoder.numHardwareDecodersH265");
+            m_isHardwareDecoder = count2 + count3 > 0;
             ulong nbReceivedFrames = ReadStatistic("global.mediastream.video.nbReceivedFrames");
             ulong nbRenderJobs = ReadStatistic("global.mediastream.video.nbRenderJobs");
             ulong nbAbortedRenderJobs = ReadStatistic("global.mediastream.video.nbAbortedRenderJobs");
