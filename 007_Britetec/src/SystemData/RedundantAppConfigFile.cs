@@ -737,7 +737,7 @@ namespace Britetec.SystemData
                 byte[] salt = new byte[32];
                 m_randomNumberGenerator.GetBytes(salt);
 
-                AesCng aes = new AesCng();
+                Aes aes = Aes.Create();
                 aes.KeySize = 256;
                 aes.Padding = PaddingMode.PKCS7;
                 aes.Mode = CipherMode.CBC;
@@ -796,7 +796,7 @@ namespace Britetec.SystemData
                     aes.BlockSize = 256;
                 }
                 else
-                    aes = new AesCng();
+                    aes = Aes.Create();
 
                 aes.KeySize = 256;
                 aes.Padding = PaddingMode.PKCS7;

@@ -101,7 +101,11 @@ namespace Britetec.VidosLite {
         Invalidate();
         Logger.Log(Logger.LogType.Debug, "Sending WM_PAINT ({0})", LineId);
         // 0x0f is WM_PAINT; the notify variant returns without waiting for the paint to run.
-        SendNotifyMessage(Handle.ToInt32(), 0x0f, 0, 0);
+        // Without user32 (Mono on Linux) the Invalidate above requests the paint.
+        try {
+          SendNotifyMessage(Handle.ToInt32(), 0x0f, 0, 0);
+        } catch (EntryPointNotFoundException) {
+        }
       }
     }
 
@@ -205,7 +209,12 @@ namespace Britetec.VidosLite {
 
     private void SetRegion(Control control, Rectangle region) {
       control.Region = new Region(region);
+      // Mono's X11 windows are not shaped by a region, so there an empty region hides the control.
+      if (s_regionsDoNotShape)
+        control.Visible = region.Width > 0 && region.Height > 0;
     }
+
+    private static readonly bool s_regionsDoNotShape = Type.GetType("Mono.Runtime") != null;
 
     #region Dirty Flag
 

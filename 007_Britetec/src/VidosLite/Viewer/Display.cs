@@ -184,8 +184,14 @@ namespace Britetec.VidosLite.Viewer
                 Screen screen = screens[i];
                 Devmode dm = new Devmode();
                 // The return value is ignored, so if the call fails, dmDisplayFrequency stays 0
-                // and a refresh rate of 0 Hz is logged.
-                EnumDisplaySettings(screen.DeviceName, (int)DevmodeSettings.ENUM_CURRENT_SETTINGS, ref dm);
+                // and a refresh rate of 0 Hz is logged. Without user32 (Mono on Linux) it is the same.
+                try
+                {
+                    EnumDisplaySettings(screen.DeviceName, (int)DevmodeSettings.ENUM_CURRENT_SETTINGS, ref dm);
+                }
+                catch (EntryPointNotFoundException)
+                {
+                }
                 MonitorDetails[i].RefreshRate = (int)dm.dmDisplayFrequency;
                 Britetec.Util.Logger.Log(Britetec.Util.Logger.LogType.Info, "Screen {0} refresh rate is {1} Hz", i, MonitorDetails[i].RefreshRate);
             }

@@ -79,6 +79,15 @@ namespace Britetec.VidosLite.Viewer
     public System.Collections.Generic.Dictionary<int, ulong> ActiveResultIds { get; set; }
     public System.Collections.Generic.Dictionary<int, ResultsPresentationModeEnum> ResultsPresentationModes { get; set; }
 
+    /// <summary>
+    /// Whether the paint handler draws anything. Where TransparencyKey is not honoured (Mono on
+    /// X11) the form would otherwise cover the wall, so it is shown only then.
+    /// </summary>
+    public bool HasContent
+    {
+      get { return SourceRectangles != null && SourceRectangles.Count > 0; }
+    }
+
     #endregion
 
     #region Events

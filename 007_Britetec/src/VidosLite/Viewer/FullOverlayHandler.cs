@@ -121,7 +121,7 @@ namespace Britetec.VidosLite.Viewer
             /// </summary>
             private void Show()
             {
-                if (!m_overlayForm.Visible && m_isInFront)
+                if (!m_overlayForm.Visible && m_isInFront && m_overlayForm.HasContent)
                     m_overlayForm.Visible = true;
                 else
                     m_overlayForm.Invalidate();
@@ -915,6 +915,8 @@ namespace Britetec.VidosLite.Viewer
                 m_overlayForm.BoundingBoxInfos = boundingBoxInfos;
                 m_overlayForm.ActiveResultIds = activeResultIds;
                 m_overlayForm.ResultsPresentationModes = resultsPresentationModes;
+                if (!m_overlayForm.HasContent)
+                    Hide();
 
                 // Saved only after the loop: the paused zoom for the next tick starts from this
                 // tick's rectangles. Tiles left out this tick are missing there too.

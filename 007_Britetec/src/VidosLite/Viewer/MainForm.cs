@@ -133,7 +133,8 @@ namespace Britetec.VidosLite.Viewer
                 // it stays false, the age keeps growing from that last good answer.
                 if (brainResponseTimer > 2)
                 {
-                    if (System.Diagnostics.Process.GetCurrentProcess().Responding)
+                    // Mono always answers Responding with false, so there only the heartbeat counts.
+                    if (System.Type.GetType("Mono.Runtime") != null || System.Diagnostics.Process.GetCurrentProcess().Responding)
                     {
                         brainResponseTimer = 0;
                         m_lastBrainResponseTime = now;

@@ -275,8 +275,15 @@ namespace Britetec.VidosLite.Viewer
 			if (s_firstPriorityCheck)
 			{
 				Process process = Process.GetCurrentProcess();
-				if (process.PriorityClass != ProcessPriorityClass.High)
-					process.PriorityClass = ProcessPriorityClass.High;
+				try
+				{
+					if (process.PriorityClass != ProcessPriorityClass.High)
+						process.PriorityClass = ProcessPriorityClass.High;
+				}
+				catch (System.ComponentModel.Win32Exception ex)
+				{
+					Logger.Log(Logger.LogType.Warning, "Failed to raise process priority: {0}", ex.Message);
+				}
 				s_firstPriorityCheck = false;
 			}
 			uint variantID = Convert.ToUInt32(Registry.GetValue("HKEY_LOCAL_MACHINE\\Software\\Wow6432Node\\Bosch\\MonitorWall", "VariantID", 0));
