@@ -1361,7 +1361,7 @@ namespace Britetec.VidosLite.Viewer
 			string[] fileNames = Directory.GetFiles(directoryName);
 			foreach (string filePath in fileNames)
 			{
-				string fileName = filePath.Substring(filePath.LastIndexOf("\\") + 1);
+				string fileName = Path.GetFileName(filePath);
 				ExportFile(binaryWriter, name + "\\" + fileName, filePath, passPhrase);
 			}
 		}
