@@ -132,13 +132,12 @@ namespace Britetec.VidosLite.Viewer
 						}
 					}
 
-					// A client nc is parsed as decimal, while nc is normally hex, so e.g.
-					// "00000010" is read as 10 rather than 16. If no nc is given, the incremented
-					// local counter is used instead.
+					// The client nc is hex, e.g. "00000010" is 16. If no nc is given, the
+					// incremented local counter is used instead.
 					if (nc != "")
 					{
 						int val;
-						if (Int32.TryParse(nc, out val))
+						if (Int32.TryParse(nc, System.Globalization.NumberStyles.HexNumber, null, out val))
 							m_nc = val;
 					}
 
@@ -156,9 +155,9 @@ namespace Britetec.VidosLite.Viewer
 							{
 								string a1 = CalcHash(m_md5, string.Format("{0}:{1}:{2}", username, m_realm, password));
 								string a2 = CalcHash(m_md5, string.Format("{0}:{1}", rtspRequestInfo.Method, uri));
-								// The nc is formatted as eight decimal digits, e.g. 1 gives
-								// "00000001".
-								string res = CalcHash(m_md5, string.Format("{0}:{1}:{2:00000000}:{3}:{4}:{5}", a1, m_nonce, m_nc, cnonce, qop, a2));
+								// The nc is formatted as eight hex digits, e.g. 10 gives
+								// "0000000a".
+								string res = CalcHash(m_md5, string.Format("{0}:{1}:{2:x8}:{3}:{4}:{5}", a1, m_nonce, m_nc, cnonce, qop, a2));
 
 								if (response == res)
 								{

@@ -134,7 +134,8 @@ namespace Britetec.VidosLite.Viewer
 
 		/// <summary>
 		/// Only the first call has any effect, since later calls return once the abort flag is set.
-		/// Cancelling the token ends the read loop, which then releases all resources.
+		/// The pending read ignores the token; shutting the socket down ends it, and the read loop
+		/// then releases all resources.
 		/// </summary>
 		public void Close()
 		{
@@ -149,6 +150,13 @@ namespace Britetec.VidosLite.Viewer
 			}
 			this.m_abort = true;
 			this.m_cancellationTokenSource.Cancel();
+			try
+			{
+				this.m_client.Client.Shutdown(SocketShutdown.Both);
+			}
+			catch
+			{
+			}
 		}
 
 		/// <summary>
@@ -304,8 +312,12 @@ namespace Britetec.VidosLite.Viewer
 					}
 					this.m_content += Encoding.Default.GetString(this.m_buffer, 0, bytesRead);
 					// Requests are separated by a blank line. Pieces that are blank or do not
-					// parse as requests are skipped.
+					// parse as requests are skipped. The piece after the last blank line is an
+					// unfinished request kept for the next read, unless it is an interleaved packet
+					// ('$') from the client.
 					string[] messages = this.m_content.Split(new string[] { "\r\n\r\n" }, StringSplitOptions.None);
+					this.m_content = messages[messages.Length - 1].StartsWith("$") ? "" : messages[messages.Length - 1].TrimStart();
+					messages[messages.Length - 1] = "";
 					foreach (string message in messages)
 					{
 						if (this.m_abort)
@@ -531,9 +543,8 @@ namespace Britetec.VidosLite.Viewer
 						rtspSession.OnRequest(rtspRequestInfo);
 						rtspRequestInfo = null;
 					}
-					// The buffer and the accumulated text are cleared after every read.
+					// The buffer is cleared after every read.
 					Array.Clear(this.m_buffer, 0, this.m_buffer.Length);
-					this.m_content = "";
 					asyncReadTask = null;
 				}
 				catch (Exception e)

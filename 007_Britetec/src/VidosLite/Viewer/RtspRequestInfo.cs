@@ -82,8 +82,8 @@ namespace Britetec.VidosLite.Viewer
             //      [CSeq: 18\r\n]
             // ---------------------------------------------------------------------
 
-            // at least 3 lines (first, [cseq:] and last empty line)
-            if (lines.Length < 3)
+            // at least 2 lines (first and cseq:)
+            if (lines.Length < 2)
                 return false;
 
             // firstLine: Method, URI, RTSP/1.0
@@ -92,9 +92,10 @@ namespace Britetec.VidosLite.Viewer
             if (firstLine.Length != 3)
                 return false;
 
-            // new Uri throws an exception on a relative or malformed URI, because nothing here
+            // "*" (e.g. OPTIONS *) names the server as a whole and is read as its root. new Uri
+            // throws an exception on another relative or malformed URI, because nothing here
             // catches it.
-            requestInfo = new RtspRequestInfo(new Uri(firstLine[1]), msg);
+            requestInfo = new RtspRequestInfo(new Uri(firstLine[1] == "*" ? "rtsp://localhost/" : firstLine[1]), msg);
             if (string.IsNullOrWhiteSpace(requestInfo.RequestUri.ToString()))
                 return false;
 

@@ -70,8 +70,8 @@ namespace Britetec.VidosLite.Viewer
                     }
                 }
             }
-            // The list is modified without a lock while the native callback may be enumerating it.
-            s_rtspServers.Add(this);
+            lock (s_rtspServers)
+                s_rtspServers.Add(this);
             Logger.Log(Logger.LogType.Info, "Creating rtsp server (port {0}, {1})", m_port, (m_useTls ? "transport encryption" : "not encrypted"));
         }
 
@@ -127,6 +127,9 @@ namespace Britetec.VidosLite.Viewer
         {
             Logger.Log(Logger.LogType.Info, "Aborting rtsp server (port {0})", m_port);
             m_abort = true;
+            // Out of the list, the server gets no more native frames.
+            lock (s_rtspServers)
+                s_rtspServers.Remove(this);
             m_autoResetEvent.Set();
             // Stopping the listener makes the pending AcceptTcpClientAsync throw, which the loop
             // treats as an exit because m_abort is already set.
@@ -447,9 +450,8 @@ namespace Britetec.VidosLite.Viewer
                                         InterleavedRtcpSenderReportPacket interleavedRtcpSenderReportPacket = InterleavedRtcpSenderReportPacket.Create(connectSession.Ssrc, frame.CaptureTime, frame.CaptureTime90kHz, connectSession.RtpPacketCount, connectSession.RtpPacketPayloadByteCount);
                                         connectSession.SendRtcpSenderReport(interleavedRtcpSenderReportPacket.Data);
                                     }
-                                    // A failed send closes the session, which through OnClosed
-                                    // removes it from this list while the lock is held on the same
-                                    // thread.
+                                    // A failed send closes the session; its read loop then ends and
+                                    // OnClosed removes it from this list once the lock is free.
                                     if (!connectSession.SendVideoFrame(data, payloadByteCount, frame.IsKeyFrame))
                                         connectSession.Close();
                                 }
@@ -548,13 +550,16 @@ namespace Britetec.VidosLite.Viewer
             bool keyFrameAlreadyRequired = false;
             // Every server instance receives each native frame, because the proxy is shared per
             // line and encoder, not per server.
-            foreach (RtspServer rtspServer in s_rtspServers)
+            lock (s_rtspServers)
             {
-                int numFramesWaitingForTransmission;
-                bool keyFrameRequired;
-                rtspServer.RtspStreamerProxyCallback(lineId, encoderId, data, length, captureTime, captureTime90kHz, isKeyFrame, out numFramesWaitingForTransmission, out keyFrameRequired);
-                numFramesWaitingForTransmissionSum += numFramesWaitingForTransmission;
-                keyFrameAlreadyRequired |= keyFrameRequired;
+                foreach (RtspServer rtspServer in s_rtspServers)
+                {
+                    int numFramesWaitingForTransmission;
+                    bool keyFrameRequired;
+                    rtspServer.RtspStreamerProxyCallback(lineId, encoderId, data, length, captureTime, captureTime90kHz, isKeyFrame, out numFramesWaitingForTransmission, out keyFrameRequired);
+                    numFramesWaitingForTransmissionSum += numFramesWaitingForTransmission;
+                    keyFrameAlreadyRequired |= keyFrameRequired;
+                }
             }
             // The native side reads the sign: negative asks it to drop this delta frame and slow
             // down, positive reports queue depth. Zero waiting frames still maps to -1 so a drop
