@@ -1,8 +1,9 @@
 // Stand-in for a decoder's RCP+ server, which is not part of this project. Usage:
 //   mono RcpDecoder.exe <address> <port> [logfile]
 // Logs one line per request ("op=<opcode hex> num=<num> payload=<hex>") to stdout and the log file,
-// and answers each with an empty success reply carrying the same opcode and num.
+// and answers each with a success reply carrying the same opcode and num (body: see Answer).
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -15,6 +16,7 @@ namespace Britetec.RcpDecoder
 	{
 		static object s_logLock = new object();
 		static StreamWriter s_logFile;
+		static IPAddress s_address;
 
 		static int Main(string[] args)
 		{
@@ -25,7 +27,8 @@ namespace Britetec.RcpDecoder
 			}
 			if (args.Length > 2)
 				s_logFile = new StreamWriter(args[2], true) { AutoFlush = true };
-			TcpListener listener = new TcpListener(IPAddress.Parse(args[0]), int.Parse(args[1]));
+			s_address = IPAddress.Parse(args[0]);
+			TcpListener listener = new TcpListener(s_address, int.Parse(args[1]));
 			listener.Start();
 			Console.Error.WriteLine("RcpDecoder listening on {0}:{1}", args[0], args[1]);
 			while (true)
@@ -60,10 +63,42 @@ namespace Britetec.RcpDecoder
 			}
 		}
 
-		// The reply body for a request: empty for every opcode so far.
+		// The writes of the decoder-group sync and the reads that return what they stored (per table num).
+		static Dictionary<OpCode, OpCode> s_writeOfRead = new Dictionary<OpCode, OpCode>
+		{
+			{ OpCode.GetDecoderGroup, OpCode.ConfigureDecoderGroup },
+			{ OpCode.GetConnectParms, OpCode.ConnectParms },
+			{ OpCode.ReadTableStart, OpCode.WriteTableEntries },
+		};
+		static Dictionary<string, byte[]> s_stored = new Dictionary<string, byte[]>();
+
+		// The reply body for a request. A sync write is stored and a read returns what was stored;
+		// before any write a read returns a made-up default: the group is this decoder alone (one
+		// 14-byte record: address, length 10, channel 1, camera 0), connect parameters and tables are
+		// "<opcode name> <num>" in ASCII. GetLicensedChannels answers 16; anything else gets no body.
 		static byte[] Answer(RcpHeader request, byte[] payload)
 		{
-			return new byte[0];
+			OpCode write;
+			lock (s_stored)
+			{
+				if (s_writeOfRead.ContainsValue(request.opCode))
+					s_stored[request.opCode + " " + request.num] = payload;
+				else if (s_writeOfRead.TryGetValue(request.opCode, out write) && s_stored.TryGetValue(write + " " + request.num, out payload))
+					return payload;
+			}
+			RcpOutputStream ros = new RcpOutputStream();
+			if (request.opCode == OpCode.GetDecoderGroup)
+			{
+				ros.write(s_address.GetAddressBytes(), 0, 4);
+				ros.writeUShort(10);
+				ros.writeInt(1);
+				ros.writeInt(0);
+			}
+			else if (s_writeOfRead.ContainsKey(request.opCode))
+				ros.writeString(request.opCode + " " + request.num);
+			else if (request.opCode == OpCode.GetLicensedChannels)
+				ros.writeInt(16);
+			return ros.ToArray();
 		}
 
 		static void Log(string line)

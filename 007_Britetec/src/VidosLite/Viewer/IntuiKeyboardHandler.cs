@@ -55,8 +55,9 @@ namespace Britetec.VidosLite.Viewer
                 if (m_intuiKbd != null)
                 {
                     // Tells the keyboard the channel is closing while the port is still open,
-                    // before the port is closed below.
-                    m_intuiKbd.SendMessageToKbd(new IntuiKeyboardMsg(IntuiKeyboardMsg.MsgType.CommChannelClosed));
+                    // before the port is closed below, and stops polling it.
+                    Write(IntuiKeyboardMsg.ExitTerminalMode, IntuiKeyboardMsg.ExitTerminalMode.Length);
+                    m_intuiKbd.Dispose();
                     m_intuiKbd = null;
                 }
 

@@ -216,6 +216,11 @@ namespace Britetec.VidosLite.Viewer
 
         #region Dispose()
 
+        public void Dispose()
+        {
+            Dispose(true);
+        }
+
         protected virtual void Dispose(bool disposing)
         {
             if (!m_disposed)
