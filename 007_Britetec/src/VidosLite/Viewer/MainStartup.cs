@@ -1209,7 +1209,7 @@ namespace Britetec.VidosLite.Viewer
 				if (File.Exists(Directory.GetCurrentDirectory() + "\\procdump64.exe"))
 					return;
 				string applicationMWPath = Application.ExecutablePath;
-				string applicationMWDir = applicationMWPath.Substring(0, applicationMWPath.LastIndexOf("\\"));
+				string applicationMWDir = Path.GetDirectoryName(applicationMWPath);
 				string standAloneWatchdog = applicationMWDir + "\\StandAloneWatchdog.exe";
 				if (File.Exists(standAloneWatchdog))
 				{
@@ -1589,7 +1589,7 @@ namespace Britetec.VidosLite.Viewer
 
 		private static bool ExecuteCommand(string command, string arguments, int expectedExitCode, out string[] standardOutput)
 		{
-			standardOutput = null;
+			standardOutput = new string[0];
 			Process process = null;
 			try
 			{
