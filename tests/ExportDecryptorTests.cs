@@ -41,8 +41,13 @@ namespace Tests
 			try
 			{
 				var process = typeof(MainWindow).GetMethod("ProcessExportData", BindingFlags.NonPublic | BindingFlags.Instance);
-				using (var window = new MainWindow())
-					Assert.True((bool)process.Invoke(window, new object[] { "pass word" }));
+				// On the UI thread: Mono's WinForms posts every SynchronizationContext call to the
+				// thread of the first control made.
+				Assert.True(Ui.Run(() =>
+				{
+					using (var window = new MainWindow())
+						return (bool)process.Invoke(window, new object[] { "pass word" });
+				}));
 			}
 			finally
 			{

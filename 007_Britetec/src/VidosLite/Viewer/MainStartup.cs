@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Management;
@@ -1967,8 +1968,8 @@ namespace Britetec.VidosLite.Viewer
 										if (parts.Length >= 5)
 										{
 											// bounding box type number, left, top, width, height (delimited by ';')
-											BoundingBoxTypeEnum boundingBoxType = (BoundingBoxTypeEnum)int.Parse(parts[0]);
-											RectangleF roi = new RectangleF(float.Parse(parts[1]), float.Parse(parts[2]), float.Parse(parts[3]), float.Parse(parts[4]));
+											BoundingBoxTypeEnum boundingBoxType = (BoundingBoxTypeEnum)int.Parse(parts[0], CultureInfo.InvariantCulture);
+											RectangleF roi = new RectangleF(float.Parse(parts[1], CultureInfo.InvariantCulture), float.Parse(parts[2], CultureInfo.InvariantCulture), float.Parse(parts[3], CultureInfo.InvariantCulture), float.Parse(parts[4], CultureInfo.InvariantCulture));
 											Dictionary<ulong, RectangleF> boundingBoxes = null;
 											if (!cameraFrame.TryGetValue(boundingBoxType, out boundingBoxes))
 											{
@@ -2228,16 +2229,31 @@ namespace Britetec.VidosLite.Viewer
 			string favoriteConfig = Config.GetString(string.Format("favorite{0}{1}", lineId, favoriteNumber), "");
 			if (favoriteConfig == "")
 				return false;
-			// Parsing starts at the first "salvo" in the string and expects repeated groups of
+			// The layout code and the tiles (tileInfo|n|config, n 1-based) come first. The
+			// favourite's salvos then replace those of the line.
+			string[] salvoTokens = favoriteConfig.Split(new char[] { '|' });
+			int salvoConfigIndex = Array.IndexOf(salvoTokens, "salvo");
+			for (int t = 0; t + 1 < (salvoConfigIndex >= 0 ? salvoConfigIndex : salvoTokens.Length); t++)
+			{
+				int value;
+				if (salvoTokens[t] == "layoutCode" && int.TryParse(salvoTokens[t + 1], out value))
+					Config.SetInt32(string.Format("monitors/monitor{0}/layout", lineId), value, false);
+				else if (salvoTokens[t] == "tileInfo" && t + 2 < salvoTokens.Length && int.TryParse(salvoTokens[t + 1], out value))
+					Config.SetString(string.Format("monitors/monitor{0}/connection/layoutTile{1}", lineId, value - 1), salvoTokens[t + 2], false);
+			}
+			for (int coder = 1; coder <= 64; coder++)
+			{
+				if (Config.GetString(string.Format("line{0}/coder{1}/salvo", lineId, coder), "") != "")
+					ApplySalvo(0, lineId, coder);
+			}
+			// Parsing starts at the first "salvo" token and expects repeated groups of
 			// salvo|coder|config|salvoCycleTimeS|seconds. A group truncated part-way returns
 			// false. Groups applied before that point stay applied.
-			int salvoConfigIndex = favoriteConfig.IndexOf("salvo");
 			if (salvoConfigIndex >= 0)
 			{
-				string[] salvoTokens = favoriteConfig.Substring(salvoConfigIndex).Split(new char[] { '|' });
 				if(salvoTokens.Length > 1)
 				{
-					int i = 0;
+					int i = salvoConfigIndex;
 					while (i < salvoTokens.Length)
 					{
 						// Parsing stops at the first token that does not begin a new salvo group.

@@ -8,6 +8,7 @@ using Bosch.VideoSDK;
 using Bosch.VideoSDK.Device;
 using Bosch.VideoSDK.GCALib;
 using Bosch.VideoSDK.Live;
+using Britetec.Util;
 
 namespace Britetec.VidosLite.Viewer
 {
@@ -431,14 +432,14 @@ namespace Britetec.VidosLite.Viewer
 	                    m_maxCoder = 30;
 	                    return;
 	                }
-	                m_testDirectoryName = testControlFileName.Substring(0, testControlFileName.LastIndexOf(@"\"));
+	                m_testDirectoryName = Path.GetDirectoryName(testControlFileName);
                     string[] fileNames = Directory.GetFiles(m_testDirectoryName, "*.xml");
                     foreach (string fileName in fileNames)
                     {
                         // The type is the file name part before the first underscore. For example,
                         // ...\TestLayout_1_2x2_0.xml gives TestLayout. Names without an underscore
-                        // after the last backslash are skipped.
-                        int type0 = fileName.LastIndexOf(@"\") + 1;
+                        // after the last path separator are skipped.
+                        int type0 = fileName.LastIndexOf(Path.DirectorySeparatorChar) + 1;
                         int type1 = fileName.IndexOf("_", type0) - 1;
                         if (type0 > 0 && type1 > type0)
                         {
@@ -926,6 +927,7 @@ namespace Britetec.VidosLite.Viewer
 		                                if (connectInfo.Encoder.Audio) audioFlags = audioFlags | AudioChannelFlags.AudioChannelFlags_Audio;
 		                                if (connectInfo.Encoder.AudioBackchannel) audioFlags = audioFlags | AudioChannelFlags.AudioChannelFlags_Backchannel;
 		                                videoOutputChannel.ConnectTo(stream, audioFlags);
+		                                Logger.Log(Logger.LogType.Info, "Stimulator shows camera {0:X3} ({1} input {2}) on line {3} coder {4}", connectInfo.Encoder.CameraIndex, connectInfo.Encoder.Name, connectInfo.Encoder.LineId, connectInfo.LineId, connectInfo.CoderId);
 		                                m_numPendingConnects++;
 		                                allDone = false;
 		                            }
