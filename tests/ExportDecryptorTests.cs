@@ -26,8 +26,13 @@ namespace Tests
 		static bool Decrypt(string dir, string passPhrase)
 		{
 			var process = typeof(MainWindow).GetMethod("ProcessExportData", BindingFlags.NonPublic | BindingFlags.Instance);
-			using (var window = new MainWindow())
-				return InFolder(dir, () => (bool)process.Invoke(window, new object[] { passPhrase }));
+			// On the UI thread: Mono's WinForms posts every SynchronizationContext call to the thread
+			// of the first control made.
+			return Ui.Run(() =>
+			{
+				using (var window = new MainWindow())
+					return InFolder(dir, () => (bool)process.Invoke(window, new object[] { passPhrase }));
+			});
 		}
 
 		[Fact]
