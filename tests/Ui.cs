@@ -109,6 +109,9 @@ namespace Tests
 				FullOverlayHandler.Instance.Stop();
 				BannerOverlayHandler.Instance.Stop();
 				MonitorWall wall = (MonitorWall)Field(startup, "m_monitorWall");
+				// The process end stops them in the program; a tick that throws out of the message
+				// loop can leave the UI thread unable to end with the test run.
+				wall.MainForms.ForEach(form => ((System.Windows.Forms.Timer)Field(form.LayoutManagerInstance, "m_timer")).Stop());
 				wall.UnInitVocs();
 				wall.Dispose();
 			});

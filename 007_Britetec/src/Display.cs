@@ -933,6 +933,18 @@ namespace Britetec
 
     void Replace()
     {
+      // A video display that failed to connect stays the initializing one, keeping its source for
+      // its retry; the empty display, the only one that can show the error, stands in meanwhile.
+      if (m_initializingControl is VideoSDKDisplay && (m_initializingControl as IDisplay).State == DisplayStateEnum.ConnectError)
+      {
+        Control failedControl = m_initializingControl;
+        m_displayState = DisplayStateEnum.ConnectError;
+        m_initializingControl = Controls[0];
+        (m_initializingControl as EmptyDisplay).SetConnectErrorState();
+        Replace();
+        m_initializingControl = failedControl;
+        return;
+      }
       (m_initializingControl as IDisplay).StateChanged -= new System.EventHandler(InitializingDisplay_StateChanged);
       // notify EmptyDisplay Replacement success
       if (m_initializingControl is EmptyDisplay)
