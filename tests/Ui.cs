@@ -108,6 +108,10 @@ namespace Tests
 					detectors.ForEach(detector => detector.Stop());
 				FullOverlayHandler.Instance.Stop();
 				BannerOverlayHandler.Instance.Stop();
+				((System.Windows.Forms.Timer)Field(startup, "m_bannerSalvoTimer"))?.Stop();
+				FullOverlayHandler.Instance = null;
+				BannerOverlayHandler.Instance = null;
+				VeilOverlayHandler.Instance = null;
 				MonitorWall wall = (MonitorWall)Field(startup, "m_monitorWall");
 				wall.UnInitVocs();
 				wall.Dispose();

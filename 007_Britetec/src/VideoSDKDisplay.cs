@@ -168,6 +168,14 @@ namespace Britetec
         if (((VideoSDKDisplay)sender).State == DisplayStateEnum.Display)
         {
           m_firstFrameReceived = true;
+          // A tile's first frame lifts the veil a second later.
+          if (s_unveilTimer == null)
+          {
+            s_unveilTimer = new System.Windows.Forms.Timer();
+            s_unveilTimer.Tick += new EventHandler(UnveilTimer_Tick);
+            s_unveilTimer.Interval = 1000;
+            s_unveilTimer.Start();
+          }
         }
         else if (((VideoSDKDisplay)sender).State == DisplayStateEnum.ConnectError)
         {

@@ -370,9 +370,10 @@ namespace Britetec.VidosLite.Viewer
                                     string fileName = Config.GetConfDir() + String.Format("\\Banner{0:D2}.jpg",bannerIndex);
                                     if (File.Exists(fileName))
                                     {
-                                        StreamReader sr = new StreamReader(fileName);
-                                        bannerImage = new Bitmap(sr.BaseStream);
-                                        sr.Close();
+                                        // A copy, as a bitmap needs its stream for its lifetime.
+                                        using (StreamReader sr = new StreamReader(fileName))
+                                        using (Bitmap streamImage = new Bitmap(sr.BaseStream))
+                                            bannerImage = new Bitmap(streamImage);
                                     }
                                 }
                                 catch

@@ -234,6 +234,7 @@ namespace Britetec.VidosLite.Viewer
 					}
 					if (BannerOverlayHandler.Instance != null)
 						BannerOverlayHandler.Instance.Start();
+					StartBannerSalvos();
 				}
 
 				if (Config.GetInt32("sealingEnabled", 0) == 1)
@@ -381,6 +382,8 @@ namespace Britetec.VidosLite.Viewer
 				// Teardown order: overlays, detectors, clock-freeze watcher, temperature and
 				// memory monitors, stimulator, then the monitor wall, and last the event
 				// unsubscriptions.
+				if (m_bannerSalvoTimer != null)
+					m_bannerSalvoTimer.Stop();
 				if (BannerOverlayHandler.Instance != null)
 				{
 					BannerOverlayHandler.Instance.Stop();

@@ -71,15 +71,17 @@ namespace Britetec.VidosLite.Viewer
 				s_detectorIndex[typeof(FoddDetector)] = 0;
 			}
 
+			// Before the wall, whose first tile layout the overlay must see.
+			FullOverlayHandler.Create();
+			FullOverlayHandler.Instance.Init(Display.GetScreens());
+			FullOverlayHandler.FullOverlay.KeyDownEvent += FullOverlay_KeyDownEvent;
+			FullOverlayHandler.BoundingBoxesChanged += FullOverlayHandler_BoundingBoxesChanged;
 			m_monitorWall = new MonitorWall(false, GetDebugMode());
 			foreach (MainForm mainForm in m_monitorWall.MainForms)
 			{
 				mainForm.Load += new EventHandler(MainForm_Load);
 				mainForm.FormClosed += new FormClosedEventHandler(MainForm_FormClosed);
 			}
-			FullOverlayHandler.Create();
-			FullOverlayHandler.Instance.Init(Display.GetScreens());
-			FullOverlayHandler.FullOverlay.KeyDownEvent += FullOverlay_KeyDownEvent;
 			BannerOverlayHandler.Create();
 			BannerOverlayHandler.Instance.Init(m_monitorWall.DisplaysByLine);
 			BannerOverlayHandler.BannerOverlay.KeyDownEvent += TextOverlay_KeyDownEvent;

@@ -58,6 +58,8 @@ namespace Britetec.VidosLite.Viewer
 			}
 		}
 
+		public List<EncoderInfo> EncoderInfos { get { return m_encoderInfos; } }
+
 		public List<string> GetEncoderUrls()
 		{
 			return m_encoderInfos.ConvertAll(encoderInfo => encoderInfo.Url);

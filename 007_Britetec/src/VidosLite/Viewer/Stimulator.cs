@@ -725,6 +725,25 @@ namespace Britetec.VidosLite.Viewer
             return result;
         }
 
+        /// <summary>
+        /// The cameras of the image-processing salvo that runs salvo{salvoId}, whose images take
+        /// the markups; null when none does.
+        /// </summary>
+        public List<EncoderInfo> GetEncoderInfos(int salvoId)
+        {
+            lock (m_salvoMutex)
+            {
+                foreach (Dictionary<int, Salvo> salvoPerSalvoLine in m_salvos.Values)
+                {
+                    foreach (Salvo salvo in salvoPerSalvoLine.Values)
+                    {
+                        if (salvo is ImageProcessingSalvo && salvo.EncoderInfos.Exists(encoderInfo => encoderInfo.SalvoIndex == salvoId)) return salvo.EncoderInfos;
+                    }
+                }
+            }
+            return null;
+        }
+
         public void PauseSalvos(int lineId, int timeoutS)
         {
 	        lock (m_salvoMutex)
