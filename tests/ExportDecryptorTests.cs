@@ -41,8 +41,12 @@ namespace Tests
 			try
 			{
 				var process = typeof(MainWindow).GetMethod("ProcessExportData", BindingFlags.NonPublic | BindingFlags.Instance);
-				using (var window = new MainWindow())
-					Assert.True((bool)process.Invoke(window, new object[] { "pass word" }));
+				// On the UI thread: the first WinForms thread owns Mono's synchronization context.
+				Ui.Run(() =>
+				{
+					using (var window = new MainWindow())
+						Assert.True((bool)process.Invoke(window, new object[] { "pass word" }));
+				});
 			}
 			finally
 			{

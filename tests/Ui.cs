@@ -113,6 +113,8 @@ namespace Tests
 				BannerOverlayHandler.Instance = null;
 				VeilOverlayHandler.Instance = null;
 				MonitorWall wall = (MonitorWall)Field(startup, "m_monitorWall");
+				// A timer whose tick throws (on a disposed control) keeps Mono's message loop spinning.
+				wall.MainForms.ForEach(form => ((System.Windows.Forms.Timer)Field(form.LayoutManagerInstance, "m_timer")).Stop());
 				wall.UnInitVocs();
 				wall.Dispose();
 			});
