@@ -108,9 +108,12 @@ namespace Tests
 					detectors.ForEach(detector => detector.Stop());
 				FullOverlayHandler.Instance.Stop();
 				BannerOverlayHandler.Instance.Stop();
+				((System.Windows.Forms.Timer)Field(startup, "m_bannerSalvoTimer"))?.Stop();
+				FullOverlayHandler.Instance = null;
+				BannerOverlayHandler.Instance = null;
+				VeilOverlayHandler.Instance = null;
 				MonitorWall wall = (MonitorWall)Field(startup, "m_monitorWall");
-				// The process end stops them in the program; a tick that throws out of the message
-				// loop can leave the UI thread unable to end with the test run.
+				// A timer whose tick throws (on a disposed control) keeps Mono's message loop spinning.
 				wall.MainForms.ForEach(form => ((System.Windows.Forms.Timer)Field(form.LayoutManagerInstance, "m_timer")).Stop());
 				wall.UnInitVocs();
 				wall.Dispose();
