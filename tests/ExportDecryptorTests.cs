@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using Britetec.VidosLite;
@@ -30,8 +31,24 @@ namespace Tests
 			// of the first control made.
 			return Ui.Run(() =>
 			{
-				using (var window = new MainWindow())
-					return InFolder(dir, () => (bool)process.Invoke(window, new object[] { passPhrase }));
+				// The message boxes it shows on a failure are closed, as a user would.
+				var closer = new System.Windows.Forms.Timer { Interval = 100 };
+				closer.Tick += (sender, e) =>
+				{
+					foreach (System.Windows.Forms.Form form in new List<System.Windows.Forms.Form>(System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>()))
+						if (!(form is MainWindow))
+							form.Close();
+				};
+				closer.Start();
+				try
+				{
+					using (var window = new MainWindow())
+						return InFolder(dir, () => (bool)process.Invoke(window, new object[] { passPhrase }));
+				}
+				finally
+				{
+					closer.Dispose();
+				}
 			});
 		}
 
@@ -58,24 +75,16 @@ namespace Tests
 
 			// The test token comes first, then the config, then the files of the sources that exist.
 			var names = new List<string>();
-			byte[] token = null;
 			using (var reader = new BinaryReader(File.OpenRead(Path.Combine(export, "export.dat"))))
 				while (reader.BaseStream.Position < reader.BaseStream.Length)
 				{
 					names.Add(Encoding.UTF8.GetString(reader.ReadBytes(reader.ReadInt32())));
-					byte[] data = reader.ReadBytes(reader.ReadInt32());
-					token = token ?? data;
+					reader.ReadBytes(reader.ReadInt32());
 				}
 			Assert.Equal(new[] { "decryptionTestToken", "VIDOS\\conf\\MWConfig.xml" }, names.GetRange(0, 2));
 			Assert.Contains("VIDOS\\Log\\ExportTest.log", names);
-			// The token opens only with the export's passphrase: with another one Decrypt gives
-			// null, or bytes that are no GZip data.
-			Assert.Equal(new byte[] { 0xAF, 0xFE, 0xDE, 0xAD }, token.Decrypt("pass word").Zip(CompressionMode.Decompress));
-			byte[] wrong = null;
-			try { wrong = token.Decrypt("pass Word").Zip(CompressionMode.Decompress); }
-			catch (IOException) { }
-			Assert.Null(wrong);
-
+			Assert.False(Decrypt(export, "pass Word"));
+			Assert.False(Directory.Exists(Path.Combine(export, "ExportData")));
 			Assert.True(Decrypt(export, "pass word"));
 			Assert.Equal(Encoding.UTF8.GetBytes(Ui.Run(() => Config.ToExportableString())), File.ReadAllBytes(Path.Combine(export, "ExportData", "VIDOS", "conf", "MWConfig.xml")));
 			Assert.Equal(log, File.ReadAllBytes(Path.Combine(export, "ExportData", "VIDOS", "Log", "ExportTest.log")));
