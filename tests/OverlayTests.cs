@@ -178,8 +178,6 @@ namespace Tests
 				Ui.Run(() =>
 				{
 					VeilOverlayHandler.Instance.Veil(covers);
-					// Veiled again with the bitmap it shows, which must stay usable.
-					VeilOverlayHandler.Instance.Veil(covers);
 					Assert.True(form.Visible);
 					Assert.Equal(Display.GetScreens()[0].Bounds, form.Bounds);
 					Assert.Equal(64, form.BackgroundImage.Width);

@@ -47,7 +47,7 @@ namespace Britetec.VidosLite.Viewer
             ExitTerminalMode = 0x88,
 
             // Names used by the callers for the values above (same frames, see ToString)
-            KeyboardHandshakeAckDigital = NoOperationR, CommChannelClosed = ExitTerminalMode, ClearDisplayContent = ClearDisplay,
+            KeyboardHandshakeAckDigital = NoOperationR, ClearDisplayContent = ClearDisplay,
             DrawString = PrintSoftkey, StatusDisplayText = PrintStatus, ClearArea = Draw
         }
 

@@ -17,8 +17,6 @@ namespace Britetec.VidosLite.Viewer
 	/// </summary>
 	public partial class MainStartup
 	{
-		public static bool ReplayIsSupported = false;
-
 		public MainStartup(string[] args)
 		{
 			s_instance = this;
@@ -97,11 +95,6 @@ namespace Britetec.VidosLite.Viewer
 		public static uint GetDebugMode()
 		{
 			return (uint)Config.GetInt32("DebugMode", 0);
-		}
-
-		public static PauseStates Pause
-		{
-			get { return FreezeToggle; }
 		}
 
 		public static void OnKeyDown(KeyEventArgs e)

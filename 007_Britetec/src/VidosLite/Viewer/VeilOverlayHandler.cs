@@ -58,6 +58,10 @@ namespace Britetec.VidosLite.Viewer
                 if (!veilImages.TryGetValue(id, out veilImage))
                     veilImage = null;
                 VeilOverlay veilOverlay = m_veilOverlays[id];
+                if (veilOverlay.VeilImage != null)
+                {
+                    veilOverlay.VeilImage.Dispose();
+                }
                 veilOverlay.VeilImage = veilImage;
                 veilOverlay.Update();
             }
@@ -71,6 +75,10 @@ namespace Britetec.VidosLite.Viewer
             foreach (int id in m_lineIds)
             {
                 VeilOverlay veilOverlay = m_veilOverlays[id];
+                if (veilOverlay.VeilImage != null)
+                {
+                    veilOverlay.VeilImage.Dispose();
+                }
                 veilOverlay.VeilImage = null;
                 veilOverlay.Update();
             }
