@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using Britetec.RcpPlus;
@@ -17,8 +17,8 @@ namespace Tests
 	/// <summary>
 	/// IP-matrix control: keyboards through the serial-port stand-in to stand-in decoders
 	/// (stubs/RcpDecoder) on loopback addresses, reached through RCPPLUS_PORT, and the decoder-group
-	/// sync. Keyboard detection needs WMI, which Mono lacks: a test opens the keyboard as
-	/// KeyboardDetector does once WMI names its port.
+	/// sync. A keyboard is plugged in through the WMI stand-in's folder (stubs/Keyboard/Management.cs)
+	/// and opened by KeyboardDetector.
 	/// </summary>
 	public class IPMatrixTests : IDisposable
 	{
@@ -192,38 +192,86 @@ namespace Tests
 			}
 		}
 
+		[Fact]
+		public void DetectorPrefersIntuiAndFallsBackToDczWhenIntuiIsUnplugged()
+		{
+			TcpListener dcz = new TcpListener(IPAddress.Loopback, 0), intui = new TcpListener(IPAddress.Loopback, 0);
+			dcz.Start();
+			intui.Start();
+			string dczDevice = PlugIn("Dcz", dcz), intuiDevice = PlugIn("Intui", intui);
+			MainStartup startup = Ui.StartViewer(new string[0]);
+			try
+			{
+				object detector = Ui.Field(Ui.Field(Ui.Field(startup, "m_monitorWall"), "m_ipMatrixController"), "m_kbdDetector");
+				Func<string> handler = () => detector.GetType().GetProperty("KbdHandler").GetValue(detector)?.GetType().Name;
+				using (Accept(intui))
+				{
+					Assert.Equal("IntuiKeyboardHandler", handler());
+					Thread.Sleep(1500);
+					Assert.False(dcz.Pending());
+					File.Delete(intuiDevice);
+					using (Accept(dcz))
+						Assert.True(Ui.WaitFor(() => handler() == "DczKeyboardHandler", 5000));
+				}
+			}
+			finally
+			{
+				File.Delete(dczDevice);
+				File.Delete(intuiDevice);
+				dcz.Stop();
+				intui.Stop();
+				Ui.StopViewer(startup);
+			}
+		}
+
 		/// <summary>
 		/// Runs body with a viewer, a decoder on 127.0.0.2 (monitor001) and the keyboard's end of
-		/// the port of a DCZ or Intui handler made as KeyboardDetector makes it; then afterStop,
-		/// once the viewer has stopped.
+		/// the port that KeyboardDetector opens for a DCZ or Intui keyboard plugged in; then
+		/// afterStop, once the viewer has stopped.
 		/// </summary>
 		private void WithKeyboard(string kind, Action<NetworkStream, Decoder> body, Action afterStop = null)
 		{
 			using (Decoder decoder = new Decoder("127.0.0.2", m_rcpPort))
 			{
-				MainStartup startup = Ui.StartViewer(new string[0]);
 				TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 				listener.Start();
+				string device = PlugIn(kind, listener);
+				MainStartup startup = Ui.StartViewer(new string[0]);
 				TcpClient keyboard = null;
 				try
 				{
-					object detector = Ui.Field(Ui.Field(Ui.Field(startup, "m_monitorWall"), "m_ipMatrixController"), "m_kbdDetector");
-					object keyboardEntry = Ui.Field(detector.GetType(), "s_" + kind.ToLower() + "Keyboard");
-					PropertyInfo portName = keyboardEntry.GetType().GetProperty("PortName");
-					portName.SetValue(keyboardEntry, "COM" + ((IPEndPoint)listener.LocalEndpoint).Port);
-					Ui.Run(() => detector.GetType().GetMethod("Create" + kind + "KeyboardHandler", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(detector, null));
-					portName.SetValue(keyboardEntry, "");
-					keyboard = listener.AcceptTcpClient();
+					keyboard = Accept(listener);
 					body(keyboard.GetStream(), decoder);
 				}
 				finally
 				{
 					listener.Stop();
+					File.Delete(device);
 					Ui.StopViewer(startup);
 				}
 				afterStop?.Invoke();
 				keyboard.Close();
 			}
+		}
+
+		/// <summary>
+		/// Plugs a keyboard in on port COM{listener's port} as the WMI stand-in sees it: a file of
+		/// the pnp folder under the temp folder, as stubs/Keyboard/keyboard.py writes it.
+		/// </summary>
+		private static string PlugIn(string kind, TcpListener listener)
+		{
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			string device = Path.Combine(Path.GetTempPath(), "pnp", port.ToString());
+			Directory.CreateDirectory(Path.GetDirectoryName(device));
+			File.WriteAllText(device, string.Format("USB\\{0}\\{1}\nUSB Serial Port (COM{1})\n", kind == "Dcz" ? "VID_204F&PID_0101" : "VID_067B&PID_2303", port));
+			return device;
+		}
+
+		/// <summary>The keyboard's end of the port, once the detector opens it (it polls once a second).</summary>
+		private static TcpClient Accept(TcpListener listener)
+		{
+			Assert.True(Ui.WaitFor(listener.Pending, 5000), "The detector opens the keyboard's port");
+			return listener.AcceptTcpClient();
 		}
 
 		/// <summary>A stand-in decoder (stubs/RcpDecoder) on address:port; Lines is its log.</summary>

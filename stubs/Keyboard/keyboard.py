@@ -3,7 +3,9 @@
 
 It listens on 127.0.0.1:PORT for the viewer's serial-port stand-in (stubs/Keyboard/SerialPort.cs opens
 port name COM<PORT> as that TCP connection), sends the given keys one --delay apart and prints what the
-viewer sends back, until the viewer closes the port or --time seconds are up.
+viewer sends back, until the viewer closes the port or --time seconds are up. While it runs, the keyboard
+is plugged in: the file <temp folder>/pnp/PORT holds its DeviceID and caption, which the viewer's WMI
+stand-in (stubs/Keyboard/Management.cs) lists to KeyboardDetector; the file is removed at exit (unplug).
 
   python3 keyboard.py dcz PORT [CODE ...]     e.g.  dcz 17001 K+34 K+35 K+66 K+85
       each CODE is sent as "[CODE]"; LED commands ("[Led+13]") are printed as they come.
@@ -13,7 +15,7 @@ viewer sends back, until the viewer closes the port or --time seconds are up.
       frame it gets, with the display text. Frame: 02 L ~L id data crc (L counts id, data and crc;
       CRC-8, polynomial 0x25, initial 0, over all bytes before it).
 """
-import argparse, socket, sys, threading, time
+import argparse, os, signal, socket, sys, tempfile, threading, time
 
 def crc8(data):
     crc = 0
@@ -26,6 +28,8 @@ def crc8(data):
 def frame(*id_and_data):
     head = bytes([2, len(id_and_data) + 1, 0xFE - len(id_and_data)]) + bytes(id_and_data)
     return head + bytes([crc8(head)])
+
+HW_IDS = {'dcz': r'USB\VID_204F&PID_0101', 'intui': r'USB\VID_067B&PID_2303'}
 
 NAMES = {0x21: 'handshake ack', 0x60: 'clear display', 0x62: 'softkey text', 0x64: 'status text',
          0x68: 'draw', 0x88: 'exit terminal mode'}
@@ -79,6 +83,21 @@ def main():
     server.bind(('127.0.0.1', a.port))
     server.listen(1)
     print('keyboard (%s) waiting on 127.0.0.1:%d (port name COM%d)' % (a.kind, a.port, a.port), flush=True)
+    pnp = os.path.join(tempfile.gettempdir(), 'pnp')
+    os.makedirs(pnp, exist_ok=True)
+    device = os.path.join(pnp, str(a.port))
+    with open(device, 'w') as f:
+        f.write('%s\\%d\nUSB Serial Port (COM%d)\n' % (HW_IDS[a.kind], a.port, a.port))
+    signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
+    try:
+        play(server, a)
+    except KeyboardInterrupt:
+        pass
+    finally:
+        os.remove(device)
+        print('unplugged', flush=True)
+
+def play(server, a):
     conn, _ = server.accept()
     lock, acked = threading.Lock(), threading.Event()
     if a.kind == 'dcz':

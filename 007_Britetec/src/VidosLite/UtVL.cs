@@ -6,6 +6,10 @@ using System.Text;
 
 using Britetec.Util;
 using System.Management;
+// The viewer's namespace holds a WMI stand-in (stubs/Keyboard/Management.cs); this class keeps System.Management.
+using ObjectQuery = System.Management.ObjectQuery;
+using ManagementObjectSearcher = System.Management.ManagementObjectSearcher;
+using ManagementObject = System.Management.ManagementObject;
 using System.Threading;
 
 using System.IO.Compression;
