@@ -204,7 +204,7 @@ namespace Britetec.Forms
             {
                 // When the state has not changed since mouse-down, it is cleared before OnClick
                 // toggles it.
-                if (this.Checkable && this.checkStateOnMouseDown == this.Checked) this.Checked = false;
+                if (this.Checkable && this.mouseDown && this.mouseOver && this.checkStateOnMouseDown == this.Checked) this.Checked = false;
                 if (this.mouseDown && this.mouseOver)
                 {
                     this.OnClick(new EventArgs());
