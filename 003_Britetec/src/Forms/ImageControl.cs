@@ -304,7 +304,7 @@ namespace Britetec.Forms
                 // branch leaves the control size unchanged. If the strip is not a Bitmap, null is
                 // passed on.
                 Region = BitmapToRegion.Convert(images.RawImageSet as Bitmap,
-                                                this.images.ImageRectangle(images.ImageCount - 1), Color.Magenta);
+                                                this.images.ImageRectangle(images.ImageCount == 0 ? 0 : images.ImageCount - 1), Color.Magenta);
             }
             else
             {
