@@ -133,8 +133,11 @@ namespace Britetec
             uint res = 0;
             for (int i = 0; i < nums.Length; i++)
             {
+                int num;
+                if (!int.TryParse(nums[i], out num))
+                    return uint.MaxValue;
                 res <<= 8;
-                res += (uint)int.Parse(nums[i]);
+                res += (uint)num;
             }
             return res;
         }
