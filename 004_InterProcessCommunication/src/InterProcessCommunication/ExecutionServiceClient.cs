@@ -75,6 +75,7 @@ namespace InterProcessCommunication
             }
             catch
             {
+                UnInit();
                 return false;
             }
 
