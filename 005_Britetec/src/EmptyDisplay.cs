@@ -115,6 +115,10 @@ namespace Britetec
             Rectangle rectangle = this.ClientRectangle;
             rectangle.X = left;
             rectangle.Y = top;
+            if (rectangle.Width <= 0 || rectangle.Height <= 0)
+            {
+                return;
+            }
 
             using (Brush brush = new System.Drawing.Drawing2D.LinearGradientBrush(
                 rectangle, Color.DarkGray, Color.Gray, (float)45, false))
