@@ -181,6 +181,7 @@ namespace Britetec
                     {
                         Monitor.InitiateCloseHandler(this, EventArgs.Empty);
                     }
+                    return;
                 }
             }
 
