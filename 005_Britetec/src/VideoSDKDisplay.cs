@@ -1355,7 +1355,9 @@ namespace Britetec
                     {
                         // Recordings are paused by playing at speed 0. Unfreezing resumes the
                         // stored speed. Live video uses the cameo freeze.
+                        int playbackSpeed = m_playbackSpeed;
                         SetPlaybackSpeed(0, 0);
+                        m_playbackSpeed = playbackSpeed;
                     }
                     else
                     {
