@@ -168,6 +168,7 @@ namespace Britetec.VidosLite
                 timer.Start();
             }
 
+            result = DialogResult.None;
             mb.ShowDialog();
 
             if (timer != null)
