@@ -238,6 +238,7 @@ namespace Britetec
         else
         {
           for (i = N - 1; xi > x[i] && i > 0; i--) ;
+          if (i < N - 1) i++;
         }
 
         if (i == 0)
