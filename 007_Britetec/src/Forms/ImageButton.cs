@@ -307,7 +307,7 @@ namespace Britetec.Forms
       if (e.Button == MouseButtons.Left)
       {
         // This runs before OnClick, which then sets Checked from the mouse-down state.
-        if (Checkable && checkStateOnMouseDown == Checked)
+        if (Checkable && checkStateOnMouseDown == Checked && mouseDown && mouseOver)
         {
           Checked = false;
         }
