@@ -178,8 +178,11 @@ namespace Britetec.Forms
     {
       String rtn = imageList.Items[e.Index].ToString();
       Image icon = Appearance.GetImage(rtn);      
-      // The row height is the icon height plus one pixel above and one below.
-      e.ItemHeight = icon.Height + 2;
+      // With an icon, the row height is the icon height plus one pixel above and one below.
+      if (icon != null)
+      {
+        e.ItemHeight = icon.Height + 2;
+      }
     }
 
     #endregion Private Methods
