@@ -159,6 +159,7 @@ namespace Britetec.Forms
 
     private void DrawImage(Graphics g, Image i, int x, int y)
     {
+      if (i == null) return;
       g.DrawImage(i, x, y, i.Width, i.Height);
     }
 
@@ -188,6 +189,7 @@ namespace Britetec.Forms
 
     private void StrechImageHorizontally(Graphics g, Image i, int x, int y, int width)
     {
+      if (i == null) return;
       ImageAttributes attrib = new System.Drawing.Imaging.ImageAttributes();
       attrib.SetWrapMode(System.Drawing.Drawing2D.WrapMode.Tile);
       g.DrawImage(i, new Rectangle(x, y, width, i.Height), 0, 0, i.Width, i.Height, GraphicsUnit.Pixel, attrib);
@@ -196,6 +198,7 @@ namespace Britetec.Forms
 
     private void StrechImageVertically(Graphics g, Image i, int x, int y, int height)
     {
+      if (i == null) return;
       ImageAttributes attrib = new System.Drawing.Imaging.ImageAttributes();
       attrib.SetWrapMode(System.Drawing.Drawing2D.WrapMode.Tile);
       g.DrawImage(i, new Rectangle(x, y, i.Width, height), 0, 0, i.Width, i.Height, GraphicsUnit.Pixel, attrib);
