@@ -198,11 +198,19 @@ namespace Britetec
             try
             {
                 Image image = null;
+                Bitmap jsbit = null;
                 using (System.IO.MemoryStream ms = new System.IO.MemoryStream(payload))
                 {
                     image = Image.FromStream(ms);
+                    try
+                    {
+                        jsbit = new Bitmap(image);
+                    }
+                    finally
+                    {
+                        image.Dispose();
+                    }
                 }
-                Bitmap jsbit = new Bitmap(image);
                 // Drawing into a fresh 32bpp bitmap of the configured size makes the
                 // 4-bytes-per-pixel walk below line up with the buffer.
                 if ((jsbit.PixelFormat != PixelFormat.Format32bppArgb) || (jsbit.Width != m_width) || (jsbit.Height != m_height))
