@@ -220,7 +220,7 @@ namespace Britetec.SystemData
         /// </summary>
         public void RequestFlush()
         {
-            if (!m_flushRequested)
+            if (!m_flushRequested || !m_timer.Enabled)
             {
                 Britetec.Util.Logger.Log(Britetec.Util.Logger.LogType.Debug, "Initiating file flush");
                 m_flushRequested = true;
@@ -1000,7 +1000,7 @@ namespace Britetec.SystemData
                 elementChanged = true;
                 node.InnerXml = token;
             }
-            else if (content.IndexOf(token) == -1)
+            else if (Array.IndexOf(content.Split(delimiter), token) == -1)
             {
                 elementChanged = true;
                 node.InnerXml = node.InnerXml + delimiter + token;
