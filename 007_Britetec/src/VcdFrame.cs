@@ -18,10 +18,10 @@ namespace Britetec
     public VcdFrame()
     {
       TimeStampUtc     = DateTime.MinValue;
-      // ArrivalTime is UTC but CreationTime is local time; delays mixing the two include the local
+      // ArrivalTime and CreationTime are both UTC, so delays mixing the two carry no local
       // UTC offset.
       ArrivalTime      = DateTime.UtcNow;
-      CreationTime     = DateTime.Now;
+      CreationTime     = DateTime.UtcNow;
       Data             = null;
       VcdObjects       = null;
       VcdFaces       = null;
@@ -31,7 +31,7 @@ namespace Britetec
     {
       TimeStampUtc     = timeStampUtc;
       ArrivalTime      = arrivalTime;
-      CreationTime     = DateTime.Now;
+      CreationTime     = DateTime.UtcNow;
       Data             = data;
       VcdObjects       = vcdObjects;
       VcdFaces         = vcdFaces;
