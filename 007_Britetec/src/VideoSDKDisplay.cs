@@ -1916,7 +1916,11 @@ namespace Britetec
         if (m_source.Recording)
         {
           if (video)
+          {
+            int playbackSpeed = m_playbackSpeed;
             SetPlaybackSpeed(0, 0);
+            m_playbackSpeed = playbackSpeed;
+          }
           else
             SetPlaybackSpeed(0, m_playbackSpeed);
         }
