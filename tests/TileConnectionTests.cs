@@ -112,7 +112,7 @@ namespace Tests
 					loaded.LoadFromConfig();
 				});
 				foreach (var field in typeof(CfgTileInfo).GetFields())
-					if (field.Name != "LineId" && field.Name != "CoderId" && field.Name != "CameraKey")
+					if (field.Name != "CameraKey")
 						Assert.Equal(field.GetValue(saved), field.GetValue(loaded));
 			}
 			finally

@@ -661,8 +661,6 @@ namespace Britetec.VidosLite
 
 		private bool FromStr(string str)
 		{
-			CoderId = 0;
-			LineId  = 0;
 			EncoderId = 0;
 			EncoderLineId = 0;
 			Flags = 0;
