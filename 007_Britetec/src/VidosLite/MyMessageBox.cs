@@ -150,6 +150,7 @@ namespace Britetec.VidosLite
 				t.Start();
 			}
 
+			result = DialogResult.None;
 			mb.ShowDialog();
 
 			if (t != null) t.Dispose();
