@@ -98,9 +98,19 @@ public class NetUtilVL
 
     static void ProcessDnsSettingsQueue()
     {
-        while (s_dnsSettingsQueue.Count > 0)
+        while (true)
         {
-            s_dnsSettingsQueue[0]();
+            Action action;
+            lock (s_dnsSettingsQueue)
+            {
+                if (s_dnsSettingsQueue.Count == 0)
+                {
+                    s_dnsSettingsThread = new Thread(ProcessDnsSettingsQueue);
+                    return;
+                }
+                action = s_dnsSettingsQueue[0];
+            }
+            action();
             lock (s_dnsSettingsQueue)
             {
                 s_dnsSettingsQueue.Remove(s_dnsSettingsQueue[0]);
@@ -110,6 +120,7 @@ public class NetUtilVL
 
     public static void SetDnsServerIPsAsync(bool wait)
     {
+        Thread worker;
         lock (s_dnsSettingsQueue)
         {
             s_dnsSettingsQueue.Add(SetDnsServerIPsSync);
@@ -119,9 +130,10 @@ public class NetUtilVL
                 s_dnsSettingsThread = new Thread(ProcessDnsSettingsQueue);
                 s_dnsSettingsThread.Start();
             }
+            worker = s_dnsSettingsThread;
         }
 
-        if (wait) s_dnsSettingsThread.Join();
+        if (wait) worker.Join();
     }
 
     private static void SetDnsServerIPsSync()
