@@ -73,8 +73,8 @@ namespace Tests
 			{
 				ReadUntil(keyboard, "[Led+85]");
 				// First direction key: the first monitor becomes current; an unknown key, an LED
-				// echo and a short fragment do nothing.
-				Send(keyboard, "[D+1][K+18][L+12]ab][S+20][S-35][J+01-02+03][D+1]");
+				// echo, a short fragment and a cut joystick code do nothing.
+				Send(keyboard, "[D+1][K+18][L+12]ab][J+01-0][S+20][S-35][J+01-02+03][D+1]");
 				Assert.True(decoder.Logs("op=E2180C31 num=0 payload=0101000400000064"));
 				Assert.True(decoder.Logs("op=E2180C31 num=0 payload=01010004FFFFFF38"));
 				Assert.True(decoder.Logs("op=E2150C31 num=0 payload=0101000000001249FFFFDB6E000036DB0000000000000000"));

@@ -623,6 +623,8 @@ namespace Britetec.VidosLite.Viewer
                     break;
 
                 case 'J':
+                    if (keyCode.Length < 10)
+                        break;
                     if (m_keyboardState.FocusOn)
                     {
                         IPMatrixController.Message msg = new IPMatrixController.Message(100, 5);
