@@ -183,6 +183,7 @@ namespace Britetec.VidosLite.Viewer
             {
                 Screen screen = screens[i];
                 Devmode dm = new Devmode();
+                dm.dmSize = (ushort)Marshal.SizeOf(typeof(Devmode));
                 // The return value is ignored, so if the call fails, dmDisplayFrequency stays 0
                 // and a refresh rate of 0 Hz is logged. Without user32 (Mono on Linux) it is the same.
                 try
