@@ -146,7 +146,7 @@ namespace Britetec.VidosLite.Viewer
                   if (bbMap != null)
                   {
                     SortedDictionary<BoundingBoxTypeEnum, Dictionary<ulong, string>> bbInfoMap = null;
-                    if (BoundingBoxInfos.ContainsKey(cameraIndex))
+                    if (BoundingBoxInfos != null && BoundingBoxInfos.ContainsKey(cameraIndex))
                       bbInfoMap = BoundingBoxInfos[cameraIndex];
 
                     // SortedDictionary yields types in enum order, so later types paint over
