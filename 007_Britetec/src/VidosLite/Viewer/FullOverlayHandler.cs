@@ -1935,9 +1935,12 @@ namespace Britetec.VidosLite.Viewer
 
         private void Salvo_SalvoPauseStateChanged(int lineId, int coderId, int waitingTimeS)
         {
-            // A remaining waiting time above zero means paused. This write does not take the lock,
-            // unlike the other handlers.
-            m_paused[lineId][coderId] = (waitingTimeS > 0);
+            // A remaining waiting time above zero means paused. This write takes the lock, like
+            // the other handlers.
+            lock (m_mutex)
+            {
+                m_paused[lineId][coderId] = (waitingTimeS > 0);
+            }
         }
 
 
