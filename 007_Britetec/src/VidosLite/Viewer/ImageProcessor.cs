@@ -150,21 +150,22 @@ namespace Britetec.VidosLite.Viewer
             {               
                 if (m_snapshot != null)
                 {
-                    ulong imageId = m_detector.ProcessAsync(m_snapshot);
+                    Bitmap snapshot = m_snapshot;
+                    m_snapshot = null;
+
+                    ulong imageId = m_detector.ProcessAsync(snapshot);
 
                     // Taken before the snapshot may be nulled, so ImageAvailable still gets the
                     // real size when processOnly is set.
-                    Rectangle imageRectangle = new Rectangle(0, 0, m_snapshot.Width, m_snapshot.Height);
+                    Rectangle imageRectangle = new Rectangle(0, 0, snapshot.Width, snapshot.Height);
                     
                     // In process-only mode, subscribers get a null bitmap but still the id and
                     // size, so they can match results later.
                     if (m_processOnly)
-                        m_snapshot = null;
+                        snapshot = null;
 
                     if (ImageAvailable != null)
-                        ImageAvailable(m_lineId, m_coderId, imageId, m_timeStampUtc, m_localTimeOffsetS, m_snapshot, imageRectangle);
-                        
-                    m_snapshot = null;
+                        ImageAvailable(m_lineId, m_coderId, imageId, m_timeStampUtc, m_localTimeOffsetS, snapshot, imageRectangle);
                 }
 
 
