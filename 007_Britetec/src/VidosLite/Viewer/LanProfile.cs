@@ -95,8 +95,8 @@ namespace Britetec.VidosLite.Viewer
                     XmlNodeList eapConfigNodes = profileDoc.GetElementsByTagName("EAPConfig");
                     // Only the first EAPConfig element is replaced, with the whole template root.
                     // If the template lacks ServerValidation or the profile lacks EAPConfig, the
-                    // [0] index throws an exception that is not an XmlException, and this catch
-                    // does not handle it.
+                    // [0] index throws an exception, which the catch below turns into a false
+                    // result.
                     eapConfigNodes[0].InnerXml = templateDoc.DocumentElement.OuterXml;
                     profileDoc.Save(createdProfileFilename);
                 }
@@ -106,7 +106,7 @@ namespace Britetec.VidosLite.Viewer
                     operationDone = false;
                 }
             }
-            catch (XmlException ex)
+            catch (Exception ex)
             {
                 Logger.Log(Logger.LogType.Error, "Xml operation failed: {0}", ex.Message);
                 operationDone = false;
