@@ -344,13 +344,13 @@ namespace Britetec.VidosLite.Viewer
                     m_decodingLatencyPFramesMs = ReadStatistic("global.mediastream.video.decodingLatencyPFrames") / 1000;
                     m_decodingLatencyBFramesMs = ReadStatistic("global.mediastream.video.decodingLatencyBFrames") / 1000;
 
-                    // These latencies and renderLatency are stored without the division by 1000
+                    // These latencies and renderLatency are stored with the same division by 1000
                     // used for the decoding times above.
-                    m_decodingRenderLatencyIFramesMs = ReadStatistic("global.mediastream.video.decodingRenderLatencyIFrames");
-                    m_decodingRenderLatencyPFramesMs = ReadStatistic("global.mediastream.video.decodingRenderLatencyPFrames");
-                    m_decodingRenderLatencyBFramesMs = ReadStatistic("global.mediastream.video.decodingRenderLatencyBFrames");
+                    m_decodingRenderLatencyIFramesMs = ReadStatistic("global.mediastream.video.decodingRenderLatencyIFrames") / 1000;
+                    m_decodingRenderLatencyPFramesMs = ReadStatistic("global.mediastream.video.decodingRenderLatencyPFrames") / 1000;
+                    m_decodingRenderLatencyBFramesMs = ReadStatistic("global.mediastream.video.decodingRenderLatencyBFrames") / 1000;
 
-                    m_renderLatencyMs = ReadStatistic("global.mediastream.video.renderLatency");
+                    m_renderLatencyMs = ReadStatistic("global.mediastream.video.renderLatency") / 1000;
 
                     // The decoder instance counts are read here but never reset by
                     // ResetStatistics.
