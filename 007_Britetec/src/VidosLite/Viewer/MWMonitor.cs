@@ -45,8 +45,9 @@ namespace Britetec.VidosLite.Viewer
                 if (idx > 0)
                     m_loginPrefix = localUrl.Substring(0, idx);
                 m_ipAddressStr = localUrl.Substring(idx);
-                // If parsing fails, m_ipAddress is set to null and the next line throws.
-                IPAddress.TryParse(m_ipAddressStr, out m_ipAddress);
+                // If parsing fails, m_ipAddress is set to 0.0.0.0, so HasValidIpAddress is false.
+                if (!IPAddress.TryParse(m_ipAddressStr, out m_ipAddress))
+                    m_ipAddress = new IPAddress(0);
                 m_bytes = m_ipAddress.GetAddressBytes();
             }
             if (++tokenIdx < tokens.Length)
@@ -119,7 +120,9 @@ namespace Britetec.VidosLite.Viewer
             string ipAddressString = "";
             int startIndex = url.IndexOf('@') + 1;
             int endIndex = url.IndexOf(' ');
-            // If no '@' is present, the start is 0. If no space is present, the end is -1. Lengths
+            if (endIndex < 0)
+                endIndex = url.Length;
+            // If no '@' is present, the start is 0. If no space is present, the end is the URL's length. Lengths
             // of 6 or less give an empty string.
             int length = endIndex - startIndex;
             if (length > 6)
