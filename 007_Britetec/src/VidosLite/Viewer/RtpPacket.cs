@@ -61,11 +61,12 @@ namespace Britetec.VidosLite.Viewer
             int headerLen = 12; // fixed size
             headerLen += GetCsrcLen();
 
-            // When the extension bit is set, the header is taken to carry a fixed 16 bytes. The
-            // extension length field is not read.
+            // When the extension bit is set, the header carries a 4-byte extension header plus
+            // the extension length field, given in 32-bit words.
             if ((Data[0] & 0x10) != 0)
             {
-                headerLen += 16;
+                int offset = headerLen;
+                headerLen += 4 + ((Data[offset + 2] << 8) + Data[offset + 3]) * 4;
             }
             return (UInt16)headerLen;
         }
