@@ -212,6 +212,25 @@ namespace Tests
 		}
 
 		[Fact]
+		public void AServerWhosePortIsTakenIsNotLeftRunning()
+		{
+			TcpListener taken = new TcpListener(IPAddress.Any, 0);
+			taken.Start();
+			try
+			{
+				int port = ((IPEndPoint)taken.LocalEndpoint).Port;
+				RtspServer server = Ui.Run(() => new RtspServer(new SortedDictionary<string, string> { { "live", "pw" } }, new[] { 1 }, new[] { 0 }, port, false));
+				Ui.Run(() => server.Start());
+				Assert.False(server.Active);
+				server.BeginAbort();
+			}
+			finally
+			{
+				taken.Stop();
+			}
+		}
+
+		[Fact]
 		public void ClosesSessionsBeyondTheNewestTwoAtOnceAndQueuesNothingOnceStopped()
 		{
 			RtspServer server = StartServer();

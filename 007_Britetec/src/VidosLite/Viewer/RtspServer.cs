@@ -51,20 +51,26 @@ namespace Britetec.VidosLite.Viewer
             {
                 lock (s_rtspStreamerProxyMutex)
                 {
-                    // The static arrays are built only by the first server. Later servers with
-                    // larger ids reuse these smaller arrays and would index past them.
-                    if (s_rtspStreamerProxyCallbackHandlers == null)
+                    // The static arrays are built by the first server and grown, keeping their
+                    // contents, when a later server has larger ids.
+                    RtspStreamerProxyCallbackHandler[,] oldHandlers = s_rtspStreamerProxyCallbackHandlers;
+                    int[,] oldCounts = s_sessionsReferenceCount;
+                    SessionDescriptionInfo[,] oldDescriptions = s_sessionDescriptions;
+                    if (oldHandlers == null || oldHandlers.GetLength(0) <= maxLineId || oldHandlers.GetLength(1) <= maxEncoderId)
                     {
-                        s_rtspStreamerProxyCallbackHandlers = new RtspStreamerProxyCallbackHandler[maxLineId + 1, maxEncoderId + 1];
-                        s_sessionsReferenceCount = new int[maxLineId + 1, maxEncoderId + 1];
-                        s_sessionDescriptions = new SessionDescriptionInfo[maxLineId + 1, maxEncoderId + 1];
-                        for (int lineId = 0; lineId <= maxLineId; lineId++)
+                        int lineCount = Math.Max(maxLineId + 1, oldHandlers == null ? 0 : oldHandlers.GetLength(0));
+                        int encoderCount = Math.Max(maxEncoderId + 1, oldHandlers == null ? 0 : oldHandlers.GetLength(1));
+                        s_rtspStreamerProxyCallbackHandlers = new RtspStreamerProxyCallbackHandler[lineCount, encoderCount];
+                        s_sessionsReferenceCount = new int[lineCount, encoderCount];
+                        s_sessionDescriptions = new SessionDescriptionInfo[lineCount, encoderCount];
+                        for (int lineId = 0; lineId < lineCount; lineId++)
                         {
-                            for (int encoderId = 0; encoderId <= maxEncoderId; encoderId++)
+                            for (int encoderId = 0; encoderId < encoderCount; encoderId++)
                             {
-                                s_rtspStreamerProxyCallbackHandlers[lineId, encoderId] = null;
-                                s_sessionsReferenceCount[lineId, encoderId] = 0;
-                                s_sessionDescriptions[lineId, encoderId] = null;
+                                bool existing = oldHandlers != null && lineId < oldHandlers.GetLength(0) && encoderId < oldHandlers.GetLength(1);
+                                s_rtspStreamerProxyCallbackHandlers[lineId, encoderId] = existing ? oldHandlers[lineId, encoderId] : null;
+                                s_sessionsReferenceCount[lineId, encoderId] = existing ? oldCounts[lineId, encoderId] : 0;
+                                s_sessionDescriptions[lineId, encoderId] = existing ? oldDescriptions[lineId, encoderId] : null;
                             }
                         }
                     }
@@ -112,6 +118,8 @@ namespace Britetec.VidosLite.Viewer
             catch (Exception e)
             {
                 Logger.Log(Logger.LogType.Error, "Failed to start rtsp server (port {0}): {1}", m_port, e.Message);
+                m_serverRunning = false;
+                m_running = false;
             }
         }
 
@@ -409,8 +417,9 @@ namespace Britetec.VidosLite.Viewer
                                 // Closing older sessions here is expected to raise OnClosed, which
                                 // removes them from this list and decrements the shared reference
                                 // count.
-                                for (int i = 0; i < firstIndex; i++)
-                                    connectSessions[i].Close();
+                                List<ConnectSession> servedSessions = connectSessions.GetRange(firstIndex, lastIndex - firstIndex + 1);
+                                foreach (ConnectSession olderSession in connectSessions.GetRange(0, firstIndex))
+                                    olderSession.Close();
                                 List<byte[]> data = new List<byte[]>();
                                 // Local time is used only to schedule reports; report contents
                                 // come from the frame capture times.
@@ -421,9 +430,8 @@ namespace Britetec.VidosLite.Viewer
                                     // Random.Next has an exclusive upper bound; MinValue at
                                     // construction makes the first frame trigger one.
                                     m_nextRtcpSenderReportDueTimes[frame.LineId, frame.EncoderId] = notUtcNow + TimeSpan.FromSeconds(m_random.Next(5, 10));
-                                    for (int i = firstIndex; i <= lastIndex; i++)
+                                    foreach (ConnectSession connectSession in servedSessions)
                                     {
-                                        ConnectSession connectSession = connectSessions[i];
                                         // Periodic reports go only to sessions already streaming;
                                         // a waiting session gets its first report just before its
                                         // first key frame below.
@@ -442,9 +450,8 @@ namespace Britetec.VidosLite.Viewer
                                 }
                                 // The same byte arrays are shared by both served sessions, so
                                 // sessions must not modify packet data.
-                                for (int i = firstIndex; i <= lastIndex; i++)
+                                foreach (ConnectSession connectSession in servedSessions)
                                 {
-                                    ConnectSession connectSession = connectSessions[i];
                                     if (connectSession.WaitingForInitialKeyFrame && !connectSession.SuppressRtcpSenderReports && frame.IsKeyFrame)
                                     {
                                         InterleavedRtcpSenderReportPacket interleavedRtcpSenderReportPacket = InterleavedRtcpSenderReportPacket.Create(connectSession.Ssrc, frame.CaptureTime, frame.CaptureTime90kHz, connectSession.RtpPacketCount, connectSession.RtpPacketPayloadByteCount);
@@ -581,7 +588,7 @@ namespace Britetec.VidosLite.Viewer
             numFramesWaitingForTransmission = 0;
             // Each NAL unit is prefixed by a 4-byte length, so 4 bytes or fewer can carry no
             // payload and the frame is ignored.
-            if (length > 4)
+            if (length > 4 && lineId < m_keyFrameRequired.GetLength(0) && encoderId < m_keyFrameRequired.GetLength(1))
             {
                 Frame frame = new Frame(lineId, encoderId, captureTime, captureTime90kHz, isKeyFrame);
                 IntPtr ptr = data;
