@@ -566,8 +566,15 @@ namespace Britetec.VidosLite.Viewer
 				tcpResponse.Serialize(out setupResponse);
 			}
 			else {
-				// On a repeated UDP SETUP m_udpCommunicator must still exist from the first one,
-				// because it is used here without a null check.
+				// A repeated UDP SETUP without a communicator from the first one is refused.
+				if (m_udpCommunicator == null) {
+					Logger.Log(Logger.LogType.Warning, "SETUP request in rtsp session {0} ({1}) requests udp without an udp communicator", Id, m_sessionId);
+
+					SendEmptyResponse(setupRequest.CSeq, RtspErrorCode.NotImplemented);
+
+					return;
+				}
+
 				RtspSetupUdpResponse udpResponse = new RtspSetupUdpResponse(setupRequest.CSeq, m_sessionId, setupRequest.Protocol, setupRequest.ClientRtpPort, setupRequest.ClientRtcpPort, m_udpCommunicator.RtpPort, m_udpCommunicator.RtcpPort);
 				udpResponse.Serialize(out setupResponse);
 			}
