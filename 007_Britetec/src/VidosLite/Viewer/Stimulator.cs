@@ -1143,7 +1143,7 @@ namespace Britetec.VidosLite.Viewer
 		            // True when the current video is on the last line of a round, so every line is
 		            // equally filled. doSkip then ends the ramp once the per-line count hits
 		            // m_maxCoder.
-		            if ((m_numVideos % numVideoOutputs) + 1 == numVideoOutputs)
+		            if (((m_numVideos-1) % numVideoOutputs) + 1 == numVideoOutputs)
 		            {
 		                if (streamsPerCoder == m_maxCoder) doSkip = true;
 		            }
