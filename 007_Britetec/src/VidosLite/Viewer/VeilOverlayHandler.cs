@@ -58,7 +58,7 @@ namespace Britetec.VidosLite.Viewer
                 if (!veilImages.TryGetValue(id, out veilImage))
                     veilImage = null;
                 VeilOverlay veilOverlay = m_veilOverlays[id];
-                if (veilOverlay.VeilImage != null)
+                if (veilOverlay.VeilImage != null && veilOverlay.VeilImage != veilImage)
                 {
                     veilOverlay.VeilImage.Dispose();
                 }
