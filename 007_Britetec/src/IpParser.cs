@@ -157,9 +157,12 @@ namespace Britetec
 
             for (int i = 0; i < longIPString.Length; i++)
             {
+                int part;
+                // A non-numeric part, such as a label of a host name, gives uint.MaxValue too.
+                if (!int.TryParse(longIPString[i], out part))
+                    return uint.MaxValue;
                 ret <<= 8;
-                // int.Parse throws on a non-numeric part.
-                ret += (uint)int.Parse(longIPString[i]);
+                ret += (uint)part;
             }
             return ret;
 
