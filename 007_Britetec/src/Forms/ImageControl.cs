@@ -154,7 +154,7 @@ namespace Britetec.Forms
       {
         // The hit region comes from the last tile, with magenta pixels left out. Size is not
         // changed on this path.
-        Region = BitmapToRegion.Convert((Bitmap)images.RawImageSet, images.ImageRectangle(images.ImageCount - 1), Color.Magenta);
+        Region = BitmapToRegion.Convert((Bitmap)images.RawImageSet, images.ImageRectangle(images.ImageCount == 0 ? 0 : images.ImageCount - 1), Color.Magenta);
       }
       else
       {
