@@ -426,6 +426,8 @@ namespace Britetec
       Rectangle rect = this.ClientRectangle;
       rect.X = left;
       rect.Y = top;
+      if (rect.Width <= 0 || rect.Height <= 0)
+        return;
       using (var brush = new System.Drawing.Drawing2D.LinearGradientBrush(rect, Color.DarkGray, Color.Gray, 45, false))
       {
         graphics.FillRectangle(brush, rect);
@@ -675,6 +677,7 @@ namespace Britetec
           Thread.Sleep(2000); // should be a little more harsh, but this fools most startup errors
           if (InitiateCloseHandler != null)
             InitiateCloseHandler(this, EventArgs.Empty);
+          return;
         }        
       }
 
