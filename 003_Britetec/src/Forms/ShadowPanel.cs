@@ -20,8 +20,7 @@ namespace Britetec.Forms
 			InitializeComponent();					
 			SetStyle(ControlStyles.ResizeRedraw, true);
 
-			// OnPaint draws all five images by these indices with no null check, so each resource
-			// must be present.
+			// OnPaint draws all five images by these indices; a missing resource is left out.
 			shadow = new Image[5];
 			shadow[0] = LoadImage("shadow_top_right.png");
 			shadow[1] = LoadImage("shadow_right.png");
@@ -170,6 +169,7 @@ namespace Britetec.Forms
 
         private void DrawImage(Graphics g, Image i, int x, int y)
         {
+            if (i == null) return;
             g.DrawImage(i, x, y, i.Width, i.Height);
         }
 
@@ -198,6 +198,7 @@ namespace Britetec.Forms
 		}
 		private void StrechImageHorizontally(Graphics g, Image i, int x, int y, int width)
 		{
+			if (i == null) return;
 			ImageAttributes ia = new ImageAttributes();
 			ia.SetWrapMode(WrapMode.Tile);
 
@@ -209,6 +210,7 @@ namespace Britetec.Forms
 
 		private void StrechImageVertically(Graphics g, Image i, int x, int y, int height)
 		{
+			if (i == null) return;
 			ImageAttributes ia = new ImageAttributes();
 			ia.SetWrapMode(WrapMode.Tile);
 
