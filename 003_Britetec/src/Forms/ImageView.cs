@@ -159,8 +159,9 @@ namespace Britetec.Forms
             string resourceName = imageList.Items[e.Index].ToString();
             Image componentImage = Appearance.GetImage(resourceName);
             // The extra pixels give one pixel above and one below the icon, matching the 1 pixel
-            // offset used in DrawItem.
-            e.ItemHeight = componentImage.Height + 2; // +1 pixel for DrawBackGround Rectangle
+            // offset used in DrawItem. Without an icon the default height stays.
+            if (componentImage != null)
+                e.ItemHeight = componentImage.Height + 2; // +1 pixel for DrawBackGround Rectangle
         }
     }
 }
