@@ -116,10 +116,10 @@ namespace Britetec.VidosLite.Viewer
         /// <returns>The interleaved packet</returns>
         public static InterleavedRtpPacket CreateWithoutHeaderExtension(RtpPacket rtpPacket)
         {
-            // The 16 bytes removed are assumed to be the last 16 bytes of what GetHeaderLen
+            // The bytes removed are the whole extension, the last part of what GetHeaderLen
             // reports, which is where the extension sits after the CSRC list.
             var hasHeaderExtension = rtpPacket.HasOnvifHeaderExtension();
-            int removeBytes = hasHeaderExtension ? 16 : 0;
+            int removeBytes = hasHeaderExtension ? rtpPacket.GetHeaderLen() - 12 - rtpPacket.GetCsrcLen() : 0;
             // The payload count uses the full original header length, so it is the same whether or
             // not the extension is stripped.
             var packet = new InterleavedRtpPacket(4 + rtpPacket.Data.Length - removeBytes, (uint)(rtpPacket.Data.Length - rtpPacket.GetHeaderLen()));
@@ -128,7 +128,7 @@ namespace Britetec.VidosLite.Viewer
                 return null;
             }
 
-            // Copying GetHeaderLen() - 16 bytes drops exactly the trailing 16-byte extension and
+            // Copying GetHeaderLen() - removeBytes bytes drops exactly the trailing extension and
             // keeps the fixed header and the CSRCs.
             Array.Copy(rtpPacket.Data, 0, packet.Data, 4, rtpPacket.GetHeaderLen() - removeBytes);
 
@@ -139,7 +139,7 @@ namespace Britetec.VidosLite.Viewer
                 packet.Data[4] &= 0xEF;     // clear the X bit because hdr is removed
             }
 
-            // The payload is shifted forward 16 bytes to close the gap left by the dropped
+            // The payload is shifted forward removeBytes bytes to close the gap left by the dropped
             // extension.
             Array.Copy(rtpPacket.Data, rtpPacket.GetHeaderLen(), packet.Data, 4 + rtpPacket.GetHeaderLen() - removeBytes, rtpPacket.Data.Length - rtpPacket.GetHeaderLen());
 
