@@ -207,9 +207,9 @@ namespace Britetec
 
       // Reads from this assembly regardless of ResourceAssembly. If the icon resource is missing
       // the stream is null and the Icon constructor throws.
-      System.Reflection.Assembly cCallingAssembly = System.Reflection.Assembly.GetExecutingAssembly();
+      System.Reflection.Assembly executingAssembly = System.Reflection.Assembly.GetExecutingAssembly();
       // try to get it from the assembly 
-      System.IO.Stream cStream = cCallingAssembly.GetManifestResourceStream("Britetec.VidosLite.Viewer.Appearance.Icons.Alarm.ico");
+      System.IO.Stream cStream = executingAssembly.GetManifestResourceStream("Britetec.VidosLite.Viewer.Appearance.Icons.Alarm.ico");
 
       Icon iAlarm = new Icon(cStream);
 

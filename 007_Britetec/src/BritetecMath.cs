@@ -503,10 +503,10 @@ namespace Britetec
       // pass clears above; the same row operations on the identity turn it into the inverse.
       for (int i = 0; i < numRows; i++)
       {
-        double MdiagIErrorPreventer = A[i, i];
+        double pivot = A[i, i];
         // A pivot under 1e-10 is repaired by adding every lower row into row i, not by swapping
         // rows; if the sum still has a tiny pivot the matrix is reported singular.
-        if (Math.Abs(MdiagIErrorPreventer) < 1.0E-10)
+        if (Math.Abs(pivot) < 1.0E-10)
         {
           for (int j = i + 1; j < numRows; j++)
           {
@@ -517,8 +517,8 @@ namespace Britetec
             }
           }
 
-          MdiagIErrorPreventer = A[i, i];
-          if (Math.Abs(MdiagIErrorPreventer) < 1.0E-10)
+          pivot = A[i, i];
+          if (Math.Abs(pivot) < 1.0E-10)
           {
             System.Diagnostics.Trace.WriteLine("Cannot invert matrix");
             return false;
@@ -527,8 +527,8 @@ namespace Britetec
 
         for (int j = 0; j < numRows; j++)
         {
-          A[i, j] = A[i, j] / MdiagIErrorPreventer;
-          inverseMatrix[i, j] = inverseMatrix[i, j] / MdiagIErrorPreventer;
+          A[i, j] = A[i, j] / pivot;
+          inverseMatrix[i, j] = inverseMatrix[i, j] / pivot;
         }
 
         for (int j = i + 1; j < numRows; j++)

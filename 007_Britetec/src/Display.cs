@@ -695,7 +695,7 @@ namespace Britetec
         m_initializingControl = null;
       }
 
-      m_initializingControl = (Control)Controls[targetIndex];
+      m_initializingControl = Controls[targetIndex];
 
       // Set up the control that we are switching to - m_initializingControl
       m_initializingControl.Size = this.Size;

@@ -26,8 +26,8 @@ namespace Britetec
                 return strippedPath;
             }
 
-            char[] delimination = {'\\'};
-            string[] result = path.Split(delimination);
+            char[] separator = {'\\'};
+            string[] result = path.Split(separator);
 
             // A path with no backslash cannot be shortened by this pattern.
             if (result == null || result.Length < 2)

@@ -32,13 +32,13 @@ namespace Britetec
                 rurl = rurl.Substring(at + 1);
             }
             //remove http, https
-            int chowder = rurl.IndexOf(":");
-            int col = rurl.IndexOf("/");
+            int colon = rurl.IndexOf(":");
+            int slash = rurl.IndexOf("/");
             // A scheme is only taken off when the first ":" is directly followed by "/"; the three
             // characters skipped stand for "://".
-            if (chowder > -1 && col > -1 && chowder + 1 == col)
+            if (colon > -1 && slash > -1 && colon + 1 == slash)
             {
-                rurl = rurl.Substring(chowder + 3);
+                rurl = rurl.Substring(colon + 3);
             }
 
             return rurl;
@@ -65,16 +65,16 @@ namespace Britetec
                 rurl = rurl.Substring(at + 1);
             }
             //remove http, https
-            int chowder = rurl.IndexOf(":");
-            int col = rurl.IndexOf("/");
-            if (chowder > -1 && col > -1 && chowder + 1 == col)
+            int colon = rurl.IndexOf(":");
+            int slash = rurl.IndexOf("/");
+            if (colon > -1 && slash > -1 && colon + 1 == slash)
             {
-                rurl = rurl.Substring(chowder + 3);
+                rurl = rurl.Substring(colon + 3);
             }
 
             //remove the port and everything behind (last ":")
-            chowder = rurl.LastIndexOf(":");
-            if (chowder > -1) rurl = rurl.Substring(0, chowder);
+            colon = rurl.LastIndexOf(":");
+            if (colon > -1) rurl = rurl.Substring(0, colon);
 
             return rurl;
         }

@@ -644,21 +644,21 @@ namespace Britetec
 										if (bestMode.X == nativeX && bestMode.Y == nativeY)
 										{
 											result = ChangeDisplaySettingsEx(dev.DisplayDevice.DeviceName, ref bestDevMode, IntPtr.Zero, VideoResolutionChanger.CDS_UPDATERegistry, IntPtr.Zero);
-											Logger.Log(result == 0 ? Logger.LogType.Info : Logger.LogType.Error, "Changing resolution to {0}, result {1} (mode {2})", DeviceModeToString(bestDevMode), ((DisplayChangeResultCode)result).ToString(), automaticVideoResolutionMode.ToString());
+											Logger.Log(result == (int)DisplayChangeResultCode.DISP_CHANGE_SUCCESSFUL ? Logger.LogType.Info : Logger.LogType.Error, "Changing resolution to {0}, result {1} (mode {2})", DeviceModeToString(bestDevMode), ((DisplayChangeResultCode)result).ToString(), automaticVideoResolutionMode.ToString());
 										}
 										else
 										{
 											bestDevMode.dmFields |= (int)DEVMODEFlags.DM_DISPLAYFIXEDOUTPUT;
 											bestDevMode.dmDisplayFixedOutput = 1;
 											result = ChangeDisplaySettingsEx(dev.DisplayDevice.DeviceName, ref bestDevMode, IntPtr.Zero, VideoResolutionChanger.CDS_UPDATERegistry, IntPtr.Zero);
-											Logger.Log(result == 0 ? Logger.LogType.Info : Logger.LogType.Error, "Changing resolution to {0}, result {1} (mode {2}), with stretching", DeviceModeToString(bestDevMode), ((DisplayChangeResultCode)result).ToString(), automaticVideoResolutionMode.ToString());
-											if (result != 0)
+											Logger.Log(result == (int)DisplayChangeResultCode.DISP_CHANGE_SUCCESSFUL ? Logger.LogType.Info : Logger.LogType.Error, "Changing resolution to {0}, result {1} (mode {2}), with stretching", DeviceModeToString(bestDevMode), ((DisplayChangeResultCode)result).ToString(), automaticVideoResolutionMode.ToString());
+											if (result != (int)DisplayChangeResultCode.DISP_CHANGE_SUCCESSFUL)
 											{
 												// try without DM_DISPLAYFIXEDOUTPUT
 												bestDevMode.dmFields = flagsBackup;
 												bestDevMode.dmDisplayFixedOutput = 0;
 												result = ChangeDisplaySettingsEx(dev.DisplayDevice.DeviceName, ref bestDevMode, IntPtr.Zero, VideoResolutionChanger.CDS_UPDATERegistry, IntPtr.Zero);
-												Logger.Log(result == 0 ? Logger.LogType.Info : Logger.LogType.Error, "Changing resolution to {0}, result {1} (mode {2}), without stretch flag", DeviceModeToString(bestDevMode), ((DisplayChangeResultCode)result).ToString(), automaticVideoResolutionMode.ToString());
+												Logger.Log(result == (int)DisplayChangeResultCode.DISP_CHANGE_SUCCESSFUL ? Logger.LogType.Info : Logger.LogType.Error, "Changing resolution to {0}, result {1} (mode {2}), without stretch flag", DeviceModeToString(bestDevMode), ((DisplayChangeResultCode)result).ToString(), automaticVideoResolutionMode.ToString());
 											}
 										}
 										// Success is set once a change was attempted, even when
@@ -739,7 +739,7 @@ namespace Britetec
 														(modeDevMode.dmDisplayFrequency != preferredDevMode.dmDisplayFrequency))
 													{
 														int result = ChangeDisplaySettingsEx(device.DisplayDevice.DeviceName, ref modeDevMode, IntPtr.Zero, VideoResolutionChanger.CDS_UPDATERegistry, IntPtr.Zero);
-														Logger.Log(result == 0 ? Logger.LogType.Info : Logger.LogType.Error, "Changing resolution to {0}, result {1}", DeviceModeToString(modeDevMode), ((DisplayChangeResultCode)result).ToString());
+														Logger.Log(result == (int)DisplayChangeResultCode.DISP_CHANGE_SUCCESSFUL ? Logger.LogType.Info : Logger.LogType.Error, "Changing resolution to {0}, result {1}", DeviceModeToString(modeDevMode), ((DisplayChangeResultCode)result).ToString());
 														// As in SetBest, success means the change was
 														// attempted, not that it succeeded.
 														success = true;

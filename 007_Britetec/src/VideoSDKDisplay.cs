@@ -224,7 +224,7 @@ namespace Britetec
       {
         if (m_source.VideoDataStream != null)
         {
-          if ((int)m_source.Pull != 0)
+          if (m_source.Pull != SourceInfo.PullTypeEnum.None)
           {
             try
             {
@@ -526,15 +526,15 @@ namespace Britetec
               // 1920x1080 gives 9, above 1280x720 gives 6, above 331776 gives 4, otherwise 3. For
               // example 1920x1080 equals the 1080p bound exactly and gets 6, not 9.
               if (t > 5026560)
-                VideoMemoryLoad = 12;
+                VideoMemoryLoad = (int)VideoMemoryCostIndicator.UHD;
               else if (t > 1920 * 1080)
-                VideoMemoryLoad = 9;
+                VideoMemoryLoad = (int)VideoMemoryCostIndicator.SubUHD;
               else if (t > 1280 * 720)
-                VideoMemoryLoad = 6;
+                VideoMemoryLoad = (int)VideoMemoryCostIndicator.FHD;
               else if (t > 331776)
-                VideoMemoryLoad = 4;
+                VideoMemoryLoad = (int)VideoMemoryCostIndicator.HD;
               else
-                VideoMemoryLoad = 3;
+                VideoMemoryLoad = (int)VideoMemoryCostIndicator.SubHD;
               Logger.Log(Logger.LogType.Info, "Video resolution changed to {0}x{1} for {2}_{3}", m_width, m_height, m_source.HostWithPort, m_source.EncoderLine);
             }
             catch
@@ -984,7 +984,7 @@ namespace Britetec
             {
               // Bit 128 is tested as the text-overlay flag here. The licence text is written again
               // if the text was cleared or the overlay bit was switched off.
-              if (m_cameo.TextOverlay.Text == null || m_cameo.TextOverlay.Text == "" || (((int)m_cameo.OverlayMode & 128) != 128))
+              if (m_cameo.TextOverlay.Text == null || m_cameo.TextOverlay.Text == "" || ((m_cameo.OverlayMode & OverlayModeEnum.OVERL_TEXT) != OverlayModeEnum.OVERL_TEXT))
               {
                 m_cameo.OverlayMode = m_cameo.OverlayMode | OverlayModeEnum.OVERL_TEXT; //license is not valid
                 m_cameo.TextOverlay.Text = "License is missing!";
@@ -1026,7 +1026,7 @@ namespace Britetec
               if (m_authenticationStatus == AuthenticityEnum.AUTH_NOT_VERIFIED &&
                 !SecurityExceptions.IsSet(SecurityExceptionEnum.IgnoreMissingVideoAuthenticity))
               {
-                if (((int)m_cameo.OverlayMode & 128) == 0)
+                if ((m_cameo.OverlayMode & OverlayModeEnum.OVERL_TEXT) == 0)
                 {
                   m_cameo.OverlayMode = m_cameo.OverlayMode | OverlayModeEnum.OVERL_TEXT; //video authenticity not verified
                   m_cameo.TextOverlay.Text = "Authenticity not verified!";
@@ -1034,7 +1034,7 @@ namespace Britetec
               }
               else
               {
-                if (((int)m_cameo.OverlayMode & 128) != 0)
+                if ((m_cameo.OverlayMode & OverlayModeEnum.OVERL_TEXT) != 0)
                 {
                   m_cameo.OverlayMode = m_cameo.OverlayMode & (~OverlayModeEnum.OVERL_TEXT);
                   m_cameo.TextOverlay.Text = "";

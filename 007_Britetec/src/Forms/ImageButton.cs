@@ -68,7 +68,7 @@ namespace Britetec.Forms
         images.RawImageSet = (Image)image.Clone();
         ImageCount = tileCount;
 
-        Graphics pen = Graphics.FromImage(images.RawImageSet);
+        Graphics graphics = Graphics.FromImage(images.RawImageSet);
         int x = (Width - icon.Width) / 2;
         int y = (Height - icon.Height) / 2;
 
@@ -84,7 +84,7 @@ namespace Britetec.Forms
           {
             y_offs = 0;
           }
-          pen.DrawImage(icon, x + y_offs, y + y_offs);
+          graphics.DrawImage(icon, x + y_offs, y + y_offs);
           x += Width;
         }
       }
@@ -291,7 +291,7 @@ namespace Britetec.Forms
         }
         else
         {
-          mouseOver = Region.IsVisible((float)e.X, (float)e.Y);
+          mouseOver = Region.IsVisible(e.X, e.Y);
         }
 
         if (mouseOver != oldMouseOver)

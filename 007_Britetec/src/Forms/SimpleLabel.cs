@@ -83,17 +83,17 @@ namespace Britetec.Forms
       // Nothing is drawn at 180 px or narrower, unless Offset is 0.
       if (m_text != null && (Width > 180 || m_offset == 0))
       {
-        int m_vx = Width - m_offset;
+        int textWidth = Width - m_offset;
 
         // The shortened text is cached and recomputed only when the width or text changes.
         if (m_prevWidth != Width || m_painttext == null || m_prevText != m_text)
         {
           m_prevText = m_text;
           m_prevWidth = Width;
-          m_painttext = HelpFunctions.StripString(m_text, m_vx, Font, e.Graphics);
+          m_painttext = HelpFunctions.StripString(m_text, textWidth, Font, e.Graphics);
 
         }
-        e.Graphics.DrawString(m_painttext, Font, new SolidBrush(ForeColor), new RectangleF(6f, 4f, m_vx, Font.Height + 1));
+        e.Graphics.DrawString(m_painttext, Font, new SolidBrush(ForeColor), new RectangleF(6f, 4f, textWidth, Font.Height + 1));
       }
     }
 

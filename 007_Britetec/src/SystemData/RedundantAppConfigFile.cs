@@ -77,24 +77,23 @@ namespace Britetec.SystemData
                 m_passPhrase = passPhrase;
 
                 string fileContent = "";
-                // The return value is the decrypted XML even though the variable is named
-                // encryptedFileContent; fileContent receives the raw Base64 text.
-                string encryptedFileContent = ReadCrypt(fileName, ref fileContent, false);
-                if (!IsValidFileContent(encryptedFileContent))
+                // ReadCrypt returns the decrypted XML; fileContent receives the raw Base64 text.
+                string decryptedContent = ReadCrypt(fileName, ref fileContent, false);
+                if (!IsValidFileContent(decryptedContent))
                 {
                     
                     // 1a. we couldn't find a valid config file so check the directory for old backup versions and fix it
                     if (!RestoreFileContent(directoryName, fileNameWithoutDirectory))
                     {
                         // 1b. Let's look for an old config file to migrate
-                        TryRestoreFromLegacyFileContent(fileName, ref fileContent, ref encryptedFileContent);
+                        TryRestoreFromLegacyFileContent(fileName, ref fileContent, ref decryptedContent);
                     }
 
                     // As the config file content could have changes in some cases, we have to fetch it again
-                    encryptedFileContent = ReadCrypt(fileName, ref fileContent, false);
+                    decryptedContent = ReadCrypt(fileName, ref fileContent, false);
 
                     // in the worst case we create a new empty file
-                    if (!IsValidFileContent(encryptedFileContent))
+                    if (!IsValidFileContent(decryptedContent))
                     {							  
                         Britetec.Util.Logger.Log(Britetec.Util.Logger.LogType.Warning, "Configuration is still not valid");
                         if (!CreateEmptyFile(fileName))
@@ -104,14 +103,14 @@ namespace Britetec.SystemData
                         }
 
                         // fetch the new config again
-                        encryptedFileContent = ReadCrypt(fileName, ref fileContent, false);
+                        decryptedContent = ReadCrypt(fileName, ref fileContent, false);
                     }
                 }
 
                 // Set only after loading succeeds; Flush and BackupContent use this path.
                 m_fileName = fileName;
 
-                if (!SetContent(encryptedFileContent))
+                if (!SetContent(decryptedContent))
                     return false;
 
                 // The timer is only set up here and is started by RequestFlush. Calling Init a

@@ -71,12 +71,12 @@ namespace Britetec.VidosLite
 				if (isEmbeddedDevice)
 				{
 					if ( variantID != (uint)VariantID.VIDEOJET_DECODER_8000_5i3 )
-						SetInt32("automaticDisplayResolutionChange", 4, true);
+						SetInt32("automaticDisplayResolutionChange", (int)AutomaticVideoResolutionMode.BestAt1080p60, true);
 					else
-						SetInt32("automaticDisplayResolutionChange", 1, true);
+						SetInt32("automaticDisplayResolutionChange", (int)AutomaticVideoResolutionMode.BestAt60Hz, true);
 				}
 				else
-					SetInt32("automaticDisplayResolutionChange", 0, true);
+					SetInt32("automaticDisplayResolutionChange", (int)AutomaticVideoResolutionMode.Off, true);
 			}
 			val = GetInt32("RcpPort", -1);
 			if (val == -1)

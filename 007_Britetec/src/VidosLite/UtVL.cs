@@ -105,7 +105,7 @@ public class UtVL
             process = null;
 
             // 3010 seems to be returned from Microsoft patches if additional actions are required. Just ignore it
-            if (expectedExitCode != int.MinValue && exitCode != expectedExitCode && exitCode != 3010)
+            if (expectedExitCode != int.MinValue && exitCode != expectedExitCode && exitCode != (int)EXIT_CODE.ERROR_SUCCESS_REBOOT_REQUIRED)
             {
                 Logger.Log(Logger.LogType.Error, "Failed to execute command, unexpected exit code {0}", exitCode);
                 return false;
@@ -171,7 +171,7 @@ public class UtVL
             process = null;
 
             // 3010 seems to be returned from Microsoft patches if additional actions are required. Just ignore it
-            if (expectedExitCode != int.MinValue && exitCode != expectedExitCode && exitCode != 3010)
+            if (expectedExitCode != int.MinValue && exitCode != expectedExitCode && exitCode != (int)EXIT_CODE.ERROR_SUCCESS_REBOOT_REQUIRED)
             {
                 Logger.Log(Logger.LogType.Error, "Failed to execute command, unexpected exit code {0}", exitCode);
                 return false;
@@ -263,16 +263,16 @@ public class UtVL
         if (iLastDot > 0 && iLastDot < (VersionInfo.FileVersion.Length - 1))
         {
             string buildNumber = VersionInfo.FileVersion.Substring(iLastDot + 1);
-            bool bIsCorrectCHARfORMAT = true;
+            bool allDigits = true;
             for (int i = 0; i < buildNumber.Length; i++)
             {
                 if (!Char.IsDigit(buildNumber[i]))
                 {
-                    bIsCorrectCHARfORMAT = false;
+                    allDigits = false;
                     break;
                 }
             }
-            if (bIsCorrectCHARfORMAT)
+            if (allDigits)
                 uiBuildNumber = Convert.ToUInt32(buildNumber) % 10000;
             else
             {

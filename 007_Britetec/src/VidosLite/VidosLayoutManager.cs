@@ -13,11 +13,11 @@ namespace Britetec.VidosLite {
       public const int MaxTiles = 32;
 
       /// <summary>
-      /// portrait is true for width &gt;= height; each layout is also written to the config under
+      /// landscape is true for width &gt;= height; each layout is also written to the config under
       /// its layout code.
       /// </summary>
       public static bool CreateLayouts(LayoutManager layoutManager, Size size, int cameoAspectRatioType) {
-        bool portrait = size.Width >= size.Height;
+        bool landscape = size.Width >= size.Height;
         int aspectWidth;
         int aspectHeight;
         VideoResolutionChanger.GetAspect(size.Width, size.Height, out aspectWidth, out aspectHeight);
@@ -55,7 +55,7 @@ namespace Britetec.VidosLite {
 				// rectangles with a quadratic tile layout
         for (int n = 1; (n * n) <= MaxTiles; n++) {
           int height;
-          if (portrait)
+          if (landscape)
             height = (n * size.Width * cameoHeight) / (size.Height * cameoWidth);
           else
             height = (n * size.Height * cameoWidth) / (size.Width * cameoHeight);
@@ -71,7 +71,7 @@ namespace Britetec.VidosLite {
           float layoutHeight = 1.0F / height;
           int countX = 0;
           int countY = 0;
-          if (portrait) {
+          if (landscape) {
             countX = height;
             countY = n;
             for (int y = 0; y < countY; y++) {
@@ -98,7 +98,7 @@ namespace Britetec.VidosLite {
         // rectangles with thumbs: one huge tile, the rest thumbs around it
         for (int n = 3; (2 * n) <= MaxTiles && ((2 * n - 1) <= MaxThumbs); n++) {
           int height;
-          if (portrait)
+          if (landscape)
             height = (n * size.Width * cameoHeight) / (size.Height * cameoWidth);
           else
             height = (n * size.Height * cameoWidth) / (size.Width * cameoHeight);
@@ -117,7 +117,7 @@ namespace Britetec.VidosLite {
 					int rows = 0;
 					int hugeSlotsX = 0;
 					int hugeSlotsY = 0;
-          if (portrait) {
+          if (landscape) {
 						columns = height;
 						rows = n;
 						hugeSlotsX = height - (n - 1);
