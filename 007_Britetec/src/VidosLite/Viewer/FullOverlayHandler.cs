@@ -186,12 +186,12 @@ namespace Britetec.VidosLite.Viewer
                 {
                     if (coderActiveFlags[coderId])
                     {
-                        DateTime utcStartTime = DateTime.MinValue;
+                        DateTime localImageTime = DateTime.MinValue;
                         // The shown time is UTC plus the encoder's local offset in seconds. A
                         // coder without a timestamp keeps MinValue, which leaves out the metadata
                         // output further down.
                         if (imageTimeStampsUtc.ContainsKey(coderId))
-                            utcStartTime = imageTimeStampsUtc[coderId] + TimeSpan.FromSeconds(imageLocalTimeOffsetsS[coderId]);
+                            localImageTime = imageTimeStampsUtc[coderId] + TimeSpan.FromSeconds(imageLocalTimeOffsetsS[coderId]);
 
                         Bitmap sourceImage = null;
                         if (!images.TryGetValue(coderId, out sourceImage))
@@ -235,7 +235,7 @@ namespace Britetec.VidosLite.Viewer
                                     if (detections != null)
                                     {
                                         sourceImages[coderId] = null;
-                                        timeStamps[coderId] = utcStartTime;
+                                        timeStamps[coderId] = localImageTime;
 
                                         Rectangle sourceImageRectangle, destinationImageRectangle;
                                         SortedDictionary<BoundingBoxTypeEnum, Dictionary<UInt64, Rectangle>> destinationBoundingBoxes;
@@ -250,7 +250,7 @@ namespace Britetec.VidosLite.Viewer
                                 {
                                     // There is an actual image
                                     sourceImages[coderId] = sourceImage;
-                                    timeStamps[coderId] = utcStartTime;
+                                    timeStamps[coderId] = localImageTime;
 
                                     // Set camera name
                                     StringBuilder sb = new StringBuilder();
@@ -334,7 +334,7 @@ namespace Britetec.VidosLite.Viewer
                                                     // Zoom factor
                                                     float absoluteZoomSpeed = System.Math.Abs(playbackSpeed);
                                                     if (absoluteZoomSpeed > 1000.0F) absoluteZoomSpeed = 1000.0F;
-                                                    float zoomFactor = 1.0F + (float)absoluteZoomSpeed * (float)deltaTimeS / 100.0F;
+                                                    float zoomFactor = 1.0F + absoluteZoomSpeed * deltaTimeS / 100.0F;
 
                                                     // Update markup aspect ratio
                                                     if (playbackSpeed > 0)
@@ -837,7 +837,7 @@ namespace Britetec.VidosLite.Viewer
                                 }
 
                                 // Output for coder format
-                                if (utcStartTime != DateTime.MinValue)
+                                if (localImageTime != DateTime.MinValue)
                                 {
                                     ResultsPresentationModeEnum resultsPresentationMode = ResultsPresentationModeEnum.OverviewWithOverlay;
                                     if (sourceImage != null)
@@ -882,7 +882,7 @@ namespace Britetec.VidosLite.Viewer
                                                                 bool resultPresentationModeIsFinal =
                                                                     resultsPresentationMode == ResultsPresentationModeEnum.OriginalZoom || sourceImage == null;
 
-                                                                FrameMetaData frameMetaData = new FrameMetaData(encoder, utcStartTime, detectionResult, boundingBoxType, rectangle,
+                                                                FrameMetaData frameMetaData = new FrameMetaData(encoder, localImageTime, detectionResult, boundingBoxType, rectangle,
                                                                     resultPresentationModeIsRelevant, resultPresentationModeIsFinal);
                                                                 if (allFrameMetaData == null)
                                                                     allFrameMetaData = new List<FrameMetaData>();
@@ -939,7 +939,7 @@ namespace Britetec.VidosLite.Viewer
                 {
                     foreach (var detection in detections)
                     {
-                        bool isSpecialFlavor = false;
+                        bool isClassified = false;
 
                         {
                             Dictionary<UInt64, RectangleF> markupTruePositives = null;
@@ -949,16 +949,16 @@ namespace Britetec.VidosLite.Viewer
                                 {
                                     if (FullyEnclosesOtherBoundingBox(markupTruePositive, detection.BoundingBox))
                                     {
-                                        Dictionary<UInt64, RectangleF> newlyFormattedDetections = null;
-                                        if (!boundingBoxes.TryGetValue(BoundingBoxTypeEnum.DetectionTruePositive, out newlyFormattedDetections))
+                                        Dictionary<UInt64, RectangleF> truePositiveDetections = null;
+                                        if (!boundingBoxes.TryGetValue(BoundingBoxTypeEnum.DetectionTruePositive, out truePositiveDetections))
                                         {
-                                            newlyFormattedDetections = new Dictionary<UInt64, RectangleF>();
-                                            boundingBoxes[BoundingBoxTypeEnum.DetectionTruePositive] = newlyFormattedDetections;
+                                            truePositiveDetections = new Dictionary<UInt64, RectangleF>();
+                                            boundingBoxes[BoundingBoxTypeEnum.DetectionTruePositive] = truePositiveDetections;
                                         }
 
-                                        newlyFormattedDetections[detection.Id] = detection.BoundingBox;
+                                        truePositiveDetections[detection.Id] = detection.BoundingBox;
 
-                                        isSpecialFlavor = true;
+                                        isClassified = true;
 
                                         break;
                                     }
@@ -966,7 +966,7 @@ namespace Britetec.VidosLite.Viewer
                             }
                         }    
 
-                        if (!isSpecialFlavor)
+                        if (!isClassified)
                         {
                             Dictionary<UInt64, RectangleF> markupFalsePositives = null;
                             if (boundingBoxes.TryGetValue(BoundingBoxTypeEnum.MarkupFalsePositive, out markupFalsePositives))
@@ -975,16 +975,16 @@ namespace Britetec.VidosLite.Viewer
                                 {
                                     if (FullyEnclosesOtherBoundingBox(markupFalsePositive, detection.BoundingBox))
                                     {
-                                        Dictionary<UInt64, RectangleF> newlyFormattedDetections = null;
-                                        if (!boundingBoxes.TryGetValue(BoundingBoxTypeEnum.DetectionFalsePositive, out newlyFormattedDetections))
+                                        Dictionary<UInt64, RectangleF> falsePositiveDetections = null;
+                                        if (!boundingBoxes.TryGetValue(BoundingBoxTypeEnum.DetectionFalsePositive, out falsePositiveDetections))
                                         {
-                                            newlyFormattedDetections = new Dictionary<UInt64, RectangleF>();
-                                            boundingBoxes[BoundingBoxTypeEnum.DetectionFalsePositive] = newlyFormattedDetections;
+                                            falsePositiveDetections = new Dictionary<UInt64, RectangleF>();
+                                            boundingBoxes[BoundingBoxTypeEnum.DetectionFalsePositive] = falsePositiveDetections;
                                         }
 
-                                        newlyFormattedDetections[detection.Id] = detection.BoundingBox;
+                                        falsePositiveDetections[detection.Id] = detection.BoundingBox;
 
-                                        isSpecialFlavor = true;
+                                        isClassified = true;
 
                                         break;
                                     }
@@ -992,7 +992,7 @@ namespace Britetec.VidosLite.Viewer
                             }
                         }
 
-                        if (!isSpecialFlavor)
+                        if (!isClassified)
                         {
                             Dictionary<UInt64, RectangleF> detections2 = null;
                             if (!boundingBoxes.TryGetValue(BoundingBoxTypeEnum.Detection, out detections2))

@@ -171,27 +171,27 @@ namespace Britetec.VidosLite.Viewer
 					if(IsEmbeddedDevice)
 						IPMatrixConfigHandler.SynchronizeConfig(IPMatrixConfigSectionType.DecoderGroup);
 				
-					int editWidthModePosition = -1;
+					int videoSdkFrameRateLimitHz = -1;
 					uint variantID = Convert.ToUInt32(Registry.GetValue("HKEY_LOCAL_MACHINE\\Software\\Wow6432Node\\Bosch\\MonitorWall", "VariantID", 0));
 					if (variantID != 0)
 					{
-						int maxImageWidth = 0;
+						int maxScreenSide = 0;
 						foreach (Screen screen in Screen.AllScreens)
 						{
-							if (maxImageWidth < screen.Bounds.Width)
-								maxImageWidth = screen.Bounds.Width;
-							if (maxImageWidth < screen.Bounds.Height)
-								maxImageWidth = screen.Bounds.Height;
+							if (maxScreenSide < screen.Bounds.Width)
+								maxScreenSide = screen.Bounds.Width;
+							if (maxScreenSide < screen.Bounds.Height)
+								maxScreenSide = screen.Bounds.Height;
 						}
 
-						// Edit-width position when a screen side exceeds 2048 pixels: 15 with
+						// Video SDK frame-rate limit (fps) when a screen side exceeds 2048 pixels: 15 with
 						// several screens, 30 with one.
-						if (maxImageWidth > 2048)
+						if (maxScreenSide > 2048)
 						{
 							if (Screen.AllScreens.Length > 1)
-								editWidthModePosition = 15;
+								videoSdkFrameRateLimitHz = 15;
 							else
-								editWidthModePosition = 30;
+								videoSdkFrameRateLimitHz = 30;
 						}
 					}
 				
@@ -216,7 +216,7 @@ namespace Britetec.VidosLite.Viewer
 							args[0] = "testControlFile=" + testControlFile;
 						}
 					}
-					s_stimulator = new Stimulator(args, editWidthModePosition);
+					s_stimulator = new Stimulator(args, videoSdkFrameRateLimitHz);
 					s_stimulator.Start();
 
 					List<SalvoTypeEnum> salvoTypes = new List<SalvoTypeEnum>();
@@ -448,7 +448,7 @@ namespace Britetec.VidosLite.Viewer
 					Config.SetInt32("reboots", Math.Max(Config.GetInt32("reboots", 0) - 1, 0), false);
 				// The one-shot reconnect request is cleared, so it applies to a single start only.
 				Config.SetInt32("ReconnectLastDevicesOnce", 0, false);
-				bool dumpFileCreation = (Config.GetInt32("DebugMode", 0) & 2) != 0 && File.Exists(Directory.GetCurrentDirectory()+"\\procdump64.exe");
+				bool dumpFileCreation = (Config.GetInt32("DebugMode", 0) & (int)DebugModeType.DumpFiles) != 0 && File.Exists(Directory.GetCurrentDirectory()+"\\procdump64.exe");
 				if(restart && dumpFileCreation)
 					Logger.Log(Logger.LogType.Information, "Application will be restarted in dump mode");
 				// Config and Logger are closed before the new instance is launched. The new
@@ -630,14 +630,14 @@ namespace Britetec.VidosLite.Viewer
 								passIndex = lowerLine.IndexOf("fail");
 							if (passIndex > 0)
 							{
-								int maxTarget = lowerLine.IndexOf(" ");
-								if (maxTarget < 0)
-									maxTarget = 3;
-								string key = string.Format("{0}_{1}", row, lowerLine.Substring(0, maxTarget));
+								int spaceIndex = lowerLine.IndexOf(" ");
+								if (spaceIndex < 0)
+									spaceIndex = 3;
+								string key = string.Format("{0}_{1}", row, lowerLine.Substring(0, spaceIndex));
 								row++;
-								string countedText = line.Substring(passIndex + 4).Trim();
+								string temperatureText = line.Substring(passIndex + 4).Trim();
 								int sensorTemperature;
-								if (int.TryParse(countedText, out sensorTemperature))
+								if (int.TryParse(temperatureText, out sensorTemperature))
 								{
 									if (sensorTemperature > 0 && sensorTemperature < 100)
 									{
@@ -1056,16 +1056,16 @@ namespace Britetec.VidosLite.Viewer
 					ObjectQuery objectQuery = new ObjectQuery(query);
 					using (var searcher = new ManagementObjectSearcher(objectQuery))
 					{
-						foreach (ManagementObject account in searcher.Get())
+						foreach (ManagementObject adapter in searcher.Get())
 						{
-							if (account["AdapterType"] != null)
+							if (adapter["AdapterType"] != null)
 							{
-								string adapterDescription = account["AdapterType"].ToString();
+								string adapterDescription = adapter["AdapterType"].ToString();
 								if (adapterDescription.IndexOf("Ethernet") >= 0)
 								{
-									if (account["NetConnectionID"] != null)
+									if (adapter["NetConnectionID"] != null)
 									{
-										s_networkInterfaceName = account["NetConnectionID"].ToString();
+										s_networkInterfaceName = adapter["NetConnectionID"].ToString();
 										break;
 									}
 								}
@@ -1443,22 +1443,22 @@ namespace Britetec.VidosLite.Viewer
 				}
 			}
 			Process[] rcppAppStarterProcesses = Process.GetProcessesByName("RcppAppStarter");
-			foreach (Process eshellProcess in rcppAppStarterProcesses)
+			foreach (Process process in rcppAppStarterProcesses)
 			{
 				try
 				{
-					eshellProcess.Kill();
+					process.Kill();
 				}
 				catch
 				{
 				}
 			}
 			Process[] rcppAppWatchdogProcesses = Process.GetProcessesByName("RcppAppWatchdog");
-			foreach (Process eshellProcess in rcppAppWatchdogProcesses)
+			foreach (Process process in rcppAppWatchdogProcesses)
 			{
 				try
 				{
-					eshellProcess.Kill();
+					process.Kill();
 				}
 				catch
 				{
@@ -2648,7 +2648,7 @@ namespace Britetec.VidosLite.Viewer
 			}
 			else
 			{
-				bool inStatus = false;
+				bool inProgress = false;
 				foreach(string stdOutputLine in stdOutputLines)
 				{
 					if (stdOutputLine.IndexOf("Conversion Status:") >= 0)
@@ -2666,13 +2666,13 @@ namespace Britetec.VidosLite.Viewer
 								return 0;
 							else if (partVal == "Encryption in Progress" || partVal == "Decryption in Progress")
 							{
-								inStatus = true;
+								inProgress = true;
 								break;
 							}
 						}
 					}
 				}
-				if(inStatus)
+				if(inProgress)
 				{
 					foreach (string stdOutputLine in stdOutputLines)
 					{

@@ -439,16 +439,16 @@ namespace Britetec.VidosLite.Viewer
                         // The type is the file name part before the first underscore. For example,
                         // ...\TestLayout_1_2x2_0.xml gives TestLayout. Names without an underscore
                         // after the last path separator are skipped.
-                        int type0 = fileName.LastIndexOf(Path.DirectorySeparatorChar) + 1;
-                        int type1 = fileName.IndexOf("_", type0) - 1;
-                        if (type0 > 0 && type1 > type0)
+                        int typeStart = fileName.LastIndexOf(Path.DirectorySeparatorChar) + 1;
+                        int typeEnd = fileName.IndexOf("_", typeStart) - 1;
+                        if (typeStart > 0 && typeEnd > typeStart)
                         {
                             reader = new StreamReader(fileName);
                             xml = reader.ReadToEnd();
                             reader.Close();
-                            string type = fileName.Substring(type0, type1-type0+1);
+                            string type = fileName.Substring(typeStart, typeEnd-typeStart+1);
                             // Removed from the serialized text only to shorten the log line.
-                            string legacyDrop = @"<?xmlversion=""1.0""encoding=""utf - 16""?><TestLayoutxmlns:xsd=""http://www.w3.org/2001/XMLSchema""xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">";
+                            string xmlHeader = @"<?xmlversion=""1.0""encoding=""utf - 16""?><TestLayoutxmlns:xsd=""http://www.w3.org/2001/XMLSchema""xmlns:xsi=""http://www.w3.org/2001/XMLSchema-instance"">";
                             switch (type)
                             {
                                 case "TestSource":
@@ -456,7 +456,7 @@ namespace Britetec.VidosLite.Viewer
                                     if (testSource != null)
                                     {
                                         m_testSources[testSource.Id] = testSource;
-                                        if (m_logWriter != null) m_logWriter.WriteLine("Found test source " + testSource.Serialize().Replace(legacyDrop, "").Replace("\t", "").Replace("\r", "").Replace("\n", "").Replace(" ",""));
+                                        if (m_logWriter != null) m_logWriter.WriteLine("Found test source " + testSource.Serialize().Replace(xmlHeader, "").Replace("\t", "").Replace("\r", "").Replace("\n", "").Replace(" ",""));
                                     }
                                     else
                                     {
@@ -468,7 +468,7 @@ namespace Britetec.VidosLite.Viewer
                                     if (testSourceSalvo != null)
                                     {
                                         m_testSourceSalvos[testSourceSalvo.Id] = testSourceSalvo;
-                                        if (m_logWriter != null) m_logWriter.WriteLine("Found test source salvo " + testSourceSalvo.Serialize().Replace(legacyDrop, "").Replace("\t", "").Replace("\r", "").Replace("\n", "").Replace(" ", ""));
+                                        if (m_logWriter != null) m_logWriter.WriteLine("Found test source salvo " + testSourceSalvo.Serialize().Replace(xmlHeader, "").Replace("\t", "").Replace("\r", "").Replace("\n", "").Replace(" ", ""));
                                     }
                                     else
                                     {
@@ -480,7 +480,7 @@ namespace Britetec.VidosLite.Viewer
                                     if (testLayout != null)
                                     {
                                         m_testLayouts[testLayout.Id] = testLayout;
-                                        if (m_logWriter != null) m_logWriter.WriteLine("Found test layout " + testLayout.Serialize().Replace(legacyDrop, "").Replace("\t", "").Replace("\r", "").Replace("\n", "").Replace(" ", ""));
+                                        if (m_logWriter != null) m_logWriter.WriteLine("Found test layout " + testLayout.Serialize().Replace(xmlHeader, "").Replace("\t", "").Replace("\r", "").Replace("\n", "").Replace(" ", ""));
                                     }
                                     else
                                     {
@@ -492,7 +492,7 @@ namespace Britetec.VidosLite.Viewer
                                     if (testTile != null)
                                     {
                                         m_testTiles[testTile.Id] = testTile;
-                                        if (m_logWriter != null) m_logWriter.WriteLine("Found test tile " + testTile.Serialize().Replace(legacyDrop, "").Replace("\t", "").Replace("\r", "").Replace("\n", "").Replace(" ", ""));
+                                        if (m_logWriter != null) m_logWriter.WriteLine("Found test tile " + testTile.Serialize().Replace(xmlHeader, "").Replace("\t", "").Replace("\r", "").Replace("\n", "").Replace(" ", ""));
                                     }
                                     else
                                     {
@@ -504,7 +504,7 @@ namespace Britetec.VidosLite.Viewer
                                     if (testPatternSingleTile != null)
                                     {
                                         m_testPatternsSingleTile[testPatternSingleTile.Id] = testPatternSingleTile;
-                                        if (m_logWriter != null) m_logWriter.WriteLine("Found test pattern single tile " + testPatternSingleTile.Serialize().Replace(legacyDrop, "").Replace("\t", "").Replace("\r", "").Replace("\n", "").Replace(" ", ""));
+                                        if (m_logWriter != null) m_logWriter.WriteLine("Found test pattern single tile " + testPatternSingleTile.Serialize().Replace(xmlHeader, "").Replace("\t", "").Replace("\r", "").Replace("\n", "").Replace(" ", ""));
                                     }
                                     else
                                     {
@@ -516,7 +516,7 @@ namespace Britetec.VidosLite.Viewer
                                     if (testPatternMultipleTiles != null)
                                     {
                                         m_testPatternsMultipleTiles[testPatternMultipleTiles.Id] = testPatternMultipleTiles;
-                                        if (m_logWriter != null) m_logWriter.WriteLine("Found test pattern multiple tiles " + testPatternMultipleTiles.Serialize().Replace(legacyDrop, "").Replace("\t", "").Replace("\r", "").Replace("\n", "").Replace(" ",""));
+                                        if (m_logWriter != null) m_logWriter.WriteLine("Found test pattern multiple tiles " + testPatternMultipleTiles.Serialize().Replace(xmlHeader, "").Replace("\t", "").Replace("\r", "").Replace("\n", "").Replace(" ",""));
                                     }
                                     else
                                     {
@@ -528,7 +528,7 @@ namespace Britetec.VidosLite.Viewer
                                     if (testPatternRandom != null)
                                     {
                                         m_testPatternsRandom[testPatternRandom.Id] = testPatternRandom;
-                                        if (m_logWriter != null) m_logWriter.WriteLine("Found random test pattern " + testPatternRandom.Serialize().Replace(legacyDrop, "").Replace("\t", "").Replace("\r", "").Replace("\n", "").Replace(" ",""));
+                                        if (m_logWriter != null) m_logWriter.WriteLine("Found random test pattern " + testPatternRandom.Serialize().Replace(xmlHeader, "").Replace("\t", "").Replace("\r", "").Replace("\n", "").Replace(" ",""));
                                     }
                                     else
                                     {
@@ -540,7 +540,7 @@ namespace Britetec.VidosLite.Viewer
                                     if (testPatternWellDefined != null)
                                     {
                                         m_testPatternsWellDefined[testPatternWellDefined.Id] = testPatternWellDefined;
-                                        if (m_logWriter != null) m_logWriter.WriteLine("Found well defined test pattern " + testPatternWellDefined.Serialize().Replace(legacyDrop, "").Replace("\t", "").Replace("\r", "").Replace("\n", "").Replace(" ",""));
+                                        if (m_logWriter != null) m_logWriter.WriteLine("Found well defined test pattern " + testPatternWellDefined.Serialize().Replace(xmlHeader, "").Replace("\t", "").Replace("\r", "").Replace("\n", "").Replace(" ",""));
                                     }
                                     else
                                     {
@@ -1284,7 +1284,7 @@ namespace Britetec.VidosLite.Viewer
 				                // Fallback when no n x n layout exists: take the first layout with
 				                // at least ceil(m_numVideos / lines) cameos. For example, 5 videos
 				                // on 2 lines need 3 cameos.
-				                if (displayLayout.CameoCount >= (int)(m_numVideos-1)/numVideoOutputs + 1)
+				                if (displayLayout.CameoCount >= (m_numVideos-1)/numVideoOutputs + 1)
 				                {
 					                displayConfiguration.Layout = displayLayout;
 					                m_monitorWall.VideoOutputs[lineIndex+1].SetDisplayConfiguration(displayConfiguration);
@@ -1803,10 +1803,10 @@ namespace Britetec.VidosLite.Viewer
 
         private void ReadStatistics()
         {
-            ulong count1 = ReadStatistic("core.decoder.video.numDecoderInstances");
-            ulong count2 = ReadStatistic("core.decoder.numHardwareDecodersH264");
-            ulong count3 = ReadStatistic("core.decoder.numHardwareDecodersH265");
-            m_isHardwareDecoder = count2 + count3 > 0;
+            ulong numDecoderInstances = ReadStatistic("core.decoder.video.numDecoderInstances");
+            ulong numHardwareDecodersH264 = ReadStatistic("core.decoder.numHardwareDecodersH264");
+            ulong numHardwareDecodersH265 = ReadStatistic("core.decoder.numHardwareDecodersH265");
+            m_isHardwareDecoder = numHardwareDecodersH264 + numHardwareDecodersH265 > 0;
             ulong nbReceivedFrames = ReadStatistic("global.mediastream.video.nbReceivedFrames");
             ulong nbRenderJobs = ReadStatistic("global.mediastream.video.nbRenderJobs");
             ulong nbAbortedRenderJobs = ReadStatistic("global.mediastream.video.nbAbortedRenderJobs");
@@ -1817,7 +1817,7 @@ namespace Britetec.VidosLite.Viewer
 	        {
 	            DateTime myDateTime = DateTime.Now;
 	            string timeStamp = String.Format("{0}.{1:D3}\t", myDateTime.ToString("yyyy-MM-dd HH:mm:ss"), myDateTime.Millisecond);
-	            m_logWriter.WriteLine(timeStamp + String.Format("|{0}|NumDec {1}|NumHwDecH264 {2}|NumHwDecH265 {3}|RecFrames {4}|RenderJobs {5}|AbortedRenderJobs {6}|FrameRate {7}fps|Overload {8}", m_elapsedS, count1, count2, count3, nbReceivedFrames, nbRenderJobs, nbAbortedRenderJobs, (int)(measuredFrameRate+0.5), isInOverload) + (isInOverload ? String.Format("|({0})", reason) : ""));
+	            m_logWriter.WriteLine(timeStamp + String.Format("|{0}|NumDec {1}|NumHwDecH264 {2}|NumHwDecH265 {3}|RecFrames {4}|RenderJobs {5}|AbortedRenderJobs {6}|FrameRate {7}fps|Overload {8}", m_elapsedS, numDecoderInstances, numHardwareDecodersH264, numHardwareDecodersH265, nbReceivedFrames, nbRenderJobs, nbAbortedRenderJobs, (int)(measuredFrameRate+0.5), isInOverload) + (isInOverload ? String.Format("|({0})", reason) : ""));
 	            m_logWriter.Flush();
 	        }
         }
