@@ -202,8 +202,7 @@ namespace Britetec.VidosLite.Viewer
                 {
                     // The locker sees every message first; while locked it swallows them, so the
                     // input sequence only gets what the locker does not claim.
-                    bool b = m_kbdLock.SendEvent(cmdMessage);
-                    if (!b) m_inputSequence.SendEvent(cmdMessage);
+                    if (!m_kbdLock.SendEvent(cmdMessage)) m_inputSequence.SendEvent(cmdMessage);
                 }
             }
         }

@@ -379,7 +379,7 @@ namespace Britetec.VidosLite.Viewer
                         {
                             uint ipAddress = Config.GetUInt32("ipAddress", 0);
                             // go through all channels in the response
-                            bool first = false;
+                            bool pastMaster = false;
                             bool found = false;
                             // Each entry is 14 bytes: a 4-byte address, a 2-byte length and two
                             // 4-byte values. The first entry is the master and is skipped. Only
@@ -395,7 +395,7 @@ namespace Britetec.VidosLite.Viewer
                                 // camera
                                 ris.readULong();
 
-                                if (first)
+                                if (pastMaster)
                                 {
                                     if (ipAddress == ipAddressOther)
                                     {
@@ -403,7 +403,7 @@ namespace Britetec.VidosLite.Viewer
                                         break;
                                     }
                                 }
-                                first = true;
+                                pastMaster = true;
                             }
                             if (!found)
                             {
@@ -447,7 +447,7 @@ namespace Britetec.VidosLite.Viewer
                                 DateTime current = DateTime.Now;
                                 DateTime reference = new DateTime(2000, 1, 1, 0, 0, 0, 0);
                                 if (current > reference)
-                                    currentTimeS = (uint)((double)((current - reference).TotalSeconds) + 0.001);
+                                    currentTimeS = (uint)((current - reference).TotalSeconds + 0.001);
 
                                 int numLicensedChannels = Config.GetInt32("decoderGroupLicensedChannels", 0);
 

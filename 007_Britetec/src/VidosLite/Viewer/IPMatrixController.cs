@@ -150,15 +150,15 @@ namespace Britetec.VidosLite.Viewer
                 // Monitor keys are separated by single spaces and read as hex, so a key of "01A"
                 // becomes monitor 26. Doubled spaces give empty keys, and those fail the config
                 // lookup.
-                string[] mis = monitorIndices.Split(new char[]{' '});
-                for (int i=0;i<mis.Length;i++)
+                string[] monitorKeys = monitorIndices.Split(new char[]{' '});
+                for (int i=0;i<monitorKeys.Length;i++)
                 {
-                    string monitorConfig = Config.GetString("monitor" + mis[i], "");
+                    string monitorConfig = Config.GetString("monitor" + monitorKeys[i], "");
                     if (monitorConfig != String.Empty)
                     {
                         // SortedList.Add throws on a duplicate index, so a key listed twice (for
                         // example "1" and "001") aborts loading.
-                        m_monitors.Add(Convert.ToInt32(mis[i], 16), monitorConfig);
+                        m_monitors.Add(Convert.ToInt32(monitorKeys[i], 16), monitorConfig);
                         ConnectInfo ci = new ConnectInfo(monitorConfig);
                         // Several monitors can share one decoder. Each decoder address is stored
                         // once, and all-zero addresses are left out.

@@ -170,7 +170,7 @@ namespace Britetec.VidosLite.Viewer
             else
             {
                 byte asciiCode;
-                int index = -1;
+                int digit = -1;
 
                 switch (kbMsg.MessageId)
                 {
@@ -198,11 +198,11 @@ namespace Britetec.VidosLite.Viewer
                                         // PTZ action 100 takes 5 values: pan, tilt, zoom, iris,
                                         // focus.
                                         IPMatrixController.Message PTZcmd = new IPMatrixController.Message(100, 5);
-                                        PTZcmd.AddData((int)0);
-                                        PTZcmd.AddData((int)0);
-                                        PTZcmd.AddData((int)0);
-                                        PTZcmd.AddData((int)0);
-                                        PTZcmd.AddData((int)0);                                  
+                                        PTZcmd.AddData(0);
+                                        PTZcmd.AddData(0);
+                                        PTZcmd.AddData(0);
+                                        PTZcmd.AddData(0);
+                                        PTZcmd.AddData(0);                                  
                                         m_ipMatrixController.OnPTZIF(PTZcmd);
                                     }
                                 }
@@ -265,7 +265,7 @@ namespace Britetec.VidosLite.Viewer
                                         m_kbdState.DisplayStatus_FavoriteAction();
                                         // Waits for a number; Tab adds it and DispatchMessage
                                         // sends action 16 to OnFavoriteAction.
-                                        m_currentMessage = new IPMatrixController.Message((uint)16, 1);
+                                        m_currentMessage = new IPMatrixController.Message(16, 1);
                                         break;
                                     }
                                 }
@@ -284,7 +284,7 @@ namespace Britetec.VidosLite.Viewer
 
                                         case IntuiKeyboardState.IntuiState.ExtendedFunctionsMenu:
                                         m_kbdState.DisplayStatus_FavoriteAction();
-                                        m_currentMessage = new IPMatrixController.Message((uint)15, 1);
+                                        m_currentMessage = new IPMatrixController.Message(15, 1);
                                         break;
                                     }
                                 }
@@ -330,7 +330,7 @@ namespace Britetec.VidosLite.Viewer
                                         break;
 
                                         case IntuiKeyboardState.IntuiState.ExtendedFunctionsMenu:
-                                        m_currentMessage = new IPMatrixController.Message((uint)28, 1);
+                                        m_currentMessage = new IPMatrixController.Message(28, 1);
                                         m_kbdState.DisplayStatus_ConnectSalvo();
                                         break;                                        
                                     }
@@ -387,9 +387,9 @@ namespace Britetec.VidosLite.Viewer
                                 if (m_integerCounter.Count < 4)
                                 {
                                     // 48 is the ASCII code of '0', so 0x35 gives the digit 5.
-                                    index = asciiCode - 48;
-                                    m_integerCounter.AddDigit(index);
-                                    m_kbdState.AddStatusDigit(index);
+                                    digit = asciiCode - 48;
+                                    m_integerCounter.AddDigit(digit);
+                                    m_kbdState.AddStatusDigit(digit);
                                 }
                             }
                             else if (asciiCode == 0x26)      // Tab
@@ -409,7 +409,7 @@ namespace Britetec.VidosLite.Viewer
                                         // number. DispatchMessage then passes m_currentMessage,
                                         // which at that point is the message itself.
                                         if (m_currentMessage.ActionId == 32)
-                                            m_currentMessage = new IPMatrixController.Message((uint)29, 1);
+                                            m_currentMessage = new IPMatrixController.Message(29, 1);
                                         else
                                             m_currentMessage = null;
                                     }
@@ -426,7 +426,7 @@ namespace Britetec.VidosLite.Viewer
                                     }
                                     else
                                     {
-                                        m_currentMessage = new IPMatrixController.Message((uint)68, 1);
+                                        m_currentMessage = new IPMatrixController.Message(68, 1);
                                         m_currentMessage.AddData(m_integerCounter.Int);
                                         m_ipMatrixController.OnConnectCameraToMonitor(m_currentMessage);
                                         m_currentMessage = null;
@@ -455,22 +455,22 @@ namespace Britetec.VidosLite.Viewer
                             else if (asciiCode == 0x28)
                             {
                                 IPMatrixController.Message PTZcmd = new IPMatrixController.Message(100, 5);
-                                PTZcmd.AddData((int)0);
-                                PTZcmd.AddData((int)0);
-                                PTZcmd.AddData((int)0);
-                                PTZcmd.AddData((int)0);
+                                PTZcmd.AddData(0);
+                                PTZcmd.AddData(0);
+                                PTZcmd.AddData(0);
+                                PTZcmd.AddData(0);
                                 // Focus is the fifth value; 0x28 sends +8000 and 0x29 sends -8000.
-                                PTZcmd.AddData((int)c_focusSpeed);
+                                PTZcmd.AddData(c_focusSpeed);
                                 m_ipMatrixController.OnPTZIF(PTZcmd);
                             }
                             else if (asciiCode == 0x29)
                             {
                                 IPMatrixController.Message PTZcmd = new IPMatrixController.Message(100,5);
-                                PTZcmd.AddData((int)0);
-                                PTZcmd.AddData((int)0);
-                                PTZcmd.AddData((int)0);
-                                PTZcmd.AddData((int)0);
-                                PTZcmd.AddData((int)-c_focusSpeed);
+                                PTZcmd.AddData(0);
+                                PTZcmd.AddData(0);
+                                PTZcmd.AddData(0);
+                                PTZcmd.AddData(0);
+                                PTZcmd.AddData(-c_focusSpeed);
                                 m_ipMatrixController.OnPTZIF(PTZcmd);
                             }
                             else if (asciiCode == 0x23)
@@ -478,12 +478,12 @@ namespace Britetec.VidosLite.Viewer
                                 // Iris open
                                 Console.Write("Iris open ");
                                 IPMatrixController.Message PTZcmd = new IPMatrixController.Message(100, 5);                             
-                                PTZcmd.AddData((int)0);
-                                PTZcmd.AddData((int)0);
-                                PTZcmd.AddData((int)0);
+                                PTZcmd.AddData(0);
+                                PTZcmd.AddData(0);
+                                PTZcmd.AddData(0);
                                 // Iris is the fourth value.
                                 PTZcmd.AddData(c_irisSpeed);
-                                PTZcmd.AddData((int)0);
+                                PTZcmd.AddData(0);
                                 m_ipMatrixController.OnPTZIF(PTZcmd);
                             }
                             else if (asciiCode == 0x24)
@@ -491,11 +491,11 @@ namespace Britetec.VidosLite.Viewer
                                 // Iris close
                                 Console.Write("Iris close ");
                                 IPMatrixController.Message PTZcmd = new IPMatrixController.Message(100,5);                            
-                                PTZcmd.AddData((int)0);
-                                PTZcmd.AddData((int)0);
-                                PTZcmd.AddData((int)0);
-                                PTZcmd.AddData((int)-c_irisSpeed);
-                                PTZcmd.AddData((int)0);
+                                PTZcmd.AddData(0);
+                                PTZcmd.AddData(0);
+                                PTZcmd.AddData(0);
+                                PTZcmd.AddData(-c_irisSpeed);
+                                PTZcmd.AddData(0);
                                 m_ipMatrixController.OnPTZIF(PTZcmd);
                             }
 
@@ -515,11 +515,11 @@ namespace Britetec.VidosLite.Viewer
                             int zoomValue = IntuiKeyboardDriver.JstCalcValue(kbMsg.GetDataByte(2));                            
 
                             IPMatrixController.Message PTZcmd = new IPMatrixController.Message(100,5);
-                            PTZcmd.AddData((int)(panValue * c_panTiltFactor));
-                            PTZcmd.AddData((int)(tiltValue * c_panTiltFactor));
-                            PTZcmd.AddData((int)(zoomValue * c_zoomFactor));
-                            PTZcmd.AddData((int)0);
-                            PTZcmd.AddData((int)0);                       
+                            PTZcmd.AddData(panValue * c_panTiltFactor);
+                            PTZcmd.AddData(tiltValue * c_panTiltFactor);
+                            PTZcmd.AddData(zoomValue * c_zoomFactor);
+                            PTZcmd.AddData(0);
+                            PTZcmd.AddData(0);                       
                              
                             m_ipMatrixController.OnPTZIF(PTZcmd);
                         }

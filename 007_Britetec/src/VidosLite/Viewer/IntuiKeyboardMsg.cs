@@ -216,7 +216,7 @@ namespace Britetec.VidosLite.Viewer
 		{
 			get
 			{
-				return offset-3;
+				return offset - HeaderOffset;
 			}
 		}
         
@@ -348,7 +348,7 @@ namespace Britetec.VidosLite.Viewer
 		public override string ToString()
 		{
 			StringBuilder sb = new StringBuilder();						
-			MsgType msgType = (MsgType)buffer[3];			
+			MsgType msgType = (MsgType)buffer[HeaderOffset];			
 			
 			switch (msgType)
 			{
@@ -478,7 +478,7 @@ namespace Britetec.VidosLite.Viewer
 
             // The length byte excludes the first three bytes, so the whole frame is length + 3
             // bytes and its CRC sits at the last of them.
-            length += 3;
+            length += HeaderOffset;
             if (length > rawKbData.Length)
             {
                 Console.WriteLine("Keyboard message has invalid length field ! Buffer: {0}", ToString(rawKbData, 30));

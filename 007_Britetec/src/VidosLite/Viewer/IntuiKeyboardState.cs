@@ -249,12 +249,12 @@ namespace Britetec.VidosLite.Viewer
         protected void DrawLeftboundString(byte x, byte y, string line1, string line2 = null)
         {
             if (line1 != null && line1 != string.Empty) DrawString(x, y, line1);
-            if (line2 != null && line2 != string.Empty) DrawString(x, (byte)(y + 10), line2);
+            if (line2 != null && line2 != string.Empty) DrawString(x, (byte)(y + characterHeight), line2);
         }
 
         protected void DrawRightboundString(int gridLine, string line1, string line2 = null)
         {
-            DrawRightboundString((byte)127, (byte)(6 + gridLine * gridHeight), line1, line2);
+            DrawRightboundString(127, (byte)(6 + gridLine * gridHeight), line1, line2);
         }
 
         protected void DrawRightboundString(byte x, byte y, string line1, string line2 = null)
@@ -270,7 +270,7 @@ namespace Britetec.VidosLite.Viewer
             if (line2 != null && line2 != string.Empty)
             {
                 byte x1 = (byte)System.Math.Max(0, x - line2.Length * characterWidth);
-                DrawString(x1, (byte)(y + 10), line2);
+                DrawString(x1, (byte)(y + characterHeight), line2);
             }
         }
 
@@ -287,7 +287,7 @@ namespace Britetec.VidosLite.Viewer
             if (line2 != null && line2 != string.Empty)
             {
                 byte x1 = (byte)System.Math.Max(0, (127 / 2) - line2.Length * characterWidth / 2);
-                DrawString(x1, (byte)(y + 10), line2);
+                DrawString(x1, (byte)(y + characterHeight), line2);
             }
         }
 

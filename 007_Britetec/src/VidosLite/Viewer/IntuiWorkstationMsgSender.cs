@@ -103,7 +103,7 @@ namespace Britetec.VidosLite.Viewer
             var localTimeoutMilliSecs = m_responseTimeoutMilliSecs;
             // Up to 4 tries; each timeout adds the base timeout again, so with 500 ms the waits
             // are 500, 1000, 1500 and 2000 ms. A failed write retries at once without waiting.
-            for (var tryy = 1; tryy <= c_maxTries; tryy++)
+            for (var attempt = 1; attempt <= c_maxTries; attempt++)
             {
                 if (!WriteSerialData(keyboardMsg))
                 {
@@ -117,8 +117,8 @@ namespace Britetec.VidosLite.Viewer
                 if (ResponseEvent.WaitOne(localTimeoutMilliSecs, false))
                     break;
 
-                var error = string.Format("{0}msec response timeout for workstation keyboard, msg[{1}], try({2})", localTimeoutMilliSecs, keyboardMsg, tryy);
-                if (tryy == c_maxTries)
+                var error = string.Format("{0}msec response timeout for workstation keyboard, msg[{1}], try({2})", localTimeoutMilliSecs, keyboardMsg, attempt);
+                if (attempt == c_maxTries)
                 {
                     Console.WriteLine("Error: " + error);
                     break;

@@ -253,14 +253,14 @@ namespace Britetec.VidosLite.Viewer
                     // Takes the last parenthesised part of the caption as the port; for example,
                     // "USB Serial Port (COM12)" gives indices 16 and 22, a length of 5, and the
                     // port "COM12".
-                    int indx1 = caption.LastIndexOf('(');
-                    int indx2 = caption.LastIndexOf(')');
-                    int length = indx2 - indx1 - 1;
+                    int openParen = caption.LastIndexOf('(');
+                    int closeParen = caption.LastIndexOf(')');
+                    int length = closeParen - openParen - 1;
                     // Requires more than three characters between the parentheses, so a short name
                     // such as "COM" alone is rejected and the port stays empty.
-                    if (length > 3 && indx1 > -1)
+                    if (length > 3 && openParen > -1)
                     {
-                        port = caption.Substring(indx1+1,length);
+                        port = caption.Substring(openParen+1,length);
                     }
 
                     if (id.Contains(s_intuiKeyboard.HwId))

@@ -50,8 +50,8 @@ namespace Britetec.VidosLite.Viewer
         {
             // The total frame length is the length byte at index 1 plus 3. For example, a length
             // byte of 4 means a 7-byte frame. Until a full frame has arrived, this returns null.
-            int remaining = buffer[1] + 3;
-            if (inBufferUsed < remaining)
+            int frameLength = buffer[1] + 3;
+            if (inBufferUsed < frameLength)
             {
                 return null;
             }
@@ -69,15 +69,15 @@ namespace Britetec.VidosLite.Viewer
                 inBufferUsed = 0;
                 return null;
             }
-            if (inBufferUsed == remaining)
+            if (inBufferUsed == frameLength)
             {
                 inBufferUsed = 0; // we've consumed all the data.
             }
             else
             {
-                inBufferUsed -= remaining;
+                inBufferUsed -= frameLength;
                 // Moves the leftover bytes to the front so the next frame starts at index 0.
-                Array.Copy(buffer, remaining, buffer, 0, inBufferUsed);
+                Array.Copy(buffer, frameLength, buffer, 0, inBufferUsed);
             }
 
             return ivcMsg;

@@ -29,7 +29,7 @@ namespace Britetec.VidosLite.Viewer
                 {
                     char decoderSelect = tokens[tokenIdx][0];
                     // Converts the digit character to its number, so '2' gives 2.
-                    m_decoderIndex = (int)decoderSelect - 0x30;
+                    m_decoderIndex = decoderSelect - '0';
                     uint decoderAddress = Config.GetUInt32(string.Format("decoderIp{0}", decoderSelect), 0u);
                     localUrl = "https://user";
                     string passwd = Config.GetString("users/user", "");
