@@ -8,8 +8,7 @@ namespace Britetec.VidosLite.Viewer
         static public ulong GetNextId()
         {
             // Post-increment with no lock, so two threads calling at once can get the same id.
-            ulong id = s_idCount++;
-            return id;
+            return s_idCount++;
         }
 
         static private ulong s_idCount = 0;

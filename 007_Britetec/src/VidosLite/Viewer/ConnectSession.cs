@@ -396,10 +396,9 @@ namespace Britetec.VidosLite.Viewer
 							this.m_communicator.SendResponse(response);
 							break;
 						}
-						bool sessionCreated = false;
-						object mutex = this.m_mutex;
+						bool sessionCreationAttempted = false;
 						RtspSession rtspSession;
-						lock (mutex)
+						lock (this.m_mutex)
 						{
 							// Once the session has closed or failed to be created, no further
 							// request is handled. The break only leaves the message loop, and the
@@ -410,7 +409,7 @@ namespace Britetec.VidosLite.Viewer
 							}
 							if (this.m_rtspSession == null)
 							{
-								sessionCreated = true;
+								sessionCreationAttempted = true;
 								IPEndPoint clientIpEndPoint = this.m_client.Client.RemoteEndPoint as IPEndPoint;
 								if (clientIpEndPoint == null)
 								{
@@ -437,8 +436,7 @@ namespace Britetec.VidosLite.Viewer
 											string[] keyValuePair = component.Split(new char[] { '=' });
 											if (keyValuePair.Length == 2)
 											{
-												string text = keyValuePair[0].ToLower();
-												switch (text)
+												switch (keyValuePair[0].ToLower())
 												{
 												case "line":
 												{
@@ -523,7 +521,7 @@ namespace Britetec.VidosLite.Viewer
 						}
 						// OnInitialized is raised outside the lock, and only for the request that
 						// tried to create the session, whether it succeeded or not.
-						if (sessionCreated && this.OnInitialized != null)
+						if (sessionCreationAttempted && this.OnInitialized != null)
 						{
 							Logger.Log(Logger.LogType.Info, "Rtsp session initialization finished in connect session {0}", new object[] { this.Id });
 							this.OnInitialized(rtspSession != null, this);
@@ -577,13 +575,13 @@ namespace Britetec.VidosLite.Viewer
 					Logger.Log(Logger.LogType.Info, "Closing tcp sender {0} in connect session {1}", new object[] { this.m_communicator.Id, this.Id });
 					this.m_communicator.Close();
 				}
-				catch (Exception e2)
+				catch (Exception ex)
 				{
 					Logger.Log(Logger.LogType.Warning, "Issue when closing tcp sender {0} in connect session {1}: {2}", new object[]
 					{
 						this.m_communicator.Id,
 						this.Id,
-						e2.Message
+						ex.Message
 					});
 				}
 				this.m_communicator = null;
@@ -595,12 +593,12 @@ namespace Britetec.VidosLite.Viewer
 					Logger.Log(Logger.LogType.Info, "Closing tcp client in connect session {0}", new object[] { this.Id });
 					this.m_client.Close();
 				}
-				catch (Exception e3)
+				catch (Exception ex)
 				{
 					Logger.Log(Logger.LogType.Warning, "Issue when closing tcp client in connect session {0}: {1}", new object[]
 					{
 						this.Id,
-						e3.Message
+						ex.Message
 					});
 				}
 				this.m_client = null;
@@ -619,8 +617,7 @@ namespace Britetec.VidosLite.Viewer
 			{
 				return;
 			}
-			object mutex = this.m_mutex;
-			lock (mutex)
+			lock (this.m_mutex)
 			{
 				if (this.Streaming && this.m_communicator != null)
 				{
@@ -652,8 +649,7 @@ namespace Britetec.VidosLite.Viewer
 			{
 				return false;
 			}
-			object mutex = this.m_mutex;
-			lock (mutex)
+			lock (this.m_mutex)
 			{
 				if (this.Streaming && this.m_communicator != null)
 				{
@@ -687,16 +683,16 @@ namespace Britetec.VidosLite.Viewer
 							}
 							else
 							{
-								foreach (byte[] packet2 in packets)
+								foreach (byte[] packet in packets)
 								{
-									if (packet2.Length > 4)
+									if (packet.Length > 4)
 									{
 										// Each packet starts with a four-byte interleaved prefix,
 										// which is stripped for the datagram channel. A 1404-byte
 										// packet goes out as 1400 bytes, and packets of four bytes
 										// or fewer are skipped.
-										byte[] udpPacket = new byte[packet2.Length - 4];
-										Array.Copy(packet2, 4, udpPacket, 0, udpPacket.Length);
+										byte[] udpPacket = new byte[packet.Length - 4];
+										Array.Copy(packet, 4, udpPacket, 0, udpPacket.Length);
 										if (!this.m_rtspSession.SendRtpPacket(udpPacket))
 										{
 											sendSuccessful = false;
@@ -719,9 +715,9 @@ namespace Britetec.VidosLite.Viewer
 						}
 						// After sending, the SSRC field is set back to uint.MaxValue, so no packet
 						// keeps this session's value once the call returns.
-						foreach (byte[] packet3 in packets)
+						foreach (byte[] packet in packets)
 						{
-							InterleavedRtpPacket.SetSsrc(uint.MaxValue, packet3);
+							InterleavedRtpPacket.SetSsrc(uint.MaxValue, packet);
 						}
 						if (!sendSuccessful)
 						{
@@ -743,8 +739,7 @@ namespace Britetec.VidosLite.Viewer
 			{
 				return;
 			}
-			object mutex = this.m_mutex;
-			lock (mutex)
+			lock (this.m_mutex)
 			{
 				if (this.m_rtspSession != null)
 				{
@@ -770,8 +765,7 @@ namespace Britetec.VidosLite.Viewer
 				session.Id,
 				this.Id
 			});
-			object mutex = this.m_mutex;
-			lock (mutex)
+			lock (this.m_mutex)
 			{
 				this.m_rtspSessionClosed = true;
 				if (this.m_rtspSession != null)

@@ -212,12 +212,12 @@ namespace Britetec.VidosLite.Viewer
                 var result = wmiObj.GetInstances();
                 var enumerator = result.GetEnumerator();
                 enumerator.MoveNext();
-                ManagementObject tmp = (ManagementObject)enumerator.Current;
-                if (tmp != null)
+                ManagementObject tpm = (ManagementObject)enumerator.Current;
+                if (tpm != null)
                 {
                     Object[] args = { false };
-                    uint v = (uint)tmp.InvokeMethod("IsActivated", args);
-                    if (v == 0)  // ret_val
+                    uint returnValue = (uint)tpm.InvokeMethod("IsActivated", args);
+                    if (returnValue == 0)  // ret_val
                         m_tpmAvailable = true;
                 }
             }

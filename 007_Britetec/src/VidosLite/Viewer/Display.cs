@@ -247,15 +247,15 @@ namespace Britetec.VidosLite.Viewer
         /// </summary>
         public static string GetMonitorWallIP()
         {
-            string ip = string.Empty;
+            string hostName = string.Empty;
             try
             {
-                ip = System.Net.Dns.GetHostName();
-                System.Net.IPHostEntry ipe = System.Net.Dns.GetHostEntry(ip);
-                System.Net.IPAddress[] IpA = ipe.AddressList;
-                for (int i = 0; i < IpA.Length; i++)
+                hostName = System.Net.Dns.GetHostName();
+                System.Net.IPHostEntry ipe = System.Net.Dns.GetHostEntry(hostName);
+                System.Net.IPAddress[] addresses = ipe.AddressList;
+                for (int i = 0; i < addresses.Length; i++)
                     if (ipe.AddressList[i].AddressFamily.ToString() == "InterNetwork")
-                        return IpA[i].ToString();
+                        return addresses[i].ToString();
             }
             catch (Exception ex)
             {

@@ -199,20 +199,20 @@ namespace Britetec.VidosLite.Viewer
                             // whose label measures 120 px at 16 px and 90 px at 12 px gets the 12
                             // px font with padding 3. If no font fits, the 4 px font is used with
                             // padding 0.
-                            float offset = s_boundingBoxInfoFonts.Count;
+                            float padding = s_boundingBoxInfoFonts.Count;
                             for (int i = 0; i < s_boundingBoxInfoFonts.Count; i++)
                             {
                               bbInfoFont = s_boundingBoxInfoFonts[i];
                               bbInfoTextSize = e.Graphics.MeasureString(bbInfo, s_boundingBoxInfoFonts[i]);
                               if ((int)bbInfoTextSize.Width < r.Width)
                                 break;
-                              offset -= 1;
+                              padding -= 1;
                             }
                             // The label background sits above the box, with its bottom edge on
                             // r.Top. It is the text size plus the padding on each side, and the
                             // text is inset by the padding.
-                            e.Graphics.FillRectangle(bgBrush, r.Left, r.Top - bbInfoTextSize.Height - 2 * offset, bbInfoTextSize.Width + 2 * offset, bbInfoTextSize.Height + 2 * offset);
-                            e.Graphics.DrawString(bbInfo, bbInfoFont, s_whiteBrush, r.Left + offset, r.Top - bbInfoTextSize.Height - offset);
+                            e.Graphics.FillRectangle(bgBrush, r.Left, r.Top - bbInfoTextSize.Height - 2 * padding, bbInfoTextSize.Width + 2 * padding, bbInfoTextSize.Height + 2 * padding);
+                            e.Graphics.DrawString(bbInfo, bbInfoFont, s_whiteBrush, r.Left + padding, r.Top - bbInfoTextSize.Height - padding);
                           }
                         }
                       }

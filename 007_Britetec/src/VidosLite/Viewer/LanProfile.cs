@@ -47,8 +47,7 @@ namespace Britetec.VidosLite.Viewer
                 return false;
             }
 
-            bool result = AddCACertThumbprints(profileFilename, createdFilename);
-            return result;
+            return AddCACertThumbprints(profileFilename, createdFilename);
         }
 
         /// <summary>

@@ -369,10 +369,10 @@ namespace Britetec.VidosLite.Viewer
 
             lock (m_mutex)
             {
-                numReceivedFrames = (ulong)m_numReceivedFrames;
-                numRenderJobs = (ulong)m_numRenderJobs;
-                numAbortedRenderJobs = (ulong)m_numAbortedRenderJobs;
-                numFailedDecodingJobs = (ulong)m_numFailedDecodingJobs;
+                numReceivedFrames = m_numReceivedFrames;
+                numRenderJobs = m_numRenderJobs;
+                numAbortedRenderJobs = m_numAbortedRenderJobs;
+                numFailedDecodingJobs = m_numFailedDecodingJobs;
                 // Adding 0.5 before the cast rounds to the nearest millisecond. For example, 999.6
                 // becomes 1000.
                 observationTimeSpanMs = (int)(m_statisticsCollectionTimeSpan.TotalMilliseconds + 0.5);

@@ -38,7 +38,7 @@ namespace Britetec.VidosLite.Viewer
             Log(Britetec.Util.Logger.LogType.Information, "Starting internal watchdog for main thread");
             m_thread = new System.Threading.Thread(this.Run);
             m_thread.Start();
-            m_loggingThread = new System.Threading.Thread(this.Run2);
+            m_loggingThread = new System.Threading.Thread(this.RunLogWriter);
             m_loggingThread.Start();
             m_timer = new System.Windows.Forms.Timer();
             m_timer.Interval = 100;
@@ -185,7 +185,7 @@ namespace Britetec.VidosLite.Viewer
         /// Writes queued log entries outside the lock, so the watchdog and UI threads are never
         /// held up by the logger.
         /// </summary>
-        private void Run2()
+        private void RunLogWriter()
         {
             Britetec.Util.Logger.LogType[] logTypes = null;
             string[] logMessages = null;

@@ -58,7 +58,7 @@ namespace Britetec.VidosLite.Viewer
 
         public UInt16 GetHeaderLen()
         {
-            int headerLen = 12; // fixed size
+            int headerLen = RtpConstants.MIN_RTP_HEADER_LEN; // fixed size
             headerLen += GetCsrcLen();
 
             // When the extension bit is set, the header carries a 4-byte extension header plus
@@ -66,7 +66,7 @@ namespace Britetec.VidosLite.Viewer
             if ((Data[0] & 0x10) != 0)
             {
                 int offset = headerLen;
-                headerLen += 4 + ((Data[offset + 2] << 8) + Data[offset + 3]) * 4;
+                headerLen += RtpConstants.HDR_EXT_HDR_LEN + ((Data[offset + 2] << 8) + Data[offset + 3]) * 4;
             }
             return (UInt16)headerLen;
         }
@@ -75,7 +75,7 @@ namespace Britetec.VidosLite.Viewer
             if ((Data[0] & 0x10) == 0)
                 return false;
 
-            int offset = 12 + GetCsrcLen();
+            int offset = RtpConstants.MIN_RTP_HEADER_LEN + GetCsrcLen();
 
             UInt16 extProfile = (UInt16)(((Data[offset]) << 8) + Data[offset + 1]);
 
@@ -84,7 +84,7 @@ namespace Britetec.VidosLite.Viewer
             // The extension length is given in 32-bit words. 3 words, which is 12 bytes, is the
             // smallest length accepted.
             int extLen = ((Data[offset + 2] << 8) + Data[offset + 3]) * 4;
-            if (extLen < 12)
+            if (extLen < RtpConstants.ONVIF_HDR_EXT_PAYLOAD_LEN)
                 return false;
 
             return true;

@@ -43,10 +43,10 @@ namespace Britetec.VidosLite.Viewer
 
             // This is the offset just past the CSRC list: 4 interleaved bytes, 12 fixed RTP bytes,
             // then 4 bytes per CSRC. For example, a CSRC count of 2 gives 16 + 8 = 24.
-            int csrcLen = 16 + (buffer[4] & 0x0F) * 4;
-            // The extension block spans csrcLen to csrcLen + 15, so the buffer must be longer than
-            // csrcLen + 15 before any of those bytes is written.
-            if (buffer.Length <= csrcLen + 15)
+            int extensionOffset = RtpConstants.INTERLEAVED_HEADER_SIZE + RtpConstants.MIN_RTP_HEADER_LEN + (buffer[4] & 0x0F) * 4;
+            // The extension block spans extensionOffset to extensionOffset + 15, so the buffer
+            // must be longer than extensionOffset + 15 before any of those bytes is written.
+            if (buffer.Length <= extensionOffset + 15)
             {
                 return false;
             }
@@ -55,19 +55,19 @@ namespace Britetec.VidosLite.Viewer
             buffer[4] |= 0x10;
 
             // Set extension header values
-            buffer[csrcLen + 0] = 0xAB;
+            buffer[extensionOffset + 0] = 0xAB;
             // The first two bytes are the profile id 0xABAC. The next two give a length of 3
             // 32-bit words, making 12 body bytes and 16 bytes in total with this 4-byte header.
-            buffer[csrcLen + 1] = 0xAC;
-            buffer[csrcLen + 2] = 0x00;
-            buffer[csrcLen + 3] = 0x03;
+            buffer[extensionOffset + 1] = 0xAC;
+            buffer[extensionOffset + 2] = 0x00;
+            buffer[extensionOffset + 3] = 0x03;
             // Body bytes 12 to 15 are cleared; 12 is the flags byte and 13 the CSeq-low byte used
             // by the setters below. Bytes 4 to 11 are the NTP timestamp and are not written here;
             // SetOnvifHeaderExtensionTimestamp fills them.
-            buffer[csrcLen + 12] = 0;
-            buffer[csrcLen + 13] = 0;
-            buffer[csrcLen + 14] = 0;
-            buffer[csrcLen + 15] = 0;
+            buffer[extensionOffset + 12] = 0;
+            buffer[extensionOffset + 13] = 0;
+            buffer[extensionOffset + 14] = 0;
+            buffer[extensionOffset + 15] = 0;
 
             // The caller in CreateWithHeaderExtension ignores this result.
             return true;
@@ -83,7 +83,7 @@ namespace Britetec.VidosLite.Viewer
             // If the source already carries the extension, it is copied as part of the header.
             // Otherwise a 16-byte gap is left after the header for FillOnvifHeaderExtension.
             var hasHeaderExtension = rtpPacket.HasOnvifHeaderExtension();
-            int extraBytes = hasHeaderExtension ? 0 : 16;
+            int extraBytes = hasHeaderExtension ? 0 : RtpConstants.HDR_EXT_HDR_LEN + RtpConstants.ONVIF_HDR_EXT_PAYLOAD_LEN;
             // The allocation adds 4 bytes for the interleaved header in front of the RTP data.
             var packet = new InterleavedRtpPacket(4 + rtpPacket.Data.Length + extraBytes, (uint)(rtpPacket.Data.Length - rtpPacket.GetHeaderLen()));
             // The interleaved length field is 16 bits, so the RTP length is cast to ushort. A
@@ -119,7 +119,7 @@ namespace Britetec.VidosLite.Viewer
             // The bytes removed are the whole extension, the last part of what GetHeaderLen
             // reports, which is where the extension sits after the CSRC list.
             var hasHeaderExtension = rtpPacket.HasOnvifHeaderExtension();
-            int removeBytes = hasHeaderExtension ? rtpPacket.GetHeaderLen() - 12 - rtpPacket.GetCsrcLen() : 0;
+            int removeBytes = hasHeaderExtension ? rtpPacket.GetHeaderLen() - RtpConstants.MIN_RTP_HEADER_LEN - rtpPacket.GetCsrcLen() : 0;
             // The payload count uses the full original header length, so it is the same whether or
             // not the extension is stripped.
             var packet = new InterleavedRtpPacket(4 + rtpPacket.Data.Length - removeBytes, (uint)(rtpPacket.Data.Length - rtpPacket.GetHeaderLen()));
@@ -194,7 +194,7 @@ namespace Britetec.VidosLite.Viewer
             // headerPos is the start of the extension header, after the interleaved header, the
             // fixed RTP header and the CSRCs. The timestamp occupies headerPos + 4 to headerPos +
             // 11.
-            var headerPos = 16 + this.GetCsrcLen();
+            var headerPos = RtpConstants.INTERLEAVED_HEADER_SIZE + RtpConstants.MIN_RTP_HEADER_LEN + this.GetCsrcLen();
             if (this.Data.Length <= (headerPos + 11))
             {
                 return false;
@@ -234,7 +234,7 @@ namespace Britetec.VidosLite.Viewer
             }
 
             // The CSeq-low byte is at offset 13 of the extension, right after the flags byte.
-            var headerPos = 16 + this.GetCsrcLen() + 13;
+            var headerPos = RtpConstants.INTERLEAVED_HEADER_SIZE + RtpConstants.MIN_RTP_HEADER_LEN + this.GetCsrcLen() + RtpConstants.HDR_EXT_CSEQ_OFFSET;
             if (this.Data.Length <= headerPos)
             {
                 return false;
@@ -268,7 +268,7 @@ namespace Britetec.VidosLite.Viewer
 
             // The flags byte is at offset 12 of the extension, the first byte after the 8-byte
             // timestamp.
-            var headerPos = 16 + this.GetCsrcLen() + 12;
+            var headerPos = RtpConstants.INTERLEAVED_HEADER_SIZE + RtpConstants.MIN_RTP_HEADER_LEN + this.GetCsrcLen() + RtpConstants.HDR_EXT_FLAGS_OFFSET;
             if (this.Data.Length <= headerPos)
             {
                 return false;
@@ -396,7 +396,7 @@ namespace Britetec.VidosLite.Viewer
         /// <summary>
         /// The class c'tor
         /// </summary>
-        public RtspOptionsRequest() : base(0xffffffff, "")
+        public RtspOptionsRequest() : base(RtspConstants.INVALID_CSEQ, "")
         {
         }
     }
@@ -409,7 +409,7 @@ namespace Britetec.VidosLite.Viewer
         /// <summary>
         /// The class c'tor
         /// </summary>
-        public RtspDescribeRequest() : base(0xffffffff, "")
+        public RtspDescribeRequest() : base(RtspConstants.INVALID_CSEQ, "")
         {
         }
     }
@@ -462,7 +462,7 @@ namespace Britetec.VidosLite.Viewer
         /// <summary>
         /// The class c'tor
         /// </summary>
-        public RtspSetupRequest() : base(0xffffffff, "")
+        public RtspSetupRequest() : base(RtspConstants.INVALID_CSEQ, "")
         {
             // If SETUP has no interleaved parameter, the channel defaults are 0 and 1. The ports
             // stay 0 when client_port is absent.
@@ -584,7 +584,7 @@ namespace Britetec.VidosLite.Viewer
         /// <summary>
         /// The class c'tor
         /// </summary>
-        public RtspPlayRequest() : base(0xffffffff, "")
+        public RtspPlayRequest() : base(RtspConstants.INVALID_CSEQ, "")
         {
         }
 
@@ -614,7 +614,7 @@ namespace Britetec.VidosLite.Viewer
         /// <summary>
         /// The class c'tor
         /// </summary>
-        public RtspTeardownRequest() : base(0xffffffff, "")
+        public RtspTeardownRequest() : base(RtspConstants.INVALID_CSEQ, "")
         {
         }
 
@@ -644,7 +644,7 @@ namespace Britetec.VidosLite.Viewer
         /// <summary>
         /// The class c'tor
         /// </summary>
-        public RtspSetParameterRequest() : base(0xffffffff, "")
+        public RtspSetParameterRequest() : base(RtspConstants.INVALID_CSEQ, "")
         {
         }
 

@@ -11,7 +11,7 @@ namespace Britetec.VidosLite.Viewer
             this.Method = RtspMethod.Unknown;
             this.RequestUri = requestUri;
             this.Header = header;
-            this.CSeq = UInt32.MaxValue;
+            this.CSeq = RtspConstants.INVALID_CSEQ;
             this.Headers = new Dictionary<string, string>();
 
             ParseHeader();
@@ -163,7 +163,7 @@ namespace Britetec.VidosLite.Viewer
         /// </summary>
         public static bool DeserializeCSeq(string key, string value, out UInt32 cseq)
         {
-            cseq = UInt32.MaxValue;
+            cseq = RtspConstants.INVALID_CSEQ;
             try
             {
                 switch (key.ToLower())
@@ -177,7 +177,7 @@ namespace Britetec.VidosLite.Viewer
             {
                 return false;
             }
-            if (cseq == UInt32.MaxValue)
+            if (cseq == RtspConstants.INVALID_CSEQ)
                 return false;
             return true;
         }

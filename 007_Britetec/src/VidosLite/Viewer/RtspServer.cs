@@ -29,7 +29,7 @@ namespace Britetec.VidosLite.Viewer
             m_encoderIds = encoderIds;
             m_port = port;
             m_useTls = useTls;
-            s_debug = ((MainStartup.GetDebugMode() & 1) != 0);
+            s_debug = ((MainStartup.GetDebugMode() & (uint)DebugModeType.ExtendedLogging) != 0);
             // The arrays are sized by the largest id and indexed directly, so ids must be
             // non-negative. An empty array gives Int32.MinValue and the size computation then
             // fails.
@@ -423,13 +423,13 @@ namespace Britetec.VidosLite.Viewer
                                 List<byte[]> data = new List<byte[]>();
                                 // Local time is used only to schedule reports; report contents
                                 // come from the frame capture times.
-                                DateTime notUtcNow = DateTime.Now;
-                                if (notUtcNow > m_nextRtcpSenderReportDueTimes[frame.LineId, frame.EncoderId])
+                                DateTime now = DateTime.Now;
+                                if (now > m_nextRtcpSenderReportDueTimes[frame.LineId, frame.EncoderId])
                                 {
                                     // Reports are spaced a random 5 to 9 seconds apart, since
                                     // Random.Next has an exclusive upper bound; MinValue at
                                     // construction makes the first frame trigger one.
-                                    m_nextRtcpSenderReportDueTimes[frame.LineId, frame.EncoderId] = notUtcNow + TimeSpan.FromSeconds(m_random.Next(5, 10));
+                                    m_nextRtcpSenderReportDueTimes[frame.LineId, frame.EncoderId] = now + TimeSpan.FromSeconds(m_random.Next(5, 10));
                                     foreach (ConnectSession connectSession in servedSessions)
                                     {
                                         // Periodic reports go only to sessions already streaming;

@@ -72,7 +72,7 @@ namespace Britetec.VidosLite.Viewer
 			SuppressRtcpSenderReports = false;	// RTCP SRs will be sent by default
 
 			// Only bit 0 of the debug mode switches on logging of every rtsp request and response.
-			m_debug = (MainStartup.GetDebugMode() & 1) != 0;
+			m_debug = (MainStartup.GetDebugMode() & (uint)DebugModeType.ExtendedLogging) != 0;
 		}
 
 		/// <summary>
@@ -196,7 +196,7 @@ namespace Britetec.VidosLite.Viewer
 				break;
 
 				default: {
-					RtspRequest baseRequest = new RtspRequest(uint.MaxValue, "");
+					RtspRequest baseRequest = new RtspRequest(RtspConstants.INVALID_CSEQ, "");
 					baseRequest.Deserialize(message);
 
 					SendEmptyResponse(baseRequest.CSeq, RtspErrorCode.NotImplemented);

@@ -193,7 +193,7 @@ namespace Britetec.VidosLite.Viewer
                         m_veilOverlayForm.BackgroundImage.Dispose();
                         m_veilOverlayForm.BackgroundImage = null;
                     }
-                    m_veilOverlayForm.BackgroundImage = (Image)VeilImage;
+                    m_veilOverlayForm.BackgroundImage = VeilImage;
                     m_veilOverlayForm.Left = m_clientRectangle.Left;
                     m_veilOverlayForm.Top = m_clientRectangle.Top;
                     m_veilOverlayForm.Width = m_clientRectangle.Width;
