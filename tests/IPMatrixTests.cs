@@ -38,12 +38,12 @@ namespace Tests
 			Environment.SetEnvironmentVariable("RCPPLUS_PORT", m_oldRcpPort);
 			Ui.Run(() =>
 			{
-				foreach (KeyValuePair<string, string> key in m_oldConfig)
+				foreach (KeyValuePair<string, string> entry in m_oldConfig)
 				{
-					if (key.Value == null)
-						Config.RemoveElement(key.Key, false);
+					if (entry.Value == null)
+						Config.RemoveElement(entry.Key, false);
 					else
-						Config.SetElement(key.Key, key.Value, false);
+						Config.SetElement(entry.Key, entry.Value, false);
 				}
 			});
 		}
@@ -90,16 +90,16 @@ namespace Tests
 			WithKeyboard("Intui", (keyboard, decoder) =>
 			{
 				new Thread(() => AnswerIntui(keyboard, ids)) { IsBackground = true }.Start();
-				SendIntui(keyboard, 0x20);
-				Assert.True(Ui.WaitFor(() => Received(ids, 0x21), 5000));
+				SendIntui(keyboard, (byte)IntuiKeyboardMsg.MsgType.NoOperation);
+				Assert.True(Ui.WaitFor(() => Received(ids, (byte)IntuiKeyboardMsg.MsgType.NoOperationR), 5000));
 				// Terminal mode draws the menu; in the main menu key 5 makes the first monitor
 				// current and key 4 steps its layout.
-				SendIntui(keyboard, 0x84);
-				SendIntui(keyboard, 0x80, 0x05);
-				SendIntui(keyboard, 0x80, 0x04);
+				SendIntui(keyboard, (byte)IntuiKeyboardMsg.MsgType.TerminalModeEntered);
+				SendIntui(keyboard, (byte)IntuiKeyboardMsg.MsgType.KeyPress, 0x05);
+				SendIntui(keyboard, (byte)IntuiKeyboardMsg.MsgType.KeyPress, 0x04);
 				Assert.True(decoder.Logs("op=E2130C31 num=0 payload=00010001"));
-				Assert.True(Ui.WaitFor(() => Received(ids, 0x60) && Received(ids, 0x64), 5000));
-			}, () => Assert.True(Ui.WaitFor(() => Received(ids, 0x88), 5000), "Closing the port ends terminal mode first"));
+				Assert.True(Ui.WaitFor(() => Received(ids, (byte)IntuiKeyboardMsg.MsgType.ClearDisplay) && Received(ids, (byte)IntuiKeyboardMsg.MsgType.PrintStatus), 5000));
+			}, () => Assert.True(Ui.WaitFor(() => Received(ids, (byte)IntuiKeyboardMsg.MsgType.ExitTerminalMode), 5000), "Closing the port ends terminal mode first"));
 		}
 
 		[Fact]
@@ -391,7 +391,7 @@ namespace Tests
 					ReadFully(keyboard, rest);
 					lock (ids)
 						ids.Add(rest[0]);
-					if (rest[0] % 2 == 0 && rest[0] <= 0x6A)
+					if (rest[0] % 2 == 0 && rest[0] <= (byte)IntuiKeyboardMsg.MsgType.Bitmap)
 						SendIntui(keyboard, (byte)(rest[0] + 1));
 				}
 			}

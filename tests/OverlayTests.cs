@@ -161,7 +161,7 @@ namespace Tests
 			finally
 			{
 				Stop(startup);
-				Ui.Run(() => Config.SetInt32("line1/bannerSalvoPosition", 0, false));
+				Ui.Run(() => Config.SetInt32("line1/bannerSalvoPosition", (int)BannerPositionType.Top, false));
 			}
 		}
 

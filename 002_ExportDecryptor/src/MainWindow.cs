@@ -64,10 +64,10 @@ namespace ExportDecryptor
                 while ((int)reader.BaseStream.Position + HEADER_BYTE_COUNT <= streamLength)
                 {
                     // Read file name largest byte length token for our content
-                    uint largestByteCount = reader.ReadUInt32();
+                    uint fileNameByteCount = reader.ReadUInt32();
 
                     // See if there is more data in reader
-                    if ((int)reader.BaseStream.Position + (int)largestByteCount > streamLength)
+                    if ((int)reader.BaseStream.Position + (int)fileNameByteCount > streamLength)
                     {
                         // The name length runs past the end of the file. No message is shown here;
                         // the caller reports the failure.
@@ -76,7 +76,7 @@ namespace ExportDecryptor
                     }
 
                     // Read file name
-                    string fileName = Encoding.UTF8.GetString(reader.ReadBytes((Int32)largestByteCount));
+                    string fileName = Encoding.UTF8.GetString(reader.ReadBytes((Int32)fileNameByteCount));
 
                     // Make sure there is another UInt32 for length
                     if ((int)reader.BaseStream.Position + HEADER_BYTE_COUNT > streamLength)
@@ -86,17 +86,17 @@ namespace ExportDecryptor
                     }
 
                     // Read file name length token for our unzipped content
-                    uint fileBytes = reader.ReadUInt32();
+                    uint contentByteCount = reader.ReadUInt32();
 
                     // See if there is more data in reader for all file bytes
-                    if ((int)reader.BaseStream.Position + (int)fileBytes > streamLength)
+                    if ((int)reader.BaseStream.Position + (int)contentByteCount > streamLength)
                     {
                         decryptionSucceeded = false;
                         break;
                     }
 
                     // Decrypt and decompress file contents
-                    byte[] fileContents = reader.ReadBytes((Int32)fileBytes)
+                    byte[] fileContents = reader.ReadBytes((Int32)contentByteCount)
                         .Decrypt(passPhrase)
                         .Zip(CompressionMode.Decompress);
 
@@ -192,14 +192,14 @@ namespace ExportDecryptor
                 targetPath.Length > exportFolder.Length;
         }
 
-        private void CreateMissingDirectories(string token)
+        private void CreateMissingDirectories(string fileName)
         {
             // The last segment is the file name, so only the segments before it become folders.
             // For example, "a\\b\\c.txt" creates ExportData\a and ExportData\a\b.
-            string[] directories = token.Split('\\');
+            string[] directories = fileName.Split('\\');
             string directory = Directory.GetCurrentDirectory() + "\\ExportData";
 
-            // Create chain of directories defined in token
+            // Create chain of directories defined in fileName
             for (int x = 0; x < directories.Length - 1; x++)
             {
                 directory += "\\" + directories[x];

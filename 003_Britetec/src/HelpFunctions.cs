@@ -32,8 +32,6 @@ namespace Britetec
 
                         string temp = first + "\\...\\" + last;
 
-                        int dl_width = (int) g.MeasureString(temp, font).Width;
-
                         if (width > g.MeasureString(temp, font).Width)
                         {
                             s = temp;

@@ -26,10 +26,10 @@ namespace Britetec
                 url2 = url2.Substring(indexat + 1);
 
             // track http:// and https://
-            int hx2 = url2.IndexOf(":");
-            int hxs2 = url2.IndexOf("/");
-            if (hx2 > -1 && hxs2 > -1 && hx2 + 1 == hxs2)
-                url2 = url2.Substring(hx2 + 3);
+            int colonIndex = url2.IndexOf(":");
+            int slashIndex = url2.IndexOf("/");
+            if (colonIndex > -1 && slashIndex > -1 && colonIndex + 1 == slashIndex)
+                url2 = url2.Substring(colonIndex + 3);
 
             // The port and any path stay in the result.
             return url2;
@@ -51,15 +51,15 @@ namespace Britetec
                 url2 = url2.Substring(indexat + 1);
 
             // track http:// and https://
-            int hx = url2.IndexOf(":");
-            int hxs = url2.IndexOf("/");
-            if (hx > -1 && hxs > -1 && hx + 1 == hxs)
-                url2 = url2.Substring(hx + 3);
+            int colonIndex = url2.IndexOf(":");
+            int slashIndex = url2.IndexOf("/");
+            if (colonIndex > -1 && slashIndex > -1 && colonIndex + 1 == slashIndex)
+                url2 = url2.Substring(colonIndex + 3);
 
-            hx = url2.LastIndexOf(":");
+            colonIndex = url2.LastIndexOf(":");
 
-            if (hx > -1)
-                url2 = url2.Substring(0, hx);
+            if (colonIndex > -1)
+                url2 = url2.Substring(0, colonIndex);
 
             return url2;
         }

@@ -253,8 +253,8 @@ namespace Britetec
             Mode bestMatching = null;
 
             Mode aspectMatching = null;
-            int bestValue = 0;
-            int aspectValue = 0;
+            int aspectMatchingValue = 0;
+            int bestMatchingValue = 0;
             Mode exactMatching = null;
             AutomaticVideoResolutionMode nextMode = AutomaticVideoResolutionMode.Undefined;
             bool checkWidthAndHeightMatch = true;
@@ -519,16 +519,16 @@ namespace Britetec
                       // native size evenly. All others compete in a separate best-value ranking.
                       if (modeAspectX == aspectX && modeAspectY == aspectY && nativeX % mode.X == 0 && nativeY % mode.Y == 0)
                       {
-                        if (value > bestValue)
+                        if (value > aspectMatchingValue)
                         {
                           aspectMatching = mode;
-                          bestValue = value;
+                          aspectMatchingValue = value;
                         }
                       }
-                      else if (value > aspectValue)
+                      else if (value > bestMatchingValue)
                       {
                         bestMatching = mode;
-                        aspectValue = value;
+                        bestMatchingValue = value;
                       }
                     }
                   }
@@ -623,7 +623,7 @@ namespace Britetec
                   if (exactMatching.X == nativeX && exactMatching.Y == nativeY)
                   {
                     ret = ChangeDisplaySettingsEx(d2.DisplayDevice.DeviceName, ref dm, (IntPtr)0, CDS_UPDATEREGISTRY, (IntPtr)0);
-                    Logger.Log(ret == 0 ? Logger.LogType.Info : Logger.LogType.Error, "Changing resolution to {0}, result {1} (mode {2})", DeviceModeToString(dm), ((DisplayChangeResultCode)ret).ToString(), automaticVideoResolutionMode.ToString());
+                    Logger.Log(ret == (int)DisplayChangeResultCode.DISP_CHANGE_SUCCESSFUL ? Logger.LogType.Info : Logger.LogType.Error, "Changing resolution to {0}, result {1} (mode {2})", DeviceModeToString(dm), ((DisplayChangeResultCode)ret).ToString(), automaticVideoResolutionMode.ToString());
                   }
                   else
                   {
@@ -631,15 +631,15 @@ namespace Britetec
                     dm.dmFields = dm.dmFields | (Int32)DEVMODEFlags.DM_DISPLAYFIXEDOUTPUT;
                     dm.dmDisplayFixedOutput = 1;
                     ret = ChangeDisplaySettingsEx(d2.DisplayDevice.DeviceName, ref dm, (IntPtr)0, CDS_UPDATEREGISTRY, (IntPtr)0);
-                    Logger.Log(ret == 0 ? Logger.LogType.Info : Logger.LogType.Error, "Changing resolution to {0}, result {1} (mode {2}), with stretching", DeviceModeToString(dm), ((DisplayChangeResultCode)ret).ToString(), automaticVideoResolutionMode.ToString());
+                    Logger.Log(ret == (int)DisplayChangeResultCode.DISP_CHANGE_SUCCESSFUL ? Logger.LogType.Info : Logger.LogType.Error, "Changing resolution to {0}, result {1} (mode {2}), with stretching", DeviceModeToString(dm), ((DisplayChangeResultCode)ret).ToString(), automaticVideoResolutionMode.ToString());
 
-                    if (ret != 0)
+                    if (ret != (int)DisplayChangeResultCode.DISP_CHANGE_SUCCESSFUL)
                     {
                       // Retry without stretching flag.
                       dm.dmFields = oldFlags;
                       dm.dmDisplayFixedOutput = 0;
                       ret = ChangeDisplaySettingsEx(d2.DisplayDevice.DeviceName, ref dm, (IntPtr)0, CDS_UPDATEREGISTRY, (IntPtr)0);
-                      Logger.Log(ret == 0 ? Logger.LogType.Info : Logger.LogType.Error, "Changing resolution to {0}, result {1} (mode {2}), without stretch flag", DeviceModeToString(dm), ((DisplayChangeResultCode)ret).ToString(), automaticVideoResolutionMode.ToString());
+                      Logger.Log(ret == (int)DisplayChangeResultCode.DISP_CHANGE_SUCCESSFUL ? Logger.LogType.Info : Logger.LogType.Error, "Changing resolution to {0}, result {1} (mode {2}), without stretch flag", DeviceModeToString(dm), ((DisplayChangeResultCode)ret).ToString(), automaticVideoResolutionMode.ToString());
                     }
                   }
                   // Success is reported once a change was attempted, even when

@@ -26,10 +26,10 @@ namespace Britetec
             certificateInfo = "";
 
             String url = "https://service";
-            String svport = Config.GetString("users/service", "");
-            if (svport != "")
+            String servicePassword = Config.GetString("users/service", "");
+            if (servicePassword != "")
             {
-                url += ":" + svport;
+                url += ":" + servicePassword;
             }
             // The service account, with the configured value as password if any, connects to port
             // 443 on the local machine.

@@ -121,7 +121,7 @@ namespace Britetec
             }
 
             using (Brush brush = new System.Drawing.Drawing2D.LinearGradientBrush(
-                rectangle, Color.DarkGray, Color.Gray, (float)45, false))
+                rectangle, Color.DarkGray, Color.Gray, 45f, false))
             {
                 graphics.FillRectangle(brush, rectangle);
             }
@@ -167,8 +167,8 @@ namespace Britetec
 
             RectangleF clipRect = new RectangleF(clipX, clipY, clipWidth, clipHeight);
             RectangleF destRect = new RectangleF(
-                (float)left, (float)top,
-                (float)this.Width, (float)this.Height);
+                left, top,
+                this.Width, this.Height);
 
             graphics.DrawImage(bitmap, destRect, clipRect, GraphicsUnit.Pixel);
         }

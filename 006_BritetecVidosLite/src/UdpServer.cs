@@ -43,8 +43,8 @@ namespace Britetec.VidosLite {
                         var subNetMask = (uint)(ConvertArrayVL.ToInt32(data, 12, 4, ByteOrderVL.LittleEndian));
                         var defaultGateway = (uint)(ConvertArrayVL.ToInt32(data, 16, 4, ByteOrderVL.LittleEndian));
                         if ((ipAddress != 0) && (NetUtilVL.GetMacAddressString(macByteAddress, 0) == NetUtilVL.MACAddress)) {
-                            var modus = Config.GetString("users/service", "");
-                            if ((modus == "") && (NetworkSettingsChanged != null))
+                            var servicePassword = Config.GetString("users/service", "");
+                            if ((servicePassword == "") && (NetworkSettingsChanged != null))
                                 NetworkSettingsChanged(ipAddress, subNetMask, defaultGateway);
                         }
                     }

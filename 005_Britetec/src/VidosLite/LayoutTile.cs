@@ -37,7 +37,7 @@ namespace Britetec.VidosLite
         private static Pen[] s_borderPens = null;
         private static Pen s_highlightedPen = new Pen(Color.White);
         private static Pen s_penl = new Pen(Color.FromArgb(145, 145, 145));  // left bottom
-        private static Pen s_penb = new Pen(Color.FromArgb(70, 78, 91));     // center background
+        private static Pen s_penb = new Pen(Appearance.BackColor);           // center background
         private static Pen s_pend = new Pen(Appearance.DarkEdgeColor);       // right top
 
         public int LineId;
