@@ -197,19 +197,11 @@ namespace Britetec
                 return;
             try
             {
-                Image image = null;
                 Bitmap jsbit = null;
                 using (System.IO.MemoryStream ms = new System.IO.MemoryStream(payload))
+                using (Image image = Image.FromStream(ms))
                 {
-                    image = Image.FromStream(ms);
-                    try
-                    {
-                        jsbit = new Bitmap(image);
-                    }
-                    finally
-                    {
-                        image.Dispose();
-                    }
+                    jsbit = new Bitmap(image);
                 }
                 // Drawing into a fresh 32bpp bitmap of the configured size makes the
                 // 4-bytes-per-pixel walk below line up with the buffer.
