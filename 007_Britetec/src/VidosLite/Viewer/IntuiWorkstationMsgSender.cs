@@ -9,7 +9,7 @@ namespace Britetec.VidosLite.Viewer
     /// Serialises messages to the workstation keyboard: one send runs at a time on a delegate
     /// thread, and later messages queue until CmdCompleted starts the next one.
     /// </summary>
-    public class IntuiWorkstationMsgSender
+    internal class IntuiWorkstationMsgSender
     {
         readonly private IntuiKeyboardHandler m_intuiKeyboardHandler;
         readonly private int m_responseTimeoutMilliSecs;
@@ -146,7 +146,7 @@ namespace Britetec.VidosLite.Viewer
         }
     }
 
-    public class IntuiKeyboardMsgPollThread
+    internal class IntuiKeyboardMsgPollThread
     {
         public enum State { Init, Started, Stopped };
 
